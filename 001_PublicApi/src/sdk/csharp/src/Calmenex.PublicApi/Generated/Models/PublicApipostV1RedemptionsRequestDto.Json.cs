@@ -1,0 +1,13 @@
+using System.Buffers;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+
+namespace Calmenex.PublicApi {
+    public sealed record PublicApipostV1RedemptionsRequestDto {
+        [JsonPropertyName("code")]
+        public required string Code { get; init; }
+        [JsonPropertyName("idempotencyKey")]
+        public required string IdempotencyKey { get; init; }
+    }
+}

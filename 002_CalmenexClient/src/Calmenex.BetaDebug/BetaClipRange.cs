@@ -1,0 +1,3 @@
+namespace Calmenex.BetaDebug;
+
+internal readonly record struct BetaClipRange(long Start, long End);

@@ -1,0 +1,5 @@
+using Calmenex.Beta;
+using System.Net;
+namespace Calmenex.Presentation;
+
+internal sealed record C20Error(string Message, BetaInputField Field, string Code, HttpStatusCode? Status);

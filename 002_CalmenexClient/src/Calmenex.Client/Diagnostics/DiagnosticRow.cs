@@ -1,0 +1,27 @@
+namespace Calmenex.Engine;
+
+internal readonly record struct DiagnosticRow(
+    DiagnosticKind Kind,
+    long Frame,
+    long Timestamp,
+    int Frames,
+    long Ticks,
+    int Result,
+    bool Padding = false,
+    ulong Missing = 0,
+    ulong Notified = 0,
+    int Partial = 0,
+    int PadFrames = 0,
+    bool Called = false,
+    bool? Locked = null,
+    ulong Resource = 0,
+    double BudgetMs = 0,
+    int MmcssError = 0,
+    long DeadlineQpc = 0,
+    ReadDeadlineSource DeadlineSource = ReadDeadlineSource.Unknown,
+    ulong Family = 0,
+    ulong NativeEventDrops = 0,
+    bool FrameKnown = true,
+    ulong InputFrame = ulong.MaxValue,
+    ulong NativeSequence = ulong.MaxValue,
+    bool SyntheticEvent = false);

@@ -1,0 +1,10 @@
+using System.Text.Json.Serialization;
+using Calmenex.Client.Services;
+
+namespace Calmenex.Engine;
+
+[JsonSourceGenerationOptions(GenerationMode = JsonSourceGenerationMode.Serialization, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(DiagnosticSummary))]
+internal partial class DiagnosticSummaryJson : JsonSerializerContext
+{
+}

@@ -1,0 +1,3 @@
+namespace Calmenex.Engine;
+
+internal enum DiagnosticKind { Block, Callback, Gap, Conceal, WindLock }

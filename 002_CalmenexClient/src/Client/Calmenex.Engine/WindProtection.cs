@@ -1,0 +1,3 @@
+namespace Calmenex.Engine;
+
+internal enum WindRecognitionPhase { Unavailable, Idle, Identifying, Slow, NotIdentified, Locked }

@@ -1,0 +1,3 @@
+namespace Calmenex.GameIdentity;
+
+internal enum GameIdentityState { Pending, Verified, Rejected, Unknown }
