@@ -4,7 +4,7 @@ internal static class Contract {
  internal static readonly JsonSerializerOptions Json=new(){UnmappedMemberHandling=JsonUnmappedMemberHandling.Disallow,DefaultIgnoreCondition=JsonIgnoreCondition.WhenWritingNull,RespectNullableAnnotations=true};
  internal static readonly JsonSerializerOptions UnsignedJson=new(Json){UnmappedMemberHandling=JsonUnmappedMemberHandling.Skip};
  internal static readonly JsonDocument Document=Load();
- static JsonDocument Load(){using var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("Calmenex.PublicApi.Contract")!;using var copy=new MemoryStream();stream.CopyTo(copy);var bytes=copy.ToArray();if(DeviceProof.Hash(bytes)!="2e4eb26d4552d490ed7cdcb5548ffc7bbd54f29ab8562e341b940020a6c560aa")throw new InvalidDataException("Contract changed");return JsonDocument.Parse(bytes);}
+ static JsonDocument Load(){using var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("Calmenex.PublicApi.Contract")!;using var copy=new MemoryStream();stream.CopyTo(copy);var bytes=copy.ToArray();if(DeviceProof.Hash(bytes)!="30e6f8703cdf19fd4925b69252b0b56dac21448436cceacd32ec14c44b18caca")throw new InvalidDataException("Contract changed");return JsonDocument.Parse(bytes);}
  internal static JsonElement Operation(string path,string method)=>Document.RootElement.GetProperty("paths").GetProperty(path).GetProperty(method.ToLowerInvariant());
  internal static JsonElement Schema(string name)=>Document.RootElement.GetProperty("components").GetProperty("schemas").GetProperty(name);
  internal static JsonDocument Parse(byte[] bytes){new System.Text.UTF8Encoding(false,true).GetString(bytes);var options=new JsonDocumentOptions{MaxDepth=32};var document=JsonDocument.Parse(bytes,options);return document;}

@@ -23,7 +23,7 @@ public partial class App : Application
         base.OnStartup(e);
         var shell = new ShellWindow();
         MainWindow = shell;
-        IClientPresentationBinding binding = remote ?? new UnconfiguredPresentationBinding();
+        IClientPresentationBinding binding = (IClientPresentationBinding?)remote ?? new UnconfiguredPresentationBinding();
         try
         {
             if (StartupFailure is not null) throw new IOException("Presentation bootstrap unavailable");
@@ -41,7 +41,7 @@ public partial class App : Application
         }
         if (remote is not null && !ReferenceEquals(binding, remote))
             throw new InvalidOperationException("Audio/runtime binding must be composed in ClientCoreComposition, outside the WPF process");
-        presentation = new ClientPresentation(shell, binding, null);
+        presentation = new ClientPresentation(shell, binding, null, betaPages!.Sound);
         shell.Start(LaunchToTray);
     }
 

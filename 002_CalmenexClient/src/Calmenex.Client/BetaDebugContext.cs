@@ -20,7 +20,7 @@ internal sealed class BetaDebugContext : IBetaDebugContext, IAsyncDisposable {
     private int disposed;
     private bool firstBlock;
     private object? nativeIdentity;
-    private Calmenex.Installation.EnvironmentReport? environment;
+    private Calmenex.Engine.EnvironmentReport? environment;
     public string SessionDirectory { get; }
     public long OutputFrame => Interlocked.Read(ref output);
     public Func<string, Task<string[]>>? SnapshotLogs { get; set; }
@@ -50,7 +50,7 @@ internal sealed class BetaDebugContext : IBetaDebugContext, IAsyncDisposable {
             sink = value ?? throw new ArgumentNullException(nameof(value));
         }
     }
-    internal void BeginStream(ProductionDiagnostics diagnostics, object? identity = null, Calmenex.Installation.EnvironmentReport? report = null) {
+    internal void BeginStream(ProductionDiagnostics diagnostics, object? identity = null, Calmenex.Engine.EnvironmentReport? report = null) {
         lock (control) {
             ObjectDisposedException.ThrowIf(disposed != 0, this);
             if (streamActive != 0) {
@@ -108,7 +108,7 @@ internal sealed class BetaDebugContext : IBetaDebugContext, IAsyncDisposable {
     }
     internal void Observe(in DiagnosticRow row) {
         var adjusted = row;
-        adjusted.Frame = row.Frame < 0 ? row.Frame : streamOrigin + row.Frame;
+        adjusted = adjusted with { Frame = row.Frame < 0 ? row.Frame : streamOrigin + row.Frame };
         automatic.Event(in adjusted, in row);
     }
     internal void Requested(ControlReceipt receipt) {
@@ -184,7 +184,7 @@ internal sealed class BetaDebugContext : IBetaDebugContext, IAsyncDisposable {
                     automatic = new {
                         audioSessionId = triage["diagnostics"]?["audioSessionId"], runtimeSampleRate = 48_000, channels = 2,
                         bufferFrames = (long?)null, outputFrames = OutputFrame, clockIdentity = "monotonic rendered output; native input clock is not inferred from this",
-                        slowPropagations = new { count = routeSummary.GetProperty("slowBlocks"), thresholdMs = 20 }, captureOverflows = routeSummary.GetProperty("losses"), latestRoute = routes.LastOrDefault()
+                        slowPropagations = new { count = routeSummary.GetProperty("successful_slow_events"), thresholdMs = 20 }, captureOverflows = routeSummary.GetProperty("detected_wind_losses"), latestRoute = routes.LastOrDefault()
                     }, routes
                 },
                 automatic = routeSummary,

@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Calmenex.Client.Infrastructure;
 using Calmenex.PublicApi;
 
 namespace Calmenex.Engine;

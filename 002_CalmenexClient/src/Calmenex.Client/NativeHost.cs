@@ -66,7 +66,7 @@ internal sealed class NativeHost : IHostAudio, IDisposable
     private ProductSnapshot? lastSnapshot;
     private long recognitionStart, firstLock;
     private nint instance;
-    private int audioOwner, inProcess, stopped, eventCount;
+    private int audioOwner, inProcess, stopped, eventCount, eventRead;
     public ProductAbi.Caps Caps => capabilities;
     public int LatencyFrames { get; }
 
@@ -272,7 +272,7 @@ internal sealed class NativeHost : IHostAudio, IDisposable
         if (!recognitionRequested) recognitionStart = 0;
         else if (recognitionStart == 0) recognitionStart = began;
         long observed = Stopwatch.GetTimestamp();
-        eventCount = 0;
+        eventCount = eventRead = 0;
         for (int i = 0; i < events.Length; i++)
         {
             var ev = new ProductAbi.WindEvent { Size = 64, Schema = 1 };
@@ -305,6 +305,14 @@ internal sealed class NativeHost : IHostAudio, IDisposable
 
     // Diagnostic-only counters below have the same callback-owner constraint.
     public uint PartialFrames { get { Owner(); return partial(instance); } }
+    internal void SetFlags(uint value) { Owner(); flags(instance, value & 15u); }
+    internal bool TryTakeWindEvent(out ProductAbi.WindEvent value)
+    {
+        Owner();
+        if (eventRead >= eventCount) { value = default; return false; }
+        value = events[eventRead++];
+        return true;
+    }
     public int NotifyInputGap(ulong frames) { Owner(); return gap(instance, frames); }
 
     public ControlReceipt Configure(ProductionControls value)
@@ -326,6 +334,45 @@ internal sealed class NativeHost : IHostAudio, IDisposable
             int len = Array.IndexOf(bytes, (byte)0);
             if (len < 1) throw new InvalidDataException("Device id must terminate.");
             return Encoding.ASCII.GetString(bytes, 0, len);
+        }
+    }
+
+    public byte[] DevicePublic()
+    {
+        lock (control)
+        {
+            ControlThread();
+            uint required;
+            unsafe { Check(devicePublic(instance, null, 0, out required)); }
+            var bytes = new byte[required];
+            unsafe { fixed (byte* ptr = bytes) Check(devicePublic(instance, ptr, required, out required)); }
+            if (required != bytes.Length) throw new InvalidDataException("Device public key length changed.");
+            return bytes;
+        }
+    }
+
+    public byte[] SignDigest(byte[] digest)
+    {
+        if (digest.Length != 32) throw new ArgumentException("SHA-256 digest required.");
+        lock (control)
+        {
+            ControlThread();
+            var signature = new byte[64];
+            unsafe { fixed (byte* d = digest, s = signature) Check(sign(instance, d, s, (uint)signature.Length)); }
+            return signature;
+        }
+    }
+
+    public LeaseChallenge Begin()
+    {
+        lock (control)
+        {
+            ControlThread();
+            var nonce = new byte[32];
+            ulong request;
+            unsafe { fixed (byte* ptr = nonce) Check(begin(instance, ptr, (uint)nonce.Length, out request)); }
+            DebugAuthorization();
+            return new(request, nonce);
         }
     }
 

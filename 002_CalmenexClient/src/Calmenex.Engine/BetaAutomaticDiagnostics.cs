@@ -195,7 +195,7 @@ internal sealed class BetaAutomaticDiagnostics : IAsyncDisposable
 
     private void ConsumeEvent(DiagnosticRow row)
     {
-        bool deadline = (row.Kind == DiagnosticKind.Native && AudioClock.Ms(row.Ticks) >= 20) ||
+        bool deadline = (row.Kind == DiagnosticKind.Block && AudioClock.Ms(row.Ticks) >= 20) ||
             (row.Kind == DiagnosticKind.Callback &&
             (AudioClock.Ms(row.Ticks) > row.BudgetMs || (row.DeadlineQpc > 0 && row.Timestamp > row.DeadlineQpc)));
         // Lock invalidation and explicit callback gaps are always recorded.

@@ -8,7 +8,7 @@ internal sealed class FirstRunFlow{
  private DriverStep driver;private bool confirmed;private readonly ClientClosePolicy close=new();
  public FirstRunFlow(EnvironmentReport environment,bool singleInstance){
   this.environment=environment;this.singleInstance=singleInstance;
-  driver=Detected?DriverStep.Detected:DriverStep.Required; }
+  driver=Detected?DriverStep.ExistingDetected:DriverStep.NeedsConsent; }
  private bool Detected=>environment.Virtual is{} v&&CableIdentity.Supported(v.Cable);
  // Identity keys, not rendered text or localized display text.
  public static bool IsAdvisory(string code)=>code is
@@ -31,8 +31,8 @@ internal sealed class FirstRunFlow{
  }}
  public FirstRunStatus ChooseDriver(DriverChoice choice){
   driver=choice switch{DriverChoice.Cancel=>DriverStep.Cancelled,
-   DriverChoice.Skip=>Detected?DriverStep.Detected:DriverStep.Skipped,
-   DriverChoice.Agree=>Detected?DriverStep.Detected:DriverStep.AgreedPendingVerification,
+   DriverChoice.Skip=>Detected?DriverStep.ExistingDetected:DriverStep.Skipped,
+   DriverChoice.Agree=>Detected?DriverStep.ExistingDetected:DriverStep.InstallRehearsed,
    _=>throw new ArgumentOutOfRangeException(nameof(choice))};
   return Status; }
  public void ConfirmManualRouting(bool value)=>confirmed=value;

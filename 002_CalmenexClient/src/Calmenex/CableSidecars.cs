@@ -3,7 +3,6 @@ using System.Text.Json;
 
 namespace Calmenex.Installation;
 
-internal enum CableOperation { Install, Repair, Remove, Rebrand, ForceRestorePretendo }
 internal sealed record CableResult(int Code, string? Reason, int? HelperExitCode = null, int? InstallerExitCode = null, bool HelperStarted = true);
 internal sealed record CableBootReading(string Stamp, ulong? UptimeMs, double ElapsedMs, string? ExceptionType = null, int? HResult = null);
 internal sealed record CableNames(string Status, bool Owned, bool CanRepair, bool CanRestore = false)

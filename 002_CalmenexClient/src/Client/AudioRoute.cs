@@ -99,7 +99,7 @@ internal sealed class AudioRoute : IDisposable {
         ingress=new(format);diagnostics=new(Calmenex.Engine.ClientSession.Current.NewAudioSession());routeSignal=new(format);
         var localHost=LocalHostFactory!();
         try{production=new(localHost,diagnostics,DebugContext,EnvironmentStatus);}catch{localHost.Dispose();throw;}
-        SetProductionControls(new((flags&8)!=0,(flags&2)!=0,(flags&1)!=0?BoostStep.High:BoostStep.Neutral,(flags&4)!=0?ProtectionStep.Recovery:ProtectionStep.Neutral));
+        SetProductionControls(new((flags&8)!=0,(flags&2)!=0,(flags&1)!=0?BoostStep.Plus12:BoostStep.Off,(flags&4)!=0?ProtectionStep.Strong:ProtectionStep.Off));
         var provider=new ProductionProvider(ingress.ToSampleProvider(),ingress,production,diagnostics){DevicePeriodMs=outputDevice!.AudioClient.DefaultDevicePeriod/10000.0};
         AudioCallbackPreparation.Prepare(provider,production,localHost);
         output=new(outputDevice!,renderEvents);output.Init(provider);
@@ -178,7 +178,7 @@ internal sealed class AudioRoute : IDisposable {
     }
     /// <summary>Values 1/2/4 map to local BOOST/DIALOG/PROTECT.</summary>
     public void SetFlags(uint selected){Volatile.Write(ref flags,(int)selected&0xf);dsp?.Processor.SetFlags(selected);
-        if(production!=null)SetProductionControls(new((selected&8u)!=0,(selected&2u)!=0,(selected&1u)!=0?BoostStep.High:BoostStep.Neutral,(selected&4u)!=0?ProtectionStep.Recovery:ProtectionStep.Neutral));}
+        if(production!=null)SetProductionControls(new((selected&8u)!=0,(selected&2u)!=0,(selected&1u)!=0?BoostStep.Plus12:BoostStep.Off,(selected&4u)!=0?ProtectionStep.Strong:ProtectionStep.Off));}
     /// <summary>Request allowance alone does not claim that the deep DSP exists.</summary>
     public bool DspAvailable=>dsp?.Processor.Available==true||production is {Faulted:false}&&ProductionState?.ControlsApplied==true;
     public bool GameHasSignal(){if(inputDevice==null)return false;var sessions=inputDevice.AudioSessionManager;sessions.RefreshSessions();

@@ -95,7 +95,7 @@ internal sealed class AccountLoginPage : BetaPageView
     ShowMode(BetaLoginMode.Login);
   }
   private TextBlock ErrorText(double y) { var value = At(Text("", "Text.Description", 12), 76, y); value.MaxWidth = 960; value.MaxHeight = 30; return value; }
-  private void Edited(BetaInputField field) { if (!busy && (failure == null || failure.Field == field || failure.Field == BetaInputField.None)) { ClearFailures(); ErrorCleared?.Invoke(); } EnableSubmit(); }
+  private void Edited(BetaInputField field) { if (!busy && (failure == null || failure.Field == field || failure.Field == BetaInputField.Form)) { ClearFailures(); ErrorCleared?.Invoke(); } EnableSubmit(); }
   internal void ClearFailures()
   {
     failure = null;
@@ -172,7 +172,7 @@ internal sealed class AccountLoginPage : BetaPageView
       (state.View.FirstRun.Actions.HasFlag(BetaActions.RefreshService) || state.View.FirstRun.Actions.HasFlag(BetaActions.CheckUpdates));
     Recovery.Visibility = exited ? Visibility.Visible : Visibility.Collapsed;
     Recovery.IsEnabled = !busy;
-    recoveryAction = state.View.FirstRun.Page == BetaPage.UpdateRequired ? BetaPageAction.CheckUpdates : BetaPageAction.RetryLoginService;
+    recoveryAction = state.View.FirstRun.Page == BetaPage.UpdateRequired ? BetaPageAction.CheckUpdates : BetaPageAction.RetryService;
     Recovery.Content = recoveryAction == BetaPageAction.CheckUpdates ? "检查更新" : "重试";
     if (Mode == BetaLoginMode.Login)
     {

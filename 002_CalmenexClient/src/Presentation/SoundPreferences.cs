@@ -49,17 +49,17 @@ internal static class SoundState
     bool connected,
     SoundSelection desired,
     string? headphone,
-    int unavailable = 3)
+    SoundControlMapping mapping)
   {
     var account = loggedIn &&
                   accountValid &&
                   banner is AccountBannerKind.None or AccountBannerKind.TrialEnding;
-    var mapped = SoundControlMapping.H2.TryMap(desired, out var controls);
+    var mapped = mapping.TryMap(desired, out var controls);
     var applied = mapped &&
                   state.ControlsApplied &&
                   state.Authorization == HostState.Active &&
                   state.RequestedFlags == controls.DesiredFlags &&
                   (state.EffectiveFlags & 15u) == controls.DesiredFlags;
-    return new(account && desired.Master && connected && applied, connected, desired, headphone, unavailable, !account);
+    return new(account && desired.Master && connected && applied, connected, desired, headphone, mapping.UnavailableProtectionStep, !account);
   }
 }

@@ -60,9 +60,7 @@ internal sealed class ProductionProcessor : IDisposable
     {
         HostProjection value = host.Project();
         if (!Faulted) return value;
-        HostProjection result = value;
-        result.ControlsApplied = false;
-        result.Problem = "native_audio_error_or_unconsumed_gap";
+        HostProjection result = value with { ControlsApplied = false, Problem = "native_audio_error_or_unconsumed_gap" };
         return result;
     }
 
@@ -277,7 +275,7 @@ internal sealed class ProductionDiagnostics : IDisposable
 
     void PrepareReadTelemetry()
     {
-        _ = Calmenex.Audio.AudioClock.Origin; // Forces the process stopwatch and clock pair.
+        _ = Calmenex.AudioClock.Origin; // Forces the process stopwatch and clock pair.
         RuntimeHelpers.PrepareMethod(typeof(ProductionDiagnostics)
             .GetMethod(nameof(RecordRead), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.MethodHandle);
         foreach (var constructor in typeof(ReadTimingEvent).GetConstructors())
@@ -405,9 +403,9 @@ internal sealed class ProductionDiagnostics : IDisposable
                 bytes += encoded;
             } else truncated = true;
             bool incident = lockLoss || row.Kind == DiagnosticKind.Gap || row.Result < 0 ||
-                (row.Kind == DiagnosticKind.Block && Calmenex.Audio.AudioClock.Ms(row.Ticks) >= 20.0) ||
+                (row.Kind == DiagnosticKind.Block && Calmenex.AudioClock.Ms(row.Ticks) >= 20.0) ||
                 (row.Kind == DiagnosticKind.Callback &&
-                    (Calmenex.Audio.AudioClock.Ms(row.Ticks) > row.BudgetMs || (row.DeadlineQpc > 0 && row.Timestamp > row.DeadlineQpc)));
+                    (Calmenex.AudioClock.Ms(row.Ticks) > row.BudgetMs || (row.DeadlineQpc > 0 && row.Timestamp > row.DeadlineQpc)));
             if (incident)
             {
                 if (incidentBytes + encoded <= MaxBytes)
@@ -439,8 +437,8 @@ internal sealed class ProductionDiagnostics : IDisposable
             rows.Dropped, truncated, projection?.Authorization, projection?.RequestedFlags,
             projection?.ControlsApplied, previousLock is not null ||
             (projection?.WindDiagnosticsAvailable ?? false) || projection?.WindLocked is not null,
-            false, Stopwatch.Frequency, Calmenex.Audio.AudioClock.Origin,
-            Calmenex.Audio.AudioClock.UtcOrigin,
+            false, Stopwatch.Frequency, Calmenex.AudioClock.Origin,
+            Calmenex.AudioClock.UtcOrigin,
             projection?.Recognition, projection?.AppliedControlSequence, projection?.OwnerStateDrops,
             projection?.NativeEventDrops, ReadTelemetry()), DiagnosticSummaryJson.Default.DiagnosticSummary);
         json.Flush();

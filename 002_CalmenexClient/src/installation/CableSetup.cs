@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using Calmenex.Ui;
 
 namespace Calmenex.Installation;
 
@@ -17,6 +16,17 @@ internal sealed class CableSetup {
 
     private static int Attempts(CableProgress p) =>
         p.Attempts == 0 && p.Stage != CableStage.Idle ? 1 : p.Attempts;
+
+    internal CableSetup(ICableHelper helper, ICableProgressStore store, string? directory = null) {
+        this.helper = helper; this.store = store;
+        var history = (store as CableProgressStore)?.StorageDirectory;
+        diagnostics = new(history, directory ?? history!);
+        waitHint = TimeSpan.FromSeconds(30);
+        // A saved Running stage means the client stopped while the helper ran: its result is unknown.
+        var p = store.Load();
+        view = p is null ? new(CableStage.Idle, null, null, null, CableNames.Unknown, false, false)
+            : new(p.Stage == CableStage.Running ? CableStage.Interrupted : p.Stage, p.Operation, p.ExitCode, p.Reason, CableNames.Unknown, false, false, Attempts(p));
+    }
 
     private readonly TimeSpan waitHint;
     private bool checkingRebootExit;
@@ -92,7 +102,7 @@ internal sealed class CableSetup {
                 20 => CableStage.Conflict, 11 => CableStage.Cancelled, _ => CableStage.Failed };
             if (attempts == 1 && stage != CableStage.Completed) stage = CableStage.Failed;   // second attempt honours 2-attempt cap
             var code = r.HelperExitCode ?? (r.HelperStarted ? r.Code : null);
-            store.Save(progress.Value with { Stage = stage, ExitCode = code, Reason = r.Reason });
+            store.Save(progress with { Stage = stage, ExitCode = code, Reason = r.Reason });
             lock (this) Set(View with { Stage = stage, ExitCode = code, Reason = r.Reason });
             if (r.Code == 3010 && op == CableOperation.Install) {
                 checkingRebootExit = true;
@@ -112,7 +122,7 @@ internal sealed class CableSetup {
             Log("helper.failure", null, null, null, null, ex);
             var reason = "C15_CLIENT_" + ex.GetType().Name;
             lock (this) Set(View with { Stage = CableStage.Failed, Reason = reason });
-            if (progress != null) { try { store.Save(progress.Value with { Stage = CableStage.Failed, Reason = reason }); }
+            if (progress != null) { try { store.Save(progress with { Stage = CableStage.Failed, Reason = reason }); }
                 catch (Exception se) { Log("progress.save", null, null, null, null, se); } }
         }
     }

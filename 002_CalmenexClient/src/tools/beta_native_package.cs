@@ -133,7 +133,7 @@ internal sealed class BetaRuntime : IAsyncDisposable
             accountAuthentication = ownedAccounts;
         }
         Session = new BetaSession(configuration, new FeatureApiClient(configuration.Api, identity, transport),
-            identity, new ServiceStatusClient(configuration), store: new BetaSessionStore(storage), accounts: accountAuthentication);
+            identity, new ServiceStatusClient(configuration), store: new BetaSessionStore(storage), accountAuthentication: accountAuthentication);
         LoudMask = host.Caps.LoudMask;
         AudioHost = new BetaAudioHost(host, Session);
         Flow = new BetaFlow(Session, singleInstance, new BetaRoutingStore(storage), SessionDirectory,
@@ -155,7 +155,7 @@ internal sealed class BetaRuntime : IAsyncDisposable
         {
             Flow.PrepareEnvironment(read);
             if (!Flow.EnvironmentPrepared && Flow.HasSavedRouting)
-                await Flow.CheckEnvironmentAsync(ct: ct, promptFirstSetup: false).ConfigureAwait(false);
+                await Flow.CheckEnvironmentAsync(ct: ct, resetCableFailure: false).ConfigureAwait(false);
             await Session.RefreshPublicAsync(ct).ConfigureAwait(false);
             await Session.RestoreSessionAsync(ct).ConfigureAwait(false);
             await Flow.EnsureFirstSetupAsync(ct).ConfigureAwait(false);

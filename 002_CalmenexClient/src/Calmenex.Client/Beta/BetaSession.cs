@@ -269,13 +269,13 @@ internal sealed class BetaSession : IAsyncDisposable
     {
         if (store is null) { return; }
         SavedBetaSession? saved;
-        try { saved = await store.LoadAsync(ct).ConfigureAwait(false); } catch (Exception) { lock (control) { error = "设备保险库不可用"; } return; }
+        try { saved = store.Load(); } catch (Exception) { lock (control) { error = "设备保险库不可用"; } return; }
         if (saved is null) { return; }
-        if (!string.Equals(saved.ApiOrigin, configuration.Api.Origin.AbsoluteUri, StringComparison.OrdinalIgnoreCase)) { return; }
+        if (!string.Equals(saved.Origin, configuration.Api.Origin.AbsoluteUri, StringComparison.OrdinalIgnoreCase)) { return; }
         lock (control)
         {
             if (LoggedIn) { return; }
-            generation++; binding.Cancel(); token = saved.Token; sessionExpires = saved.Expires;
+            generation++; binding.Cancel(); token = saved.SessionToken; sessionExpires = saved.SessionExpiresAt;
             user = null; restoredUserId = saved.UserId; entitlement = null; observedAt = clock.GetTimestamp(); error = null;
         }
         try

@@ -169,13 +169,13 @@ internal sealed class BetaDebugTriage {
       };
       Add(s.Events, rowObject, ref s.EventOmitted);
     }
-    if (row.Kind == DiagnosticKind.Owner && AudioClock.Ms(row.Ticks) >= 20) s.Slow++;
+    if (row.Kind == DiagnosticKind.Block && AudioClock.Ms(row.Ticks) >= 20) s.Slow++;
     if (row.Kind == DiagnosticKind.Callback) {
       callbacks++;
       worstCallbackTicks = Math.Max(worstCallbackTicks, row.Ticks);
       if (AudioClock.Ms(row.Ticks) > row.BudgetMs) callbackOverruns++;
     }
-    var slowBlock = row.Kind == DiagnosticKind.Owner && AudioClock.Ms(row.Ticks) >= 20;
+    var slowBlock = row.Kind == DiagnosticKind.Block && AudioClock.Ms(row.Ticks) >= 20;
     var overrun = row.Kind == DiagnosticKind.Callback &&
       AudioClock.Ms(row.Ticks) > row.BudgetMs;
     var lateCallback = row.Kind == DiagnosticKind.Callback && row.DeadlineQpc > 0 &&

@@ -35,10 +35,10 @@ internal static class EnvironmentCheck
         if (cable is null) issues.Add(new("virtual_missing", CheckState.Problem, "未发现官方 VB-CABLE 或 Hi-Fi Cable。"));
         else
         {
-            issues.Add(new("virtual_identity", CableIdentity.Supported(cable.Cable) ? CheckState.Ok : CheckState.Problem,
+            issues.Add(new("virtual_identity", CableIdentity.Supported(cable.Cable) ? CheckState.Pass : CheckState.Problem,
                 "虚拟声卡驱动身份检查。"));
             issues.Add(new("virtual_format", cable.Rate is null || cable.Channels is null ? CheckState.Unknown
-                : cable.Rate == 48000 && cable.Channels == 2 ? CheckState.Ok : CheckState.Problem,
+                : cable.Rate == 48000 && cable.Channels == 2 ? CheckState.Pass : CheckState.Problem,
                 "虚拟声卡需要 48kHz、双声道。"));
             Effects(cable, "virtual", ref issues);
         }
@@ -46,9 +46,9 @@ internal static class EnvironmentCheck
         else
         {
             issues.Add(new("headphones_format", headphones.Rate is not null && headphones.Channels is not null
-                ? CheckState.Ok : CheckState.Unknown,
+                ? CheckState.Pass : CheckState.Unknown,
                 $"耳机共享格式：{headphones.Rate}Hz / {headphones.Channels}声道 / {headphones.Bits}位；未修改设置。"));
-            issues.Add(new("headphones_identity", headphones.Cable == CableIdentity.Kind.None ? CheckState.Ok : CheckState.Problem,
+            issues.Add(new("headphones_identity", headphones.Cable == CableIdentity.Kind.Other ? CheckState.Pass : CheckState.Problem,
                 "输出必须为物理耳机端点。"));
             Effects(headphones, "headphones", ref issues);
         }
@@ -157,7 +157,7 @@ internal static class EnvironmentCheck
         void Effect(List<EnvironmentIssue> target, string type, EffectObservation effect)
         {
             target.Add(new(prefix + "_" + type,
-                effect.Enabled is null ? CheckState.Unknown : effect.Enabled == false ? CheckState.Ok : CheckState.Problem,
+                effect.Enabled is null ? CheckState.Unknown : effect.Enabled == false ? CheckState.Pass : CheckState.Problem,
                 effect.Enabled == false ? type + " 当前关闭。" : effect.Enabled == null ? type + " 状态无法客观确认：" + effect.Reason : "请手动关闭 " + type + "，当前已开启。"));
         }
     }

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Calmenex.BetaDebug;
+using Path = System.Windows.Shapes.Path;
 
 namespace Calmenex.Presentation;
 

@@ -45,6 +45,59 @@ internal sealed class BetaPagesController : IDisposable
     internal bool GuideActive => guideActive;
     internal bool CanExit => chrome.CanExit;
 
+    internal BetaPagesController(ShellWindow shell, IBetaPagesBinding binding, string storage, Action<string>? copy,
+        bool poll, Func<BetaGuideTarget, FrameworkElement> target, Action<string>? openGuide)
+    {
+        this.shell = shell;
+        this.binding = binding;
+        this.target = target;
+        this.copy = copy ?? Clipboard.SetText;
+        this.openGuide = openGuide ?? (url => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }));
+        progress = new GuideProgressStore(storage);
+        root = (Grid)shell.FindName("ShellRoot");
+        entry = new ContentControl();
+        Login = new AccountLoginPage();
+        Status = new BetaStatusPage();
+        Account = new MyAccountPage();
+        Settings = new ClientSettingsPage();
+        Tutorial = new TutorialOverlay { Visibility = Visibility.Collapsed };
+        rebootSuggestion = new TextBlock { Text = "建议重启电脑，以完成虚拟声卡设置。", Visibility = Visibility.Collapsed, Margin = new Thickness(74, 0, 0, 24),
+            VerticalAlignment = VerticalAlignment.Bottom, IsHitTestVisible = false };
+        Grid.SetRow(rebootSuggestion, 1);
+        Grid.SetRowSpan(Tutorial, 2);
+        root.Children.Add(rebootSuggestion);
+        root.Children.Add(Tutorial);
+        chrome = new BetaPageChrome(shell);
+        shell.RegisterPage(ClientPage.Login, () => entry);
+        shell.RegisterPage(ClientPage.Account, () => Account);
+        shell.RegisterPage(ClientPage.Settings, () => Settings);
+        shell.PageRequested += PageRequested;
+        Login.AuthenticationRequested += request => Begin(() => Authenticate(request));
+        Login.RecoveryRequested += action => Begin(() => Action(action));
+        Login.ModeChanged += ClearNotice;
+        Login.ErrorCleared += ClearNotice;
+        Status.ActionRequested += action => Begin(() => Action(action));
+        Status.CopyRequested += CopySupport;
+        Account.CopyRequested += CopySupport;
+        Account.ErrorCleared += ClearNotice;
+        Account.PasswordRequested += () => { Account.ShowPassword(true); ClearNotice(); };
+        Account.CancelPasswordRequested += () => { Account.ShowPassword(false); Refresh(); };
+        Account.PasswordChangeRequested += request => Begin(() => ChangePassword(request));
+        Account.LogoutRequested += () => { Account.Confirm(true); Refresh(); };
+        Account.CancelLogoutRequested += () => { Account.Confirm(false); Refresh(); };
+        Account.ConfirmLogoutRequested += () => { Account.Confirm(false); Begin(() => Action(BetaPageAction.Logout)); };
+        Settings.AutoStartRequested += enabled => { binding.SetAutoStart(enabled); Refresh(); };
+        Settings.ActionRequested += action => Begin(() => Action(action));
+        Settings.FeedbackRequested += binding.OpenFeedback;
+        Tutorial.NextRequested += () => Begin(NextGuide);
+        Tutorial.SkipRequested += SkipGuide;
+        Tutorial.OutputRequested += id => Begin(() => Perform(() => binding.SelectOutputAsync(id)));
+        Tutorial.RepairNamesRequested += () => Begin(() => Action(BetaPageAction.RepairCableNames));
+        timer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background, shell.Dispatcher) { Interval = TimeSpan.FromSeconds(1) };
+        timer.Tick += (_, _) => Refresh();
+        if (poll) timer.Start();
+    }
+
     private void Begin(Func<System.Threading.Tasks.Task> action)
     {
         if (disposed || busy) return;
@@ -236,8 +289,8 @@ internal sealed class BetaPagesController : IDisposable
             return;
         }
         if (!view.Account.LoggedIn && page != Calmenex.Beta.BetaPage.DuplicateInstance
-            || page is not (Calmenex.Beta.BetaPage.ManualRouting or Calmenex.Beta.BetaPage.ManualCableConfirmation
-                or Calmenex.Beta.BetaPage.PasswordChange) || loginBusy)
+            || page is not (Calmenex.Beta.BetaPage.ManualRouting or Calmenex.Beta.BetaPage.Ready
+                or Calmenex.Beta.BetaPage.Paused) || loginBusy)
         {
             Tutorial.Visibility = Visibility.Collapsed;
             if (page == Calmenex.Beta.BetaPage.UpdateRequired)
@@ -307,14 +360,14 @@ internal sealed class BetaPagesController : IDisposable
                 return;
             }
             Tutorial.Visibility = Visibility.Visible;
-            Tutorial.Present(state, busy, connectionSeen, notice ?? progress.Notice, target(guideStep == 1 ? BetaGuideTarget.Connection : BetaGuideTarget.EffectsToggle), root);
+            Tutorial.Present(state, busy, connectionSeen, notice ?? progress.Notice, target(guideStep == 1 ? BetaGuideTarget.Headphones : BetaGuideTarget.EnableEffects), root);
             if (!busy && !preparingBridge && page == Calmenex.Beta.BetaPage.ManualRouting && !view.FirstRun.AutoConnectAudio
                 && (state.Outputs.Any(x => x.PhysicalVerified && x.Id == state.SelectedOutput)
                     || state.CanSelectOutput && state.Outputs.Any(x => x.PhysicalVerified))) Begin(PrepareGuideBridge);
             return;
         }
         Tutorial.Visibility = Visibility.Collapsed;
-        if (shell.CurrentPage is ClientPage.Help or ClientPage.Profile) Navigate(ClientPage.Sound);
+        if (shell.CurrentPage is ClientPage.Tutorial or ClientPage.Login) Navigate(ClientPage.Sound);
         chrome.Apply(false, false, Account.ModalVisible);
         if (shell.CurrentPage == ClientPage.Account) Account.Present(state, busy, notice, accountFailure);
         if (shell.CurrentPage == ClientPage.Settings) Settings.Present(state, busy, notice);

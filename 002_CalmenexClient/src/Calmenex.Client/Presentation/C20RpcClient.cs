@@ -45,13 +45,13 @@ internal sealed class C20RpcClient : IAsyncDisposable
         C20Login? login = null, C20Password? password = null, string? value = null, CancellationToken ct = default)
     {
         if (disposed) throw new BetaAccountException("连接已中断，请重新打开客户端", false);
-        var gate = command == C20Command.View ? views : requests;
-        var channel = command == C20Command.View ? viewPipe : pipe;
+        var gate = command == C20Command.Read ? views : requests;
+        var channel = command == C20Command.Read ? viewPipe : pipe;
         await gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            timeout.CancelAfter(TimeSpan.FromSeconds(command == C20Command.View ? 3 : 90));
+            timeout.CancelAfter(TimeSpan.FromSeconds(command == C20Command.Read ? 3 : 90));
             var request = new C20Request(Interlocked.Increment(ref sequence), command, action, login, password, value);
             C20Frames.Validate(request);
             await C20Frames.Write(channel, request, timeout.Token).ConfigureAwait(false);

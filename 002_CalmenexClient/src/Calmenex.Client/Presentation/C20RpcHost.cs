@@ -54,7 +54,7 @@ internal sealed class C20RpcHost : IAsyncDisposable
                 {
                     var request = await C20Frames.Read<C20Request>(pipe, stop.Token).ConfigureAwait(false);
                     try { C20Frames.Validate(request); } catch (BetaAccountException) { throw new IOException("Invalid C20 account fields"); }
-                    if (viewOnly && request.Command != C20Command.View) throw new IOException("C20 view channel is read-only");
+                    if (viewOnly && request.Command != C20Command.Read) throw new IOException("C20 view channel is read-only");
                     if (request.Sequence <= previous) throw new IOException("C20 sequence must advance");
                     previous = request.Sequence;
                     C20Error? error = null;

@@ -69,7 +69,7 @@ internal sealed class ClientPresentation : IAsyncDisposable
         if (presentation.LoggedIn != wasLoggedIn)
         {
             wasLoggedIn = presentation.LoggedIn;
-            shell.Navigate(presentation.LoggedIn || presentation.KeepMainOnRevocation ? ClientPage.Home : ClientPage.Login);
+            shell.Navigate(presentation.LoggedIn || presentation.KeepMainOnRevocation ? ClientPage.Sound : ClientPage.Login);
         }
         if (presentation.LoggedIn && !inventoryBusy && DateTime.UtcNow >= nextInventory)
         {

@@ -14,7 +14,7 @@ internal sealed class AudioProcessor : IDisposable
     private readonly float[] input = new float[768];
     private readonly float[] wet = new float[768];
     private readonly float[] raw = new float[768];
-    private readonly Spsc<WindEvent> nativeEvents = new(512);
+    private readonly Spsc<Engine.ProductAbi.WindEvent> nativeEvents = new(512);
     private readonly Spsc<RtEvent> events = new(512);
     private Func<bool> allowed;
     private int requested;
@@ -127,7 +127,7 @@ internal sealed class AudioProcessor : IDisposable
 
     public void Drain(AudioLog log)
     {
-        while (nativeEvents.Take(out var windEvent)) log.Event("wind_lock", $"session={Session} sequence={windEvent.Sequence} inputFrame={windEvent.InputFrame} locked={windEvent.Locked} reason={windEvent.ReasonName}");
+        while (nativeEvents.Take(out var windEvent)) log.Event("wind_lock", $"session={Session} sequence={windEvent.Sequence} inputFrame={windEvent.InputFrame} locked={windEvent.Locked} reason={windEvent.Reason}");
         while (events.Take(out var item)) log.Event(item.Kind, $"session={Session} frame={item.InputFrame} utc={AudioClock.Utc(item.Timestamp):O} value={item.Value} allowed={item.Extra}");
         long worst = Interlocked.Exchange(ref worstCallback, 0);
         if (worst > 0) log.Event("audio_interval", $"session={Session} frame={Frame} callbacks={Interlocked.Read(ref callbacks)} worstCallbackMs={AudioClock.Ms(worst):F4} quarantined={Interlocked.Read(ref quarantined)} eventDrops={events.Dropped + nativeEvents.Dropped} logDrops={log.Dropped}");

@@ -259,7 +259,7 @@ public partial class MainWindow : Window
                 var row = new DeviceRow(device.ID, device.FriendlyName);
                 var kind = CableIdentity.Identify(device.ID);
                 if (CableIdentity.Supported(kind)) input.Items.Add(row);
-                else if (kind == CableIdentity.Kind.None) output.Items.Add(row);
+                else if (kind == CableIdentity.Kind.Other) output.Items.Add(row);
             }
         input.SelectedValue = preferences.Input; output.SelectedValue = preferences.Output;
         PageBody.Children.Insert(3, input);
@@ -591,11 +591,11 @@ public partial class MainWindow : Window
                     var row = new DeviceRow(device.ID, device.FriendlyName);
                     var kind = CableIdentity.Identify(device.ID);
                     if (CableIdentity.Supported(kind)) input.Items.Add(row);
-                    else if (kind == CableIdentity.Kind.None) output.Items.Add(row);
+                    else if (kind == CableIdentity.Kind.Other) output.Items.Add(row);
                 }
             input.SelectedValue = preferences.Input; output.SelectedValue = preferences.Output;
             if (input.SelectedIndex < 0 && input.Items.Count == 1) input.SelectedIndex = 0;
-            if (output.SelectedIndex < 0) try { using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia); if (CableIdentity.Identify(device.ID) == CableIdentity.Kind.None) output.SelectedValue = device.ID; } catch { }
+            if (output.SelectedIndex < 0) try { using var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia); if (CableIdentity.Identify(device.ID) == CableIdentity.Kind.Other) output.SelectedValue = device.ID; } catch { }
         }
         PageBody.Children.Add(input);
         PageBody.Children.Add(output);

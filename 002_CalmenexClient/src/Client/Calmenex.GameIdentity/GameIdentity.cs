@@ -1,3 +1,3 @@
 namespace Calmenex.GameIdentity;
 
-internal enum GameIdentityState { Pending, Verified, Rejected, Unknown }
+internal enum GameIdentityState { Pending, Verified, Rejected, Unknown, Missing }

@@ -11,7 +11,7 @@ sealed class ClientClosePolicy
     public CloseDecision Decide(CloseChoice? choice = null, bool remember = false)
     {
         var selected = choice ?? Remembered;
-        if (selected == CloseChoice.Unset) return new(false, false, false, true);
+        if (selected == CloseChoice.Ask) return new(false, false, false, true);
         if (remember) Remembered = selected;
         if (selected == CloseChoice.Exit) return new(true, false, false, false);
         var first = !notified; notified = true;

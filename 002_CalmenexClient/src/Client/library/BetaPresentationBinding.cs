@@ -156,7 +156,7 @@ internal sealed class BetaPresentationBinding : IClientPresentationBinding, IAsy
                     connection.Observe(observedEvidence),
                     desired,
                     headphoneId ?? current.Flow.EnvironmentReport?.Headphones?.Id,
-                    mapping.UnavailableProtectionStep),
+                    mapping),
                 policy,
                 view.Account.ExpiresAt,
                 !view.Account.LoggedIn && view.Account.RevocationCode is not null && view.FirstRun.RoutingConfirmed,

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Calmenex.Beta;
-using Calmenex.Diagnostics;
 using Calmenex.Engine;
 
 namespace Calmenex.Presentation;
@@ -48,17 +47,17 @@ internal sealed record C20Password(string OldPassword, string NewPassword)
 }
 internal static class ClientCoreComposition
 {
-    internal static IClientPresentationBinding Create()
+    internal static IClientPresentationBinding Create(bool singleInstance)
     {
         IClientPresentationBinding binding = new UnconfiguredPresentationBinding();
-        ConfigureBinding(ref binding);
+        ConfigureBinding(ref binding, singleInstance);
         return binding;
     }
 
-    private static void ConfigureBinding(ref IClientPresentationBinding binding)
+    private static void ConfigureBinding(ref IClientPresentationBinding binding, bool singleInstance)
     {
         var inputs = BetaBuildInputs.Read(AppContext.BaseDirectory);
         var persisted = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "calmenex");
-        binding = new BetaClientCore(inputs, persisted);
+        binding = new BetaClientCore(inputs, persisted, singleInstance);
     }
 }

@@ -7,6 +7,7 @@ namespace Calmenex.Beta;
 
 internal sealed class BetaClientCore : IClientPresentationBinding, IAsyncDisposable, IHeadphoneInventoryBinding, IClientPresentationPeerBinding
 {
+    private readonly bool singleInstance;
     private readonly BetaConfiguration configuration;
     private readonly string storage;
     private readonly string version;
@@ -66,7 +67,7 @@ internal sealed class BetaClientCore : IClientPresentationBinding, IAsyncDisposa
     };
     internal bool HasWpfApplication => System.Windows.Application.Current is not null;
 
-    internal BetaClientCore(BetaBuildInputs inputs, string storage) : this(inputs.Configuration, typeof(BetaClientCore).Assembly.GetName().Version!.ToString(3), storage, inputs.UpdatePublicKey, () => new(inputs.Package.HostManifest(), inputs.Package.References()), new C20AudioRoute(), ReadOutputs, id =>
+    internal BetaClientCore(BetaBuildInputs inputs, string storage, bool singleInstance) : this(singleInstance, inputs.Configuration, typeof(BetaClientCore).Assembly.GetName().Version!.ToString(3), storage, inputs.UpdatePublicKey, () => new(inputs.Package.HostManifest(), inputs.Package.References()), new C20AudioRoute(), ReadOutputs, id =>
     {
         EnvironmentReadTrace.Mark("routing.load", "unknown", null);
         return EnvironmentCheck.Read(new BetaRoutingStore(storage).Load()?.VirtualEndpointId, id);
@@ -74,9 +75,10 @@ internal sealed class BetaClientCore : IClientPresentationBinding, IAsyncDisposa
     {
     }
 
-    private BetaClientCore(BetaConfiguration configuration, string version, string storage, string publicKey, Func<NativeHost> makeHost, IC20Route route, Func<BetaOutputChoice[]> outputs, Func<string, EnvironmentReport> environment, Func<ICableHelper>? helper = null)
+    private BetaClientCore(bool singleInstance, BetaConfiguration configuration, string version, string storage, string publicKey, Func<NativeHost> makeHost, IC20Route route, Func<BetaOutputChoice[]> outputs, Func<string, EnvironmentReport> environment, Func<ICableHelper>? helper = null)
     {
         ClientProcessRole.RequireAudioCore();
+        this.singleInstance = singleInstance;
         this.configuration = configuration;
         this.version = version;
         this.storage = storage;
@@ -103,14 +105,14 @@ internal sealed class BetaClientCore : IClientPresentationBinding, IAsyncDisposa
         reads = new(route.DebugContext.SessionDirectory);
         lastPages = new(current.Flow.View, updates.View, version, Array.Empty<BetaOutputChoice>(), headphone, false);
         debug = new(route.DebugContext, version, new(version, storage, null));
-        sound = new(current, c => attached ? route.Configure(c) : null, () => attached ? route.State : null, Evidence, SelectHeadphoneAsyncCore, () => Task.Run(route.Join), new SoundPreferencesStore(storage), null, null, () => Replace(null), ReleaseRoute, currentHeadphone: () => headphone, currentRuntime: () => current, reads: reads);
+        sound = new(current, c => attached ? route.Configure(c) : null, () => attached ? route.State : null, Evidence, SelectHeadphoneAsyncCore, () => Task.Run(route.Join), new SoundPreferencesStore(storage), null, null, () => Replace(null), ReleaseRoute, defaultHeadphone: () => headphone, currentRuntime: () => current, diagnostics: reads);
         rpc = new(this);
         work = Task.Run(Work);
     }
 
     private BetaRuntime Runtime(NativeHost native)
     {
-        var runtime = new BetaRuntime(configuration, native, installEnvironment: true, currentVersion: "0.1.9", storageRoot: storage, debugExportRoot: route.DebugContext.SessionDirectory, helper: helper?.Invoke(), updater: updates);
+        var runtime = new BetaRuntime(configuration, native, singleInstance: singleInstance, currentVersion: "0.1.9", storageDirectory: storage, sessionDirectory: route.DebugContext.SessionDirectory, cableHelper: helper?.Invoke(), sharedUpdates: updates);
         runtime.Flow.PrepareEnvironmentInventory(() => ReadInventory(headphone));
         return runtime;
     }
@@ -163,14 +165,14 @@ internal sealed class BetaClientCore : IClientPresentationBinding, IAsyncDisposa
     public Task SelectAsync(SoundSelection selection) { lock (projections) return disposed ? Task.CompletedTask : sound.SelectAsync(selection); }
     public Task ObserveHeadphonesAsync(HeadphoneChoice[] choices) { if (!disposed) lock (soundCommands) pendingInventory = choices.ToArray(); return Task.CompletedTask; }
     public Task SelectHeadphoneAsync(string id) { if (!disposed) lock (soundCommands) pendingHeadphone = id; return Task.CompletedTask; }
-    public Task BannerActionAsync(AccountBannerKind kind) => kind is AccountBannerKind.RequestResetAuthentication or AccountBannerKind.DismissTransientAuthentication ? Task.CompletedTask : sound.BannerActionAsync(kind);
+    public Task BannerActionAsync(AccountBannerKind kind) => kind is AccountBannerKind.OtherComputer or AccountBannerKind.Expired ? Task.CompletedTask : sound.BannerActionAsync(kind);
 
     private async Task Work()
     {
         try
         {
             await transition.WaitAsync(lifetime.Token);
-            try { await current.StartAsync(cancellation: lifetime.Token); } finally { transition.Release(); }
+            try { await current.StartAsync(ct: lifetime.Token); } finally { transition.Release(); }
             var nextProfile = Environment.TickCount64 + 30000;
             while (!lifetime.IsCancellationRequested)
             {
@@ -208,7 +210,7 @@ internal sealed class BetaClientCore : IClientPresentationBinding, IAsyncDisposa
             lock (projections) { changed = observedInventory is null || !observedInventory.Select(x => x.Id).Order().SequenceEqual(inventory.Select(x => x.Id).Order()); observedInventory = inventory; }
             await sound.ObserveHeadphonesAsync(inventory);
             if (changed && current.Session.Account.LoggedIn && current.Flow.EnvironmentInventory is not null && inventory.Any(x => x.PhysicalVerified && !(current.Flow.EnvironmentInventory.Outputs ?? Array.Empty<BetaOutputChoice>()).Any(y => y.Id == x.Id)))
-                await current.Flow.CheckEnvironmentAsync(cancellation: lifetime.Token, refreshSharedEnvironment: true);
+                await current.Flow.CheckEnvironmentAsync(ct: lifetime.Token, resetCableFailure: true);
         }
         if (selected is not null) await sound.SelectHeadphoneAsync(selected);
     }
@@ -250,7 +252,7 @@ internal sealed class BetaClientCore : IClientPresentationBinding, IAsyncDisposa
         {
             if (next is null) prepared.Flow.InheritEnvironment(old.Flow);
             prepared.Flow.PrepareEnvironmentInventory(() => ReadInventory(next ?? headphone));
-            await prepared.StartAsync(cancellation: lifetime.Token);
+            await prepared.StartAsync(ct: lifetime.Token);
         }
         catch { await prepared.DisposeAsync(); preparedHost.Dispose(); throw; }
         lock (projections)
@@ -273,7 +275,7 @@ internal sealed class BetaClientCore : IClientPresentationBinding, IAsyncDisposa
         {
             try
             {
-                var model = current.Flow.View; if (transition.CurrentCount == 0) model = model with { FirstRun = model.FirstRun with { Actions = model.FirstRun.Actions & ~BetaActions.Connect } };
+                var model = current.Flow.View; if (transition.CurrentCount == 0) model = model with { FirstRun = model.FirstRun with { Actions = model.FirstRun.Actions & ~BetaActions.ConnectAudio } };
                 return lastPages = new(model, updates.View, version, AvailableOutputs(), current.Flow.EnvironmentReport?.Headphones?.Id ?? headphone, sound.Read().Sound.Connected);
             }
             catch (Exception ex) { reads.Failure("BetaClientCore.Pages", ex); return ReadFailurePages; }
@@ -302,7 +304,7 @@ internal sealed class BetaClientCore : IClientPresentationBinding, IAsyncDisposa
     {
         if (action == BetaPageAction.Logout) await transition.WaitAsync(ct);
         else if (!await transition.WaitAsync(0, ct)) throw new BetaAccountException("正在准备连接，请稍后重试", false);
-        try { switch (action) { case BetaPageAction.Recheck: await current.Flow.CheckEnvironmentAsync(cancellation: ct, refreshSharedEnvironment: true); await current.Flow.EnsureFirstSetupAsync(ct); break; case BetaPageAction.InstallCable: await current.Flow.BeginCableAsync(ct); break; case BetaPageAction.RepairCableNames: await current.Flow.RestoreDeviceNamesAsync(ct); break; case BetaPageAction.RestoreCable: await current.Flow.PrepareUninstallAsync(false, ct); break; case BetaPageAction.SkipCable: current.Flow.ChooseCable(DriverChoice.Skip); break; case BetaPageAction.RetryService: await current.Flow.RefreshServiceAsync(ct); break; case BetaPageAction.PrepareGuideBridge: current.Flow.PrepareGuideBridge(); break; case BetaPageAction.ConfirmRouting: current.Flow.ConfirmRouting(true); break; case BetaPageAction.RefreshAccount: await current.Session.RefreshAccountAsync(ct); break; case BetaPageAction.Logout: await current.Flow.LogoutAsync(ct); break; case BetaPageAction.CheckUpdates: await current.CheckUpdatesAsync(ct); break;
+        try { switch (action) { case BetaPageAction.Recheck: await current.Flow.CheckEnvironmentAsync(ct: ct, resetCableFailure: true); await current.Flow.EnsureFirstSetupAsync(ct); break; case BetaPageAction.InstallCable: await current.Flow.BeginCableAsync(ct); break; case BetaPageAction.RepairCableNames: await current.Flow.RestoreDeviceNamesAsync(ct); break; case BetaPageAction.RestoreCable: await current.Flow.PrepareUninstallAsync(false, ct); break; case BetaPageAction.SkipCable: current.Flow.ChooseCable(DriverChoice.Skip); break; case BetaPageAction.RetryService: await current.Flow.RefreshServiceAsync(ct); break; case BetaPageAction.PrepareGuideBridge: current.Flow.PrepareGuideBridge(); break; case BetaPageAction.ConfirmRouting: current.Flow.ConfirmRouting(true); break; case BetaPageAction.RefreshAccount: await current.Session.RefreshAccountAsync(ct); break; case BetaPageAction.Logout: await current.Flow.LogoutAsync(ct); break; case BetaPageAction.CheckUpdates: await current.CheckUpdatesAsync(ct); break;
             case BetaPageAction.ApplyUpdate:
                 if (!updates.View.CanApply) throw new InvalidOperationException("更新尚未准备好");
                 closing = true; current.Flow.Close(CloseChoice.Exit, false); await Task.Run(route.Join); current.ScheduleUpdateAfterAudioStopped(); break;

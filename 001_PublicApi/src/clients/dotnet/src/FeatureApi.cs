@@ -32,7 +32,7 @@ public sealed class FeatureApiClient : IDisposable
     private readonly TimeProvider clock;
     private static readonly JsonDocument contract = LoadContract();
     private static JsonElement Schemas => contract.RootElement.GetProperty("components").GetProperty("schemas");
-    public const string ContractSha256 = "524a864bb17f61d2c59bf74efa348343b2d5609e6fe4f5bc7414772680c03d32";
+    public const string ContractSha256 = "65ec8ed20556acdf96a2ae2b42b33a306f8d1c42373cc5a2485afcb6b32e7dbd";
 
     public FeatureApiClient(ApiConfiguration config, IDeviceRequestSigner signer, HttpMessageHandler? transport = null, TimeProvider? clock = null)
     {
@@ -57,7 +57,7 @@ public sealed class FeatureApiClient : IDisposable
     public Task<UserDto> MeAsync(string token, CancellationToken ct = default) => Send<UserDto>("GET", "/v1/me", null, token, ct);
     public Task<RedemptionDto> RedeemCodeAsync(string token, string code, string idempotencyKey, CancellationToken ct = default) => Send<RedemptionDto>("POST", "/v1/redemptions", new { code, idempotencyKey }, token, ct);
     public async Task LogoutAsync(string token, CancellationToken ct = default) => await Send<object>("POST", "/v1/auth/logout", new { }, token, ct).ConfigureAwait(false);
-    public Task<FeatureLeaseDto> LeaseAsync(string token, string runtimeNonce, long build, string release, long announcements, CancellationToken ct = default) => Send<FeatureLeaseDto>("POST", "/v1/license/lease", new { runtimeNonce, build, release, announcements }, token, ct);
+    public Task<FeatureLeaseDto> LeaseAsync(string token, string runtimeNonce, long build, string release, long announcements, CancellationToken ct = default) => Send<FeatureLeaseDto>("POST", "/v1/license/lease", new { runtimeNonce, clientBuild = build, releaseId = release, knownAnnouncementsVersion = announcements }, token, ct);
 
     public Task<SessionResultDto> RedeemInvitationAsync(string code, FeatureDevice device, CancellationToken ct = default)
     {
@@ -69,10 +69,10 @@ public sealed class FeatureApiClient : IDisposable
 
     private async Task<T> Send<T>(string method, string path, object? body, string? token, CancellationToken ct)
     {
-        var payload = body is null ? Array.Empty<byte>() : JsonSerializer.SerializeToUtf8Bytes(body, new JsonSerializerOptions());
+        var payload = body is null ? Array.Empty<byte>() : JsonSerializer.SerializeToUtf8Bytes(body, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
         var nonce = DeviceProof.Base64Url(RandomNumberGenerator.GetBytes(32));
         var time = clock.GetUtcNow().ToUnixTimeSeconds();
-        var proof = DeviceProof.Build(config, method, path, payload, token, signer.DeviceId, time, nonce);
+        var proof = DeviceProof.Build(config, method, path, payload, token is null ? "-" : DeviceProof.Hash(Encoding.ASCII.GetBytes(token)), signer.DeviceId, time, nonce);
         var signature = await signer.SignSha256Async(config, SHA256.HashData(proof), ct).ConfigureAwait(false);
         using var request = new HttpRequestMessage(new HttpMethod(method), new Uri(config.Origin, path));
         if (token is not null) request.Headers.Add("X-Evp-Session", token);
@@ -85,7 +85,7 @@ public sealed class FeatureApiClient : IDisposable
         request.Headers.Add("X-Evp-Nonce", nonce);
         request.Headers.Add("X-Evp-Signature", DeviceProof.Base64Url(signature));
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
-        if (!response.IsSuccessStatusCode) throw new HttpRequestException("Feature request rejected: " + (int)response.StatusCode);
+        if (response.StatusCode == HttpStatusCode.NoContent) return default!;
         if (response.Content.Headers.ContentType?.MediaType != "application/json" || response.Content.Headers.ContentLength is > 65536) throw new InvalidDataException("Feature response envelope");
         using var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         using var output = new MemoryStream();
@@ -95,6 +95,10 @@ public sealed class FeatureApiClient : IDisposable
             if (output.Length + read > 65536) throw new InvalidDataException("Feature response size");
             output.Write(buffer, 0, read);
         }
+        using var document = Contract.Parse(output.ToArray());
+        if (!response.IsSuccessStatusCode) throw new PublicApiException(response.StatusCode, BetaFeatureContract.Error(document.RootElement, Schemas.GetProperty("ErrorDto")));
+        if (typeof(T) == typeof(FeatureLeaseDto)) return (T)(object)BetaFeatureContract.Lease(document.RootElement, Schemas.GetProperty("FeatureLeaseDto"), Schemas);
+        Schema(document.RootElement, typeof(T).Name);
         return JsonSerializer.Deserialize<T>(output.ToArray(), new JsonSerializerOptions { UnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow, RespectNullableAnnotations = true }) ?? throw new InvalidDataException("Feature response");
     }
 

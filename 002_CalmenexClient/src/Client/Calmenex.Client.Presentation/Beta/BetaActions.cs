@@ -19,4 +19,5 @@ internal enum BetaActions
     Logout = 1 << 11,
     ContactSupport = 1 << 12,
     Continue = 1 << 13,
+    OpenLegacyGuide = 1 << 14,
 }

@@ -140,7 +140,7 @@ internal sealed class BetaFlow(BetaSession session, bool singleInstance, IBetaRo
     public Task PrepareUninstallAsync(bool removeOwned = false, CancellationToken ct = default)
     {
         RequireDriver();
-        return cable.RunAsync(removeOwned ? CableOperation.RemoveOwned : CableOperation.PrepareUninstall, () => CheckEnvironmentAsync(ct: ct), false, ct, false);
+        return cable.RunAsync(removeOwned ? CableOperation.Remove : CableOperation.Retain, () => CheckEnvironmentAsync(ct: ct), false, ct, false);
     }
     private void RequireDriver()
     {
@@ -207,8 +207,8 @@ internal sealed class BetaFlow(BetaSession session, bool singleInstance, IBetaRo
                 ? []
                 : environment?.Issues.Where(x => FirstRunFlow.IsAdvisory(x.Code) && x.State == CheckState.Problem).ToArray() ?? [];
             var driver = cable.View;
-            var driverBusy = driverOperationsAllowed && driver.Stage is CableStage.Installing or CableStage.WaitingForAdministrator
-                or CableStage.WaitingForHelper or CableStage.Verifying or CableStage.Interrupted;
+            var driverBusy = driverOperationsAllowed && driver.Stage is CableStage.Running
+                or CableStage.Interrupted;
             var bridge = singleInstance && !closed && !driverBusy
                 && !environmentCheck.Checking && environmentCheck.Failure is null
                 && firstRun?.Status is { EnvironmentReady: true } status
@@ -250,7 +250,7 @@ internal sealed class BetaFlow(BetaSession session, bool singleInstance, IBetaRo
                     return Done(BetaPage.CableRebootRequired, BetaActions.CheckEnvironment | BetaActions.ContactSupport, "请手动重启电脑，重启后打开客户端会继续同一操作。" + driver.Reason);
                 if (driver.Stage is CableStage.Failed or CableStage.Interrupted)
                     return Done(BetaPage.CableFailed, BetaActions.CheckEnvironment | BetaActions.ContactSupport |
-                        (driver.Operation == CableOperation.Install ? BetaActions.Retry : BetaActions.None),
+                        (driver.Operation == CableOperation.Install ? BetaActions.AgreeCable : BetaActions.None),
                         (driver.Reason == "C15_SERVICE_DELETE_STUCK_CONTACT_SUPPORT"
                             ? "重启后仍无法完成旧驱动删除，请联系客服并提供下方错误码。"
                             : driver.Reason is "C15_SERVICE_DELETE_BOOT_UNKNOWN_CONTACT_SUPPORT" or "C15_SERVICE_DELETE_STATE_UNKNOWN_CONTACT_SUPPORT"
@@ -267,20 +267,20 @@ internal sealed class BetaFlow(BetaSession session, bool singleInstance, IBetaRo
             var flow = firstRun.Status;
             if (environment?.Virtual is { } cableRow && !CableIdentity.Supported(cableRow.Cable))
                 return Done(BetaPage.EnvironmentProblem, BetaActions.CheckEnvironment | BetaActions.ContactSupport, "请先处理虚拟声卡身份冲突。");
-            if (flow.Driver is DriverStep.Unknown or DriverStep.Needed or DriverStep.Agreed)
+            if (flow.Driver is DriverStep.NeedsConsent)
                 return Done(BetaPage.CableConsent, BetaActions.CheckEnvironment | BetaActions.AgreeCable | BetaActions.SkipCable | BetaActions.Cancel,
                     driverOperationsAllowed ? "是否安装虚拟声卡？安装由独立助手请求一次管理员确认。" : "请先确认虚拟声卡安装选择；本机演练不会安装驱动。");
             if (!flow.EnvironmentReady) return Done(BetaPage.EnvironmentProblem, BetaActions.CheckEnvironment | BetaActions.ContactSupport, flow.NextAction);
             if (!flow.ManualRoutingConfirmed) return Done(BetaPage.ManualRouting, BetaActions.CheckEnvironment | BetaActions.ConfirmRouting, "请手动设置游戏输出并确认接入路径。");
-            if (native.Authorization is not (HostState.Ready or HostState.Receiving)
+            if (native.Authorization is not (HostState.Active or HostState.Original)
                 && !(native.Authorization == HostState.Pending && session.OriginalCredentialAccepted))
                 return Done(BetaPage.Paused, actions, notice ?? account.Error ?? "音效已暂停，请刷新连接。");
             return Done(BetaPage.Ready, actions | BetaActions.ConnectAudio, account.Error);
             BetaViewModel Done(BetaPage page, BetaActions actions = BetaActions.None, string? notice = null) => new(
                 new BetaFirstRunView(page, actions
                     | (bridge ? BetaActions.OpenLegacyGuide : BetaActions.None)
-                    | (account.LoggedIn && auxiliary && advisories.Length > 0 ? BetaActions.DismissEnvironment : BetaActions.None)
-                    | (account.LoggedIn && auxiliary ? BetaActions.OpenFeedback : BetaActions.None),
+                    | (account.LoggedIn && auxiliary && advisories.Length > 0 ? BetaActions.Continue : BetaActions.None)
+                    | (account.LoggedIn && auxiliary ? BetaActions.ContactSupport : BetaActions.None),
                     environment?.Issues.Where(x => !FirstRunFlow.IsAdvisory(x.Code) || x.State != CheckState.Unknown).ToArray() ?? [],
                     step, firstRun?.Status.ManualRoutingConfirmed == true, notice, driverOperationsAllowed, advisories,
                     bridge),
@@ -291,8 +291,8 @@ internal sealed class BetaFlow(BetaSession session, bool singleInstance, IBetaRo
                 {
                     CanRestoreNames = driverOperationsAllowed && auxiliary && driver.CanRestoreNames,
                     CanRemove = driverOperationsAllowed && auxiliary && driver.CanRemove
-                }, DriverOperationsAllowed: driverOperationsAllowed, MoreActions: true,
-                 RemovalPrompt: "请先手动把游戏输出改回耳机。默认保留虚拟声卡并恢复原名；移除仅适用于本软件安装的设备，操作可能需要重启。"));
+                }, DriverOperationsAllowed: driverOperationsAllowed, RetainByDefault: true,
+                 UninstallNotice: "请先手动把游戏输出改回耳机。默认保留虚拟声卡并恢复原名；移除仅适用于本软件安装的设备，操作可能需要重启。"));
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Calmenex.Client.Services;
 
 namespace Calmenex.Engine;
 

@@ -34,8 +34,8 @@ internal sealed class BetaClientPagesComposition : IAsyncDisposable
             shell, remoteState, storage, null,
             true, target => Sound.GetGuideTarget(target switch
             {
-                BetaGuideTarget.Sound => SoundGuideTarget.Sound,
-                _ => SoundGuideTarget.Headset
+                BetaGuideTarget.EnableEffects => SoundGuideTarget.Master,
+                _ => SoundGuideTarget.Headphones
             }), null);
         ClientPresentationFilters.Register(remote, value =>
         {
@@ -124,12 +124,12 @@ internal sealed class BetaClientPagesComposition : IAsyncDisposable
             }
         }
         public async Task SelectOutputAsync(string id, CancellationToken ct = default)
-            => _ = await rpc.Call(C20Command.SelectOutput, value: id, ct: ct);
+            => _ = await rpc.Call(C20Command.Headphone, value: id, ct: ct);
         public async Task AuthenticateAsync(BetaAccountRequest request, CancellationToken ct = default)
-            => _ = await rpc.Call(C20Command.Login,
+            => _ = await rpc.Call(C20Command.Authenticate,
                 login: new C20Login(request.Account, request.Password, request.Invitation), ct: ct);
         public async Task ChangePasswordAsync(BetaPasswordChangeRequest request, CancellationToken ct = default)
-            => _ = await rpc.Call(C20Command.ChangePassword,
+            => _ = await rpc.Call(C20Command.Password,
                 password: new C20Password(request.OldPassword, request.NewPassword), ct: ct);
         public void SetAutoStart(bool enabled) => startup.Set(enabled);
         public void OpenFeedback() => debug.Open();

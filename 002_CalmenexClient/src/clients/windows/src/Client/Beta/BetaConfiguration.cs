@@ -23,7 +23,7 @@ internal sealed record BetaConfiguration(
     public bool IsLocal => ApiAuthority == "localhost:48082";
 
     public static BetaConfiguration Deployed(long build, string release, string status) => new(
-        "beta-api.calmenex.example",
+        "beta-api.game-service.example",
         build,
         release,
         status,
@@ -34,7 +34,7 @@ internal sealed record BetaConfiguration(
 
     public BetaConfiguration Validate()
     {
-        if (ApiAuthority is not ("localhost:48082" or "beta-api.calmenex.example") ||
+        if (ApiAuthority is not ("localhost:48082" or "beta-api.game-service.example") ||
             ClientBuild is < 1 or > int.MaxValue ||
             string.IsNullOrWhiteSpace(ReleaseId) ||
             ReleaseId.Length > 80 ||

@@ -1,0 +1,120 @@
+using System.Security.Cryptography;
+using Calmenex.Beta;
+using Calmenex.PublicApi;
+using Calmenex.Stubs;
+using Xunit;
+
+namespace Calmenex.Tests;
+
+[Collection("Api")]
+public sealed class BetaAccountsTests
+{
+    static readonly ApiConfiguration Sandbox = new("sandbox", ApiStandIn.Authority);
+
+    static string Code() => DeviceProof.Base64Url(RandomNumberGenerator.GetBytes(32));
+
+    // The accounts client as BetaRuntime makes it: signed through the native authority's device key.
+    static BetaAccountsClient Accounts(NativeAuthorityStandIn native, string authority = ApiStandIn.Authority)
+        => new(new("sandbox", authority), new NativeBetaAccountProofSigner(native, new("sandbox", authority)));
+
+    // The stand-in server and the beta session as the core joins them, public info read so that sign-in is allowed.
+    sealed class Beta : IAsyncDisposable
+    {
+        public readonly ApiStandIn Api = new();
+        public readonly NativeAuthorityStandIn Native = new(Sandbox);
+        public readonly BetaAccountsClient Accounts;
+        public readonly BetaSession Session;
+        Beta()
+        {
+            Accounts = BetaAccountsTests.Accounts(Native);
+            var configuration = BetaConfiguration.Local(Path.GetTempPath()) with { ServiceStatusAddress = $"http://{ApiStandIn.Authority}/service-status.json" };
+            Session = new(configuration, new FeatureApiClient(Sandbox, Native), Native, new ServiceStatusClient(configuration), null, null, Accounts);
+        }
+        public static async Task<Beta> StartAsync()
+        {
+            var beta = new Beta();
+            try { await beta.Session.RefreshPublicAsync(); await beta.SignIn(new("tester", "secret-1", beta.Api.Beta.Invitation = Code())); }
+            catch { await beta.DisposeAsync(); throw; }
+            return beta;
+        }
+        // Sign-in succeeds; the licence stand-in then refuses the lease, which is what surfaces.
+        public Task SignIn(BetaAccountRequest request) => Assert.ThrowsAsync<PublicApiException>(() => Session.AuthenticateAsync(Accounts, request));
+        public async ValueTask DisposeAsync() { await Session.DisposeAsync(); Accounts.Dispose(); Native.Dispose(); await Api.DisposeAsync(); }
+    }
+
+    [Fact]
+    public async Task RegisterWithInvitationThenSignInAndReadTheProfile()
+    {
+        await using var beta = await Beta.StartAsync();
+        var session = beta.Session;
+        Assert.Equal(("tester", true, "内测账号 · 截止日待定"), (session.Account.BetaProfile!.Account, session.Account.LoggedIn, session.Account.BetaProfile.CutoffLabel));
+        beta.Api.Beta.BetaCutoffUnix = 1_900_000_000;
+        await session.RefreshAccountAsync();
+        Assert.Equal("内测截止 3 月 18 日", session.Account.BetaProfile.CutoffLabel);
+
+        await beta.SignIn(new("tester", "secret-1"));
+        Assert.Equal("tester", session.Account.BetaProfile!.Account);
+
+        // A sign-in on another device replaces this session: the next profile read clears it with the server's reason.
+        using var other = new NativeAuthorityStandIn(Sandbox);
+        using var otherAccounts = Accounts(other);
+        await otherAccounts.AuthenticateAsync(new("tester", "secret-1"), other.Device);
+        await Assert.ThrowsAsync<BetaAccountException>(() => session.RefreshAccountAsync());
+        Assert.Equal((false, "SESSION_REPLACED", "账号已在其他设备登录，请重新登录"), (session.Account.LoggedIn, session.Account.RevocationCode, session.Account.Error));
+    }
+
+    [Fact]
+    public async Task FailedSignInsShowThePageTextOnTheirField()
+    {
+        await using var beta = await Beta.StartAsync();
+        var session = beta.Session;
+
+        async Task Fails(BetaAccountRequest request, string text, BetaInputField field)
+        {
+            var error = await Assert.ThrowsAsync<BetaAccountException>(() => session.AuthenticateAsync(beta.Accounts, request));
+            Assert.Equal((text, field, text), (error.PublicMessage, error.Field, session.Account.Error));
+            Assert.False(session.Account.LoggedIn);
+        }
+        await Fails(new("tester", "wrong"), "账号或密码错误", BetaInputField.Password);
+        await Fails(new("second", "secret-2", Code()), "邀请码无效或已被使用", BetaInputField.Invitation);
+        await Fails(new("tester", "secret-2", beta.Api.Beta.Invitation = Code()), "该账号已被注册，请换一个账号", BetaInputField.Account);
+
+        using var lab = new NativeAuthorityStandIn(new("sandbox", "localhost:48080"));
+        using var offline = Accounts(lab, "localhost:48080"); // nothing listens there
+        var network = await Assert.ThrowsAsync<BetaAccountException>(() => offline.AuthenticateAsync(new("tester", "secret-1"), lab.Device));
+        Assert.True(network.NetworkFailure);
+    }
+
+    [Fact]
+    public async Task ChangedPasswordReplacesTheOldOne()
+    {
+        await using var beta = await Beta.StartAsync();
+        var session = beta.Session;
+
+        var wrong = await Assert.ThrowsAsync<BetaAccountException>(() => session.ChangePasswordAsync(new("nope", "secret-2")));
+        Assert.Equal(("旧密码不正确", BetaInputField.OldPassword, true), (wrong.PublicMessage, wrong.Field, session.Account.LoggedIn));
+        await session.ChangePasswordAsync(new("secret-1", "secret-2"));
+
+        var old = await Assert.ThrowsAsync<BetaAccountException>(() => session.AuthenticateAsync(beta.Accounts, new("tester", "secret-1")));
+        Assert.Equal("账号或密码错误", old.PublicMessage);
+        await beta.SignIn(new("tester", "secret-2"));
+        Assert.True(session.Account.LoggedIn);
+    }
+
+    [Fact]
+    public void RulesRejectEmptyAndTooLongFieldsNamingTheField()
+    {
+        void Rejects(Action check, BetaInputField field) => Assert.Equal(field, Assert.Throws<BetaAccountException>(check).Field);
+        Rejects(() => BetaAccountRules.Account(" "), BetaInputField.Account);
+        Rejects(() => BetaAccountRules.Account(new string('a', 25)), BetaInputField.Account);
+        Rejects(() => BetaAccountRules.Password(""), BetaInputField.Password);
+        Rejects(() => BetaAccountRules.Password(new string('p', 65)), BetaInputField.Password);
+        Rejects(() => BetaAccountRules.Authenticate(new("tester", "secret", "")), BetaInputField.Invitation);
+        Rejects(() => BetaAccountRules.Authenticate(new("tester", "secret", "short")), BetaInputField.Invitation);
+        Rejects(() => BetaAccountRules.ChangePassword(new("", "secret")), BetaInputField.OldPassword);
+        Rejects(() => BetaAccountRules.ChangePassword(new("secret", new string('p', 65))), BetaInputField.NewPassword);
+        BetaAccountRules.Account(new string('a', 24));
+        BetaAccountRules.Authenticate(new("tester", new string('p', 64), Code()));
+        BetaAccountRules.ChangePassword(new("secret", "secret-2"));
+    }
+}

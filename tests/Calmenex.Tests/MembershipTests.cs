@@ -1,0 +1,106 @@
+using System.Security.Cryptography;
+using Calmenex.Account;
+using Calmenex.PublicApi;
+using Calmenex.Stubs;
+using Xunit;
+
+namespace Calmenex.Tests;
+
+[Collection("Api")]
+public sealed class MembershipTests
+{
+    static readonly ApiConfiguration Sandbox = new("sandbox", ApiStandIn.Authority);
+
+    // The membership window's session as AccountRuntime joins it: one device signer for the invitation sign-in and every call.
+    static AccountSession Session(DeviceSignerStandIn signer, FeatureApiClient feature)
+        => new(new PublicApiClient(Sandbox, signer), (code, ct) => feature.RedeemInvitationAsync(code, new(signer.DeviceId, signer.PublicKeySpki, signer.DeviceId), ct));
+
+    static string Invitation(ApiStandIn api) => api.Beta.Invitation = DeviceProof.Base64Url(RandomNumberGenerator.GetBytes(32));
+
+    [Fact]
+    public async Task InvitationSignInRefreshRedeemAndLogout()
+    {
+        await using var api = new ApiStandIn();
+        api.AddRedemptionCode("CODE-30", 30, "batch-a");
+        api.AddRedemptionCode("CODE-7", 7, "batch-a");
+        using var signer = new DeviceSignerStandIn(Sandbox);
+        using var feature = new FeatureApiClient(Sandbox, signer);
+        using var account = Session(signer, feature);
+
+        await account.LoginAsync(Invitation(api));
+        Assert.True(account.LoggedIn);
+        Assert.Equal(("会员已到期", 0L), (account.MembershipText, account.RemainingDays));
+
+        var redeemed = await account.RedeemAsync("CODE-30", Guid.NewGuid().ToString("D"));
+        Assert.Equal(30, redeemed.GrantedDays);
+        Assert.Equal(("剩余 30 天", 30L), (account.MembershipText, account.RemainingDays));
+        var again = await Assert.ThrowsAsync<PublicApiException>(() => account.RedeemAsync("CODE-7", Guid.NewGuid().ToString("D")));
+        Assert.Equal("你已兑换过这一批次", AccountSession.Failure(again));
+
+        await account.RefreshAsync();
+        Assert.Equal((30L, false), (account.RemainingDays, account.ExpiryReminder));
+        Assert.NotNull(account.User);
+
+        await account.LogoutAsync();
+        Assert.Equal((false, "未登录", (UserDto?)null), (account.LoggedIn, account.MembershipText, account.User));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => account.RefreshAsync());
+    }
+
+    [Fact]
+    public async Task MembershipIsBoughtOnlyWhenTheOrderIsPaid()
+    {
+        await using var api = new ApiStandIn();
+        var month = api.AddPlan("月卡", 1800, 30);
+        using var signer = new DeviceSignerStandIn(Sandbox);
+        using var feature = new FeatureApiClient(Sandbox, signer);
+        using var account = Session(signer, feature);
+        await account.LoginAsync(Invitation(api));
+
+        var plan = Assert.Single((await account.LoadPlansAsync()).Items);
+        Assert.Equal(month.Id, plan.Id);
+        var key = Guid.NewGuid().ToString("D");
+        var order = await account.CreateOrderAsync(plan, "ALIPAY_PAGE", key);
+        Assert.Equal(order.Id, (await account.CreateOrderAsync(plan, "ALIPAY_PAGE", key)).Id);
+        var checkout = await account.CheckoutAsync(order.Id);
+        Assert.Equal("READY", checkout.Status);
+        Assert.Equal("PENDING", (await account.SyncOrderAsync(order.Id)).Order.Status);
+        await account.RefreshAsync();
+        Assert.Equal("会员已到期", account.MembershipText);
+
+        api.Pay(order.Id);
+        Assert.Equal(("PAID", "GRANTED"), ((await account.GetOrderAsync(order.Id)).Status, (await account.SyncOrderAsync(order.Id)).Order.GrantStatus));
+        await account.RefreshAsync();
+        Assert.Equal("剩余 30 天", account.MembershipText);
+
+        var second = await account.CreateOrderAsync(plan, "ALIPAY_PAGE", Guid.NewGuid().ToString("D"));
+        Assert.Equal("CLOSED", (await account.CloseOrderAsync(second.Id)).Status);
+        Assert.Equal(2, (await account.OrdersAsync()).Items.Length);
+    }
+
+    [Fact]
+    public async Task SignInNeedsTheLoginAndTheInvitationAndTutorialFallsBackWhenUnverified()
+    {
+        await using var api = new ApiStandIn();
+        Invitation(api);
+        using var signer = new DeviceSignerStandIn(Sandbox);
+        using var feature = new FeatureApiClient(Sandbox, signer);
+
+        using (var bare = new AccountSession(new PublicApiClient(Sandbox, signer)))
+        {
+            Assert.False(bare.CanLogin);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => bare.LoginAsync(DeviceProof.Base64Url(RandomNumberGenerator.GetBytes(32))));
+        }
+
+        using var account = Session(signer, feature);
+        Assert.True(account.CanLogin);
+        await Assert.ThrowsAsync<PublicApiException>(() => account.LoginAsync(DeviceProof.Base64Url(RandomNumberGenerator.GetBytes(32))));
+        Assert.Equal((false, "未登录"), (account.LoggedIn, account.MembershipText));
+
+        api.PublishTutorial("服务器教程正文");
+        await account.LoadTutorialAsync();
+        Assert.Equal(("服务器教程正文", false), (account.TutorialBody, account.TutorialIsFallback));
+        api.PublishTutorial("被改过的正文", DeviceProof.Hash("原文"u8.ToArray()));
+        await account.LoadTutorialAsync();
+        Assert.Equal((AccountSession.BuiltInTutorial, true), (account.TutorialBody, account.TutorialIsFallback));
+    }
+}
