@@ -16,8 +16,8 @@ internal static class Program
     private static int Main(string[] args)
     {
         if (args is [PresentationSwitch, var pipe, var parent, var tray, .. var rest]) return Presentation(pipe, int.Parse(parent), tray == "1", rest.FirstOrDefault());
-        if (args is [MembershipSwitch]) return new Application().Run(new MainWindow());
         VelopackApp.Build().OnBeforeUninstallFastCallback(_ => CableLifecycle.Uninstall()).Run();
+        if (args is [MembershipSwitch]) return new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown }.Run(new MainWindow());
         using var gate = new ClientInstanceGate();
         var singleInstance = gate.TryEnter();
         while (true)

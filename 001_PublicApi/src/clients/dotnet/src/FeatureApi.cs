@@ -32,7 +32,7 @@ public sealed class FeatureApiClient : IDisposable
     private readonly TimeProvider clock;
     private static readonly JsonDocument contract = LoadContract();
     private static JsonElement Schemas => contract.RootElement.GetProperty("components").GetProperty("schemas");
-    public const string ContractSha256 = "65ec8ed20556acdf96a2ae2b42b33a306f8d1c42373cc5a2485afcb6b32e7dbd";
+    public const string ContractSha256 = "117459ba25317b561313c9f5423cf4dcce6c88cea6d0a07286aa3a8f16d63df6";
 
     public FeatureApiClient(ApiConfiguration config, IDeviceRequestSigner signer, HttpMessageHandler? transport = null, TimeProvider? clock = null)
     {
