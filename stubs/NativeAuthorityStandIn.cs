@@ -1,6 +1,6 @@
 // Stands in for the native engine's authority (NativeHostIdentity over calmenex_host.dll's ep_host_* lease calls):
 // the device key of DeviceSignerStandIn, the lease state machine (bind, challenge, failure, revoke) in memory.
-// It accepts no credential, so it never leaves original sound: it grants no effect and no licence.
+// It accepts no credential, so a lease failure leaves it revoked or invalid on original sound: it grants no effect and no licence.
 using System.Security.Cryptography;
 using Calmenex.Beta;
 using Calmenex.Engine;
@@ -35,7 +35,7 @@ internal sealed class NativeAuthorityStandIn(ApiConfiguration deployment) : IBet
         lock (gate)
         {
             if (request != pending) return 2;
-            pending = 0; state = revoked ? HostState.Revoked : HostState.Original;
+            pending = 0; state = revoked ? HostState.Revoked : HostState.Invalid;
             return 0;
         }
     }

@@ -61,11 +61,11 @@ public sealed class BetaPagesTests
             await flow.CheckEnvironmentAsync();
             Shows(BetaPage.ManualRouting, BetaActions.CheckEnvironment | BetaActions.ConfirmRouting | BetaActions.ContactSupport);
 
-            // Ready for play: the main page, while the refused lease keeps the engine on original sound.
+            // Set up for play: the refused lease keeps the main page paused, with the engine on original sound.
             flow.ConfirmRouting(true);
-            Shows(BetaPage.Ready, service | BetaActions.CheckEnvironment | BetaActions.RefreshLease | BetaActions.Redeem | BetaActions.Logout
-                | BetaActions.ConnectAudio | BetaActions.OpenLegacyGuide);
-            Assert.Equal(HostState.Original, flow.View.Effects.Authorization);
+            Shows(BetaPage.Paused, service | BetaActions.CheckEnvironment | BetaActions.RefreshLease | BetaActions.Redeem | BetaActions.Logout
+                | BetaActions.OpenLegacyGuide);
+            Assert.Equal(HostState.Invalid, flow.View.Effects.Authorization);
         }
         finally { Directory.Delete(directory, true); }
     }

@@ -58,7 +58,7 @@ public sealed class PublicApiTests
         var refused = await Assert.ThrowsAsync<PublicApiException>(() => session.LoginAsync(Invitation(api)));
         Assert.Equal("ENTITLEMENT_REQUIRED", refused.Error.Code);
         Assert.True(session.Account.LoggedIn);
-        Assert.Equal((HostState.Original, false), (session.Native.Authorization, session.OriginalCredentialAccepted));
+        Assert.Equal((HostState.Invalid, false), (session.Native.Authorization, session.OriginalCredentialAccepted));
         Assert.Equal("凭证核验未通过，请刷新连接", session.Account.Error);
         await session.RefreshAccountAsync();
         Assert.Equal("会员已到期", session.Account.MembershipText);
