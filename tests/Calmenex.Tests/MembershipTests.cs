@@ -47,37 +47,6 @@ public sealed class MembershipTests
     }
 
     [Fact]
-    public async Task MembershipIsBoughtOnlyWhenTheOrderIsPaid()
-    {
-        await using var api = new ApiStandIn();
-        var month = api.AddPlan("月卡", 1800, 30);
-        using var signer = new DeviceSignerStandIn(Sandbox);
-        using var feature = new FeatureApiClient(Sandbox, signer);
-        using var account = Session(signer, feature);
-        await account.LoginAsync(Invitation(api));
-
-        var plan = Assert.Single((await account.LoadPlansAsync()).Items);
-        Assert.Equal(month.Id, plan.Id);
-        var key = Guid.NewGuid().ToString("D");
-        var order = await account.CreateOrderAsync(plan, "ALIPAY_PAGE", key);
-        Assert.Equal(order.Id, (await account.CreateOrderAsync(plan, "ALIPAY_PAGE", key)).Id);
-        var checkout = await account.CheckoutAsync(order.Id);
-        Assert.Equal("READY", checkout.Status);
-        Assert.Equal("PENDING", (await account.SyncOrderAsync(order.Id)).Order.Status);
-        await account.RefreshAsync();
-        Assert.Equal("会员已到期", account.MembershipText);
-
-        api.Pay(order.Id);
-        Assert.Equal(("PAID", "GRANTED"), ((await account.GetOrderAsync(order.Id)).Status, (await account.SyncOrderAsync(order.Id)).Order.GrantStatus));
-        await account.RefreshAsync();
-        Assert.Equal("剩余 30 天", account.MembershipText);
-
-        var second = await account.CreateOrderAsync(plan, "ALIPAY_PAGE", Guid.NewGuid().ToString("D"));
-        Assert.Equal("CLOSED", (await account.CloseOrderAsync(second.Id)).Status);
-        Assert.Equal(2, (await account.OrdersAsync()).Items.Length);
-    }
-
-    [Fact]
     public async Task SignInNeedsTheLoginAndTheInvitationAndTutorialFallsBackWhenUnverified()
     {
         await using var api = new ApiStandIn();

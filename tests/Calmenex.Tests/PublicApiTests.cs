@@ -97,7 +97,9 @@ public sealed class PublicApiTests
         using var account = new AccountSession(new PublicApiClient(Sandbox, signer), (code, ct) => feature.RedeemInvitationAsync(code, new(signer.DeviceId, signer.PublicKeySpki, signer.DeviceId), ct));
         await account.LoginAsync(Invitation(api));
 
-        var order = await account.CreateOrderAsync(Assert.Single((await account.LoadPlansAsync()).Items), "ALIPAY_PAGE", Guid.NewGuid().ToString("D"));
+        var key = Guid.NewGuid().ToString("D");
+        var order = await account.CreateOrderAsync(Assert.Single((await account.LoadPlansAsync()).Items), "ALIPAY_PAGE", key);
+        Assert.Equal(order.Id, (await account.CreateOrderAsync(Assert.Single((await account.LoadPlansAsync()).Items), "ALIPAY_PAGE", key)).Id);
         var checkout = await account.CheckoutAsync(order.Id);
         Assert.Matches("^http://localhost:48082/v1/payments/checkout/[A-Za-z0-9_-]{43}$", checkout.CheckoutUrl);
         using (var browser = new HttpClient()) Assert.Contains("PENDING", await browser.GetStringAsync(checkout.CheckoutUrl));
@@ -108,6 +110,9 @@ public sealed class PublicApiTests
         await account.RefreshAsync();
         Assert.Equal(("剩余 90 天", 90L), (account.MembershipText, account.RemainingDays));
         Assert.Throws<InvalidOperationException>(() => api.Pay(order.Id));
+        var second = await account.CreateOrderAsync(Assert.Single((await account.LoadPlansAsync()).Items), "ALIPAY_PAGE", Guid.NewGuid().ToString("D"));
+        Assert.Equal("CLOSED", (await account.CloseOrderAsync(second.Id)).Status);
+        Assert.Equal(2, (await account.OrdersAsync()).Items.Length);
 
         var unknown = await Assert.ThrowsAsync<PublicApiException>(() => account.RedeemAsync("NO-SUCH-CODE", Guid.NewGuid().ToString("D")));
         Assert.Equal("兑换码无效、已使用或已过期", AccountSession.Failure(unknown));
