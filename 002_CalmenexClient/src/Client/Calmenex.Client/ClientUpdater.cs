@@ -19,7 +19,6 @@ internal sealed class ClientUpdater : IDisposable
             if (source != configuration.UpdateSourceAddress)
             {
                 if (updates is not null) await updates.DisposeAsync();
-                updates = null;
                 updates = new BetaUpdates(configuration, inputs.UpdatePublicKey, typeof(ClientUpdater).Assembly.GetName().Version!.ToString(3));
                 source = configuration.UpdateSourceAddress;
             }
