@@ -24,7 +24,6 @@ internal sealed class ApiStandIn : IAsyncDisposable
     readonly object gate = new();
     readonly Dictionary<string, Session> sessions = new(StringComparer.Ordinal);
     readonly Dictionary<string, Account> accounts = new(StringComparer.Ordinal);
-    readonly HashSet<string> nonces = new(StringComparer.Ordinal);
     readonly List<PlanDto> plans = [];
     readonly List<AnnouncementDto> announcements = [];
     readonly Dictionary<string, Order> orders = new(StringComparer.Ordinal);
@@ -234,22 +233,7 @@ internal sealed class ApiStandIn : IAsyncDisposable
     {
         if (Token(request) is not { } token || !sessions.TryGetValue(token, out var session) || session.Expires <= Now) return null;
         if (operation.TryGetProperty("requestBody", out _) ? !Valid(body, RequestSchema(operation)) : body.Length != 0) return null;
-        return Proof(request, body, DeviceProof.Hash(Encoding.ASCII.GetBytes(token)), session.DeviceId, session.PublicKey) ? session : null;
-    }
-
-    bool Proof(HttpListenerRequest request, byte[] body, string tokenHash, string deviceId, byte[] publicKey)
-    {
-        try
-        {
-            var nonce = request.Headers["X-Evp-Nonce"] ?? ""; var time = long.Parse(request.Headers["X-Evp-Time"] ?? "0", System.Globalization.CultureInfo.InvariantCulture);
-            if (Math.Abs(Now - time) > 300 || !nonces.Add(nonce)) return false;
-            var proof = DeviceProof.Build(config, request.HttpMethod, request.RawUrl!, body, tokenHash, deviceId, time, nonce);
-            using var key = ECDsa.Create(); key.ImportSubjectPublicKeyInfo(publicKey, out _);
-            var signature = request.Headers["X-Evp-Signature"] ?? "";
-            var raw = Convert.FromBase64String(signature.Replace('-', '+').Replace('_', '/') + new string('=', (4 - signature.Length % 4) % 4));
-            return key.VerifyHash(SHA256.HashData(proof), raw, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        }
-        catch (Exception e) when (e is FormatException or CryptographicException) { return false; }
+        return Beta.Proof(request, body, DeviceProof.Hash(Encoding.ASCII.GetBytes(token)), session.DeviceId, session.PublicKey) ? session : null;
     }
 
     (int, object?) Redeem(HttpListenerRequest request, byte[] body)
@@ -258,7 +242,7 @@ internal sealed class ApiStandIn : IAsyncDisposable
         using var document = JsonDocument.Parse(body);
         var device = document.RootElement.GetProperty("device");
         var deviceId = device.GetProperty("deviceId").GetString()!; var spki = Convert.FromBase64String(device.GetProperty("publicKeySpki").GetString()!);
-        if (DeviceProof.Hash(spki) != deviceId || !Proof(request, body, "-", deviceId, spki)) return Error(401, "SIGNATURE_INVALID");
+        if (DeviceProof.Hash(spki) != deviceId || !Beta.Proof(request, body, "-", deviceId, spki)) return Error(401, "SIGNATURE_INVALID");
         var code = document.RootElement.GetProperty("code").GetString()!;
         if (Beta.Invitation is null || code != Beta.Invitation) return Error(403, "INVITATION_INVALID");
         if (!accounts.TryGetValue(deviceId, out var user)) accounts[deviceId] = user = new(++nextUser, code);

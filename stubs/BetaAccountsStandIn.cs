@@ -95,7 +95,7 @@ internal sealed class BetaAccountsStandIn
     object Profile(Account account) => new { userId = account.Id, account = account.Name, betaCutoffUnix = BetaCutoffUnix, serverTime = Now, status = BetaCutoffUnix <= Now ? "EXPIRED" : "ACTIVE" };
 
     /// <summary>Checks the D2 proof headers: fresh time, unused nonce, P-256 signature of the device key.</summary>
-    bool Proof(HttpListenerRequest request, byte[] body, string tokenHash, string deviceId, byte[] publicKey)
+    internal bool Proof(HttpListenerRequest request, byte[] body, string tokenHash, string deviceId, byte[] publicKey)
     {
         try
         {
