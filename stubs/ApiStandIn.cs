@@ -241,8 +241,7 @@ internal sealed class ApiStandIn : IAsyncDisposable
         if (!Valid(body, FeatureSchemas.GetProperty("FeatureRedeemRequestDto"), FeatureSchemas)) return Error(400, "INVALID_REQUEST");
         using var document = JsonDocument.Parse(body);
         var device = document.RootElement.GetProperty("device");
-        var deviceId = device.GetProperty("deviceId").GetString()!; var spki = Convert.FromBase64String(device.GetProperty("publicKeySpki").GetString()!);
-        if (DeviceProof.Hash(spki) != deviceId || !Beta.Proof(request, body, "-", deviceId, spki)) return Error(401, "SIGNATURE_INVALID");
+        if (!Beta.Proof(request, body, device, out var deviceId, out var spki)) return Error(401, "SIGNATURE_INVALID");
         var code = document.RootElement.GetProperty("code").GetString()!;
         if (Beta.Invitation is null || code != Beta.Invitation) return Error(403, "INVITATION_INVALID");
         if (!accounts.TryGetValue(deviceId, out var user)) accounts[deviceId] = user = new(++nextUser, code);

@@ -57,8 +57,7 @@ internal sealed class BetaAccountsStandIn
             {
                 using var document = JsonDocument.Parse(body);
                 var root = document.RootElement; var device = root.GetProperty("device");
-                var deviceId = device.GetProperty("deviceId").GetString()!; var spki = Convert.FromBase64String(device.GetProperty("publicKeySpki").GetString()!);
-                if (DeviceProof.Hash(spki) != deviceId || !Proof(request, body, "-", deviceId, spki)) return Error(401, "SIGNATURE_INVALID");
+                if (!Proof(request, body, device, out var deviceId, out var spki)) return Error(401, "SIGNATURE_INVALID");
                 var name = root.GetProperty("account").GetString()!; var password = root.GetProperty("password").GetString()!;
                 if (name.Length is 0 or > 24 || password.Length is 0 or > 64) return Error(400, "INVALID_REQUEST");
                 if (request.Url.AbsolutePath == "/beta/v1/auth/register")
@@ -93,6 +92,13 @@ internal sealed class BetaAccountsStandIn
     }
 
     object Profile(Account account) => new { userId = account.Id, account = account.Name, betaCutoffUnix = BetaCutoffUnix, serverTime = Now, status = BetaCutoffUnix <= Now ? "EXPIRED" : "ACTIVE" };
+
+    /// <summary>A request before any session: the device key in its body must hash to its id and sign the request.</summary>
+    internal bool Proof(HttpListenerRequest request, byte[] body, JsonElement device, out string deviceId, out byte[] spki)
+    {
+        deviceId = device.GetProperty("deviceId").GetString()!; spki = Convert.FromBase64String(device.GetProperty("publicKeySpki").GetString()!);
+        return DeviceProof.Hash(spki) == deviceId && Proof(request, body, "-", deviceId, spki);
+    }
 
     /// <summary>Checks the D2 proof headers: fresh time, unused nonce, P-256 signature of the device key.</summary>
     internal bool Proof(HttpListenerRequest request, byte[] body, string tokenHash, string deviceId, byte[] publicKey)

@@ -12,7 +12,7 @@ public sealed class MembershipTests
     static readonly ApiConfiguration Sandbox = new("sandbox", ApiStandIn.Authority);
 
     // The membership window's session as AccountRuntime joins it: one device signer for the invitation sign-in and every call.
-    static AccountSession Session(DeviceSignerStandIn signer, FeatureApiClient feature)
+    internal static AccountSession Session(DeviceSignerStandIn signer, FeatureApiClient feature)
         => new(new PublicApiClient(Sandbox, signer), (code, ct) => feature.RedeemInvitationAsync(code, new(signer.DeviceId, signer.PublicKeySpki, signer.DeviceId), ct));
 
     static string Invitation(ApiStandIn api) => api.Beta.Invitation = DeviceProof.Base64Url(RandomNumberGenerator.GetBytes(32));

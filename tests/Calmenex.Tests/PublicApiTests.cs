@@ -75,7 +75,7 @@ public sealed class PublicApiTests
         await Assert.ThrowsAsync<PublicApiException>(() => session.LoginAsync(invitation));
         using var signer = new DeviceSignerStandIn(Sandbox);
         using var feature = new FeatureApiClient(Sandbox, signer);
-        using var account = new AccountSession(new PublicApiClient(Sandbox, signer), (code, ct) => feature.RedeemInvitationAsync(code, new(signer.DeviceId, signer.PublicKeySpki, signer.DeviceId), ct));
+        using var account = MembershipTests.Session(signer, feature);
         await account.LoginAsync(invitation);
 
         api.EndSessions();
@@ -94,7 +94,7 @@ public sealed class PublicApiTests
         var plan = api.AddPlan("季卡", 4800, 90);
         using var signer = new DeviceSignerStandIn(Sandbox);
         using var feature = new FeatureApiClient(Sandbox, signer);
-        using var account = new AccountSession(new PublicApiClient(Sandbox, signer), (code, ct) => feature.RedeemInvitationAsync(code, new(signer.DeviceId, signer.PublicKeySpki, signer.DeviceId), ct));
+        using var account = MembershipTests.Session(signer, feature);
         await account.LoginAsync(Invitation(api));
 
         var key = Guid.NewGuid().ToString("D");
