@@ -20,11 +20,13 @@ internal static class Program
         if (args is [MembershipSwitch]) return new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown }.Run(new MainWindow());
         using var gate = new ClientInstanceGate();
         var singleInstance = gate.TryEnter();
+        var startInTray = args.Contains(TraySwitch); // only the first child starts in the tray
         while (true)
         {
             var core = ClientStartup.Compose(() => ClientCoreComposition.Create(singleInstance), out var failure) ?? new UnconfiguredPresentationBinding();
             var channel = new PresentationChannel(core);
-            var start = new ProcessStartInfo(Environment.ProcessPath!) { ArgumentList = { PresentationSwitch, channel.Name, Environment.ProcessId.ToString(), args.Contains(TraySwitch) ? "1" : "0" } };
+            var start = new ProcessStartInfo(Environment.ProcessPath!) { ArgumentList = { PresentationSwitch, channel.Name, Environment.ProcessId.ToString(), startInTray ? "1" : "0" } };
+            startInTray = false;
             if (failure is not null) start.ArgumentList.Add(failure);
             int exitCode;
             using (var child = Process.Start(start)!)
