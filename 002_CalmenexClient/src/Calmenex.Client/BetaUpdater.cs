@@ -118,8 +118,8 @@ sealed class NativeBetaAccountProofSigner:IBetaAccountProofSigner
 {
     IBetaNativeAuthority identity;ApiConfiguration configuration;
     public NativeBetaAccountProofSigner(IBetaNativeAuthority identity,ApiConfiguration configuration){this.identity=identity;this.configuration=configuration;Device=new(identity.Device.DeviceId,identity.Device.PublicKeySpki,identity.Device.DeviceFingerprint);}
-    public BetaAccountDevice Device{get;}
-    public ValueTask<byte[]> SignDigestAsync(BetaAccountDeployment deployment,ReadOnlyMemory<byte> digest,CancellationToken ct)
+    public FeatureDevice Device{get;}
+    public ValueTask<byte[]> SignDigestAsync(ApiConfiguration deployment,ReadOnlyMemory<byte> digest,CancellationToken ct)
     {
         if(deployment.Environment!=configuration.Environment||deployment.Authority!=configuration.Authority)throw new ArgumentException("Account/native deployment mismatch");
         return identity.SignSha256Async(configuration,digest,ct);

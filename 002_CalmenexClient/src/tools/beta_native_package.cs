@@ -128,7 +128,7 @@ internal sealed class BetaRuntime : IAsyncDisposable
         SessionDirectory = sessionDirectory ?? Path.Combine(storage, "sessions", "beta-" + Guid.NewGuid().ToString("N"));
         if (accountAuthentication is null)
         {
-            ownedAccounts = new BetaAccountsClient(new BetaAccountDeployment(configuration.Api.Environment, configuration.ApiAuthority),
+            ownedAccounts = new BetaAccountsClient(configuration.Api,
                 new NativeBetaAccountProofSigner(identity, configuration.Api));
             accountAuthentication = ownedAccounts;
         }

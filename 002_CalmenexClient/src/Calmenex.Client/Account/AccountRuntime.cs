@@ -4,7 +4,7 @@ public static class AccountRuntime
 {
     public static AccountSession Create()
     {
-        var configuration = new ApiConfiguration("prod", "api.game-service.example");
+        var configuration = new ApiConfiguration("sandbox", "localhost:48082");
         var signer = NativeDeviceRequestSigner.CreateAsync(configuration).GetAwaiter().GetResult();
         var login = new NativeBetaLogin(configuration, signer);
         return new(new PublicApiClient(configuration, signer), login.RedeemAsync, new Owner(login, signer));

@@ -198,7 +198,7 @@ internal sealed class BetaPagesController : IDisposable
     internal void CopySupport()
     {
         if (SupportContact.Copy(shell, copy)) return;
-        notice = "无法复制，请手动复制 QQ 群号：123456789";
+        notice = "无法复制，请手动复制 QQ 群号：" + SupportContact.Number;
         Refresh();
     }
 

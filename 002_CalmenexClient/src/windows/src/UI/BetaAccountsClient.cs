@@ -15,16 +15,15 @@ internal sealed class BetaAccountsClient : IBetaAccountAuthentication, IDisposab
     internal const string LoginPath = "/beta/v1/auth/login", RegisterPath = "/beta/v1/auth/register", ProfilePath = "/beta/v1/account", PasswordPath = "/beta/v1/account/password";
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow, RespectNullableAnnotations = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
     private sealed record LoginDto(string SessionToken, long SessionExpiresAt, BetaAccountProfile Profile);
-    private readonly BetaAccountDeployment deployment;
     private readonly IBetaAccountProofSigner signer;
     private readonly ApiConfiguration api;
     private readonly HttpClient http = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromSeconds(15), MaxResponseContentBufferSize = 65536 };
 
-    public string ApiAuthority => deployment.Authority;
+    public string ApiAuthority => api.Authority;
 
-    public BetaAccountsClient(BetaAccountDeployment deployment, IBetaAccountProofSigner signer)
+    public BetaAccountsClient(ApiConfiguration api, IBetaAccountProofSigner signer)
     {
-        this.deployment = deployment; this.signer = signer; api = new(deployment.Environment, deployment.Authority);
+        this.api = api; this.signer = signer;
     }
 
     public async Task<BetaAccountLoginResult> AuthenticateAsync(BetaAccountRequest request, FeatureDevice device, CancellationToken ct = default)
@@ -47,7 +46,7 @@ internal sealed class BetaAccountsClient : IBetaAccountAuthentication, IDisposab
         var nonce = DeviceProof.Base64Url(RandomNumberGenerator.GetBytes(32));
         var time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var proof = DeviceProof.Build(api, method, path, payload, token is null ? "-" : DeviceProof.Hash(Encoding.ASCII.GetBytes(token)), signer.Device.DeviceId, time, nonce);
-        var signature = await signer.SignDigestAsync(deployment, SHA256.HashData(proof), ct).ConfigureAwait(false);
+        var signature = await signer.SignDigestAsync(api, SHA256.HashData(proof), ct).ConfigureAwait(false);
         using var request = new HttpRequestMessage(new HttpMethod(method), new Uri(api.Origin, path));
         if (token is not null) request.Headers.Add("X-Evp-Session", token);
         if (body is not null) { request.Content = new ByteArrayContent(payload); request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json"); }

@@ -68,7 +68,7 @@ internal sealed class MyAccountPage : BetaPageView
         status.MaxWidth = 565;
         Line(414, 474, 570);
         At(Text("联系客服", "Text.Body", 21), 474, 448);
-        At(Text("QQ 群 123456789", "Text.Description", 16), 680, 451);
+        At(Text("QQ 群 " + SupportContact.Number, "Text.Description", 16), 680, 451);
         CopySupport = At(Button("复制", "CopySupportGroup", "UI2.TextButton"), 1009, 447);
         CopySupport.Click += delegate { CopyRequested?.Invoke(); };
         Description("注销账号也请联系客服。", 474, 489, 560);
