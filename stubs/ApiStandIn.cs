@@ -1,7 +1,7 @@
 // Stands in for the product's API server (beta-api / api.game-service.example) on this machine, at the sandbox
 // authority ApiConfiguration approves (localhost:48082). State lives in memory; signed requests are checked against
 // the device key the session was opened with; request bodies are checked against the shipped contracts. The licence
-// lease always refuses. Orders stay unpaid until a test calls Pay(orderId).
+// lease always refuses, after the checks every signed request gets. Orders stay unpaid until a test calls Pay(orderId).
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -149,9 +149,12 @@ internal sealed class ApiStandIn : IAsyncDisposable
                     return (200, new PlansDto { Version = plansVersion, Items = plans.ToArray(), PaymentChannels = ["ALIPAY_PAGE"] });
                 case ("POST", "/beta/v1/auth/redeem"):
                     return Redeem(request, body);
-                case ("POST", "/v1/license/lease"): // the licence stand-in never grants a lease; a body off its contract is refused first
-                    return Valid(body, feature ? FeatureSchemas.GetProperty("FeatureLeaseRequestDto") : RequestSchema(Contract.Operation(path, method)), feature ? FeatureSchemas : null)
-                        ? Error(402, "ENTITLEMENT_REQUIRED") : Error(400, "INVALID_REQUEST");
+                case ("POST", "/v1/license/lease"): // the licence stand-in never grants a lease; a body off its contract, then the session's checks refuse first
+                    if (!Valid(body, feature ? FeatureSchemas.GetProperty("FeatureLeaseRequestDto") : RequestSchema(Contract.Operation(path, method)), feature ? FeatureSchemas : null)) return Error(400, "INVALID_REQUEST");
+                    if (Token(request) is not { } bearer || !sessions.TryGetValue(bearer, out var member)) return Beta.Refuse(request, body) ?? Error(402, "ENTITLEMENT_REQUIRED");
+                    if (member.Expires <= Now) return Error(401, "SESSION_INVALID");
+                    return Beta.Proof(request, body, DeviceProof.Hash(Encoding.ASCII.GetBytes(bearer)), member.DeviceId, member.PublicKey)
+                        ? Error(402, "ENTITLEMENT_REQUIRED") : Error(401, "SIGNATURE_INVALID");
             }
             if (method == "GET" && Regex.Match(path, "^/v1/payments/checkout/([A-Za-z0-9_-]{43})$") is { Success: true } pay)
                 return checkouts.TryGetValue(pay.Groups[1].Value, out var paying)

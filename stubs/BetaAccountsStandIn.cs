@@ -1,6 +1,7 @@
 // Stands in for the beta account endpoints (/beta/v1/auth/login, /beta/v1/auth/register, /beta/v1/account,
-// /beta/v1/account/password) of the product's API server: accounts in memory, the invitation code a test sets,
-// the beta error codes; every request's D2 device proof is checked against the device key of the request or session.
+// /beta/v1/account/password, and /v1/auth/logout for its own sessions) of the product's API server: accounts in
+// memory, the invitation code a test sets, the beta error codes; every request's D2 device proof is checked against
+// the device key of the request or session.
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
@@ -29,7 +30,8 @@ internal sealed class BetaAccountsStandIn
     public async Task<bool> TryHandleAsync(HttpListenerContext context)
     {
         var request = context.Request;
-        if (request.Url!.AbsolutePath is not ("/beta/v1/auth/login" or "/beta/v1/auth/register" or "/beta/v1/account" or "/beta/v1/account/password")) return false;
+        if (request.Url!.AbsolutePath is not ("/beta/v1/auth/login" or "/beta/v1/auth/register" or "/beta/v1/account" or "/beta/v1/account/password")
+            && !(request.Url.AbsolutePath == "/v1/auth/logout" && Owns(request.Headers["X-Evp-Session"]))) return false;
         using var buffer = new MemoryStream();
         await request.InputStream.CopyToAsync(buffer);
         int status; object? answer;
@@ -72,12 +74,10 @@ internal sealed class BetaAccountsStandIn
                 var session = sessions[token] = new(account, deviceId, spki);
                 return (200, new { sessionToken = token, sessionExpiresAt = session.Expires, profile = Profile(account) });
             }
-            case ("GET", "/beta/v1/account") or ("POST", "/beta/v1/account/password"):
+            case ("GET", "/beta/v1/account") or ("POST", "/beta/v1/account/password") or ("POST", "/v1/auth/logout"):
             {
-                var token = request.Headers["X-Evp-Session"];
-                if (token is null || !sessions.TryGetValue(token, out var session) || session.Expires <= Now) return Error(401, "SESSION_INVALID");
-                if (!Proof(request, body, DeviceProof.Hash(Encoding.ASCII.GetBytes(token)), session.DeviceId, session.PublicKey)) return Error(401, "SIGNATURE_INVALID");
-                if (session.Revoked is { } code) return Error(401, code);
+                if (Refuse(request, body, out var session) is { } refused) return refused;
+                if (request.Url.AbsolutePath == "/v1/auth/logout") { sessions.Remove(request.Headers["X-Evp-Session"]!); return (204, null); }
                 if (request.HttpMethod == "GET") return (200, Profile(session.Account));
                 using var document = JsonDocument.Parse(body);
                 var next = document.RootElement.GetProperty("newPassword").GetString()!;
@@ -90,6 +90,20 @@ internal sealed class BetaAccountsStandIn
         }
         return Error(404, "NOT_FOUND");
     }
+
+    bool Owns(string? token) { lock (gate) return token is not null && sessions.ContainsKey(token); }
+
+    /// <summary>The checks of a signed session request: an unknown or ended session, a bad signature, a replaced one.</summary>
+    (int, object?)? Refuse(HttpListenerRequest request, byte[] body, out Session session)
+    {
+        var token = request.Headers["X-Evp-Session"];
+        if (token is null || !sessions.TryGetValue(token, out session!) || session.Expires <= Now) { session = null!; return Error(401, "SESSION_INVALID"); }
+        if (!Proof(request, body, DeviceProof.Hash(Encoding.ASCII.GetBytes(token)), session.DeviceId, session.PublicKey)) return Error(401, "SIGNATURE_INVALID");
+        return session.Revoked is { } code ? Error(401, code) : null;
+    }
+
+    /// <summary>The same checks for a request the server's own routes take, such as the licence lease.</summary>
+    internal (int, object?)? Refuse(HttpListenerRequest request, byte[] body) { lock (gate) return Refuse(request, body, out _); }
 
     object Profile(Account account) => new { userId = account.Id, account = account.Name, betaCutoffUnix = BetaCutoffUnix, serverTime = Now, status = BetaCutoffUnix <= Now ? "EXPIRED" : "ACTIVE" };
 

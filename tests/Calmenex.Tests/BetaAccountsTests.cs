@@ -1,5 +1,8 @@
 using System.Security.Cryptography;
 using Calmenex.Beta;
+using Calmenex.Engine;
+using Calmenex.Installation;
+using Calmenex.Presentation;
 using Calmenex.PublicApi;
 using Calmenex.Stubs;
 using Xunit;
@@ -17,6 +20,15 @@ public sealed class BetaAccountsTests
     static BetaAccountsClient Accounts(NativeAuthorityStandIn native, string authority = ApiStandIn.Authority)
         => new(new("sandbox", authority), new NativeBetaAccountProofSigner(native, new("sandbox", authority)));
 
+    // The device vault the core saves the session in (DPAPI on Windows), read back at the next start.
+    sealed class SavedSessions : IBetaSessionStore
+    {
+        SavedBetaSession? saved;
+        public SavedBetaSession? Load() => saved;
+        public void Save(SavedBetaSession value) => saved = value;
+        public void Clear() => saved = null;
+    }
+
     // The stand-in server and the beta session as the core joins them, public info read so that sign-in is allowed.
     sealed class Beta : IAsyncDisposable
     {
@@ -24,12 +36,15 @@ public sealed class BetaAccountsTests
         public readonly NativeAuthorityStandIn Native = new(Sandbox);
         public readonly BetaAccountsClient Accounts;
         public readonly BetaSession Session;
+        public readonly SavedSessions Saved = new();
+        readonly BetaConfiguration configuration = BetaConfiguration.Local(Path.GetTempPath()) with { ServiceStatusAddress = $"http://{ApiStandIn.Authority}/service-status.json" };
         Beta()
         {
             Accounts = BetaAccountsTests.Accounts(Native);
-            var configuration = BetaConfiguration.Local(Path.GetTempPath()) with { ServiceStatusAddress = $"http://{ApiStandIn.Authority}/service-status.json" };
-            Session = new(configuration, new FeatureApiClient(Sandbox, Native), Native, new ServiceStatusClient(configuration), null, null, Accounts);
+            Session = Open();
         }
+        // A session of the core on this device, as a start of the program opens it.
+        public BetaSession Open() => new(configuration, new FeatureApiClient(Sandbox, Native), Native, new ServiceStatusClient(configuration), null, Saved, Accounts);
         public static async Task<Beta> StartAsync()
         {
             var beta = new Beta();
@@ -55,12 +70,61 @@ public sealed class BetaAccountsTests
         await beta.SignIn(new("tester", "secret-1"));
         Assert.Equal("tester", session.Account.BetaProfile!.Account);
 
-        // A sign-in on another device replaces this session: the next profile read clears it with the server's reason.
+        // A sign-in on another device replaces this session: the next lease clears it with the server's reason.
         using var other = new NativeAuthorityStandIn(Sandbox);
         using var otherAccounts = Accounts(other);
         await otherAccounts.AuthenticateAsync(new("tester", "secret-1"), other.Device);
-        await Assert.ThrowsAsync<BetaAccountException>(() => session.RefreshAccountAsync());
+        await Assert.ThrowsAsync<PublicApiException>(() => session.RefreshLeaseAsync());
         Assert.Equal((false, "SESSION_REPLACED", "账号已在其他设备登录，请重新登录"), (session.Account.LoggedIn, session.Account.RevocationCode, session.Account.Error));
+    }
+
+    // Close the program and start it again on this device: the core's start as BetaRuntime.StartAsync runs it.
+    static async Task<(BetaSession Session, BetaFlow Flow)> Restart(Beta beta)
+    {
+        var session = beta.Open();
+        var directory = Directory.CreateTempSubdirectory("calmenex-restart-").FullName;
+        var flow = new BetaFlow(session, true, null, null, new CableSetup(new CableHelperStandIn(directory), new CableProgressStore(directory), directory));
+        var checks = Task.CompletedTask;
+        flow.FirstSetupPrepared = () => checks = flow.StartCableChecksAsync();
+        EffectObservation off = new(false, "off");
+        flow.PrepareEnvironment(() => EnvironmentCheck.Evaluate(null, new("phones", 48000, 2, 24, "Pcm", CableIdentity.Kind.Other, off, off)));
+        await session.RefreshPublicAsync();
+        await session.RestoreSessionAsync();
+        await flow.EnsureFirstSetupAsync();
+        await checks;
+        return (session, flow);
+    }
+
+    [Fact]
+    public async Task RestartRestoresTheSavedSessionAndTheStartGoesOnPastTheRefusedLease()
+    {
+        await using var beta = await Beta.StartAsync();
+        await beta.Session.DisposeAsync();
+
+        // The profile is read, the engine bound and the lease asked (refused: original sound); first setup runs.
+        var (restored, flow) = await Restart(beta);
+        Assert.Equal(("tester", true, HostState.Invalid), (restored.Account.BetaProfile?.Account, restored.Account.LoggedIn, restored.Native.Authorization));
+        Assert.Equal((BetaPage.CableConsent, false), (flow.View.FirstRun.Page, flow.View.Cable.Status.CanRemove)); // no cable here, none of ours to restore
+        await restored.ChangePasswordAsync(new("secret-1", "secret-2"));
+        await restored.DisposeAsync();
+
+        // Signed in on another device meanwhile: the next start shows it and still completes.
+        using var other = new NativeAuthorityStandIn(Sandbox);
+        using var otherAccounts = Accounts(other);
+        await otherAccounts.AuthenticateAsync(new("tester", "secret-2"), other.Device);
+        (restored, _) = await Restart(beta);
+        Assert.Equal((false, AccountBannerKind.OtherComputer), (restored.Account.LoggedIn, AccountBannerState.ProjectBeta(restored.Account, false, false)));
+        await restored.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task LogoutEndsTheBetaAccountSession()
+    {
+        await using var beta = await Beta.StartAsync();
+        var token = beta.Saved.Load()!.SessionToken;
+        await beta.Session.LogoutAsync();
+        var ended = await Assert.ThrowsAsync<BetaAccountException>(() => beta.Accounts.ReadProfileAsync(token));
+        Assert.Equal("SESSION_INVALID", ended.Code);
     }
 
     [Fact]

@@ -64,6 +64,21 @@ public sealed class PublicApiTests
         Assert.Equal("会员已到期", session.Account.MembershipText);
     }
 
+    // A gateway in front of the API that answers with its own error page.
+    sealed class GatewayErrorPage : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+            => Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.ServiceUnavailable) { Content = new StringContent("<html>503</html>", System.Text.Encoding.UTF8, "text/html") });
+    }
+
+    [Fact]
+    public async Task NonJsonErrorPageIsANetworkFailure()
+    {
+        using var signer = new DeviceSignerStandIn(Sandbox);
+        using var feature = new FeatureApiClient(Sandbox, signer, new GatewayErrorPage());
+        await Assert.ThrowsAsync<HttpRequestException>(() => feature.LeaseAsync(DeviceProof.Base64Url(RandomNumberGenerator.GetBytes(32)), DeviceProof.Base64Url(RandomNumberGenerator.GetBytes(32)), 1, "c14-beta", 0));
+    }
+
     [Fact]
     public async Task SessionEndedOnTheServerIsClearedByBothClients()
     {

@@ -272,11 +272,13 @@ internal sealed class BetaSession : IAsyncDisposable
         try { saved = store.Load(); } catch (Exception) { lock (control) { error = "设备保险库不可用"; } return; }
         if (saved is null) { return; }
         if (!string.Equals(saved.Origin, configuration.Api.Origin.AbsoluteUri, StringComparison.OrdinalIgnoreCase)) { return; }
+        long expected;
         lock (control)
         {
             if (LoggedIn) { return; }
-            generation++; binding.Cancel(); token = saved.SessionToken; sessionExpires = saved.SessionExpiresAt;
+            expected = ++generation; binding.Cancel(); binding.Dispose(); binding = new(); token = saved.SessionToken; sessionExpires = saved.SessionExpiresAt;
             user = null; restoredUserId = saved.UserId; entitlement = null; observedAt = clock.GetTimestamp(); error = null;
+            native.Bind(checked((ulong)saved.UserId), saved.SessionToken);
         }
         try
         {
@@ -292,10 +294,16 @@ internal sealed class BetaSession : IAsyncDisposable
                 {
                     networkFailure = true;
                     error = null;
-                    long expected = generation;
-                    CancellationToken lifetime = binding.Token;
-                    renewal = Task.Run(() => Renew(expected, lifetime));
                 }
+            }
+        }
+        catch (Exception) { } // the lease or the account read has recorded the failure in the view; the start goes on
+        lock (control)
+        {
+            if (!disposed && expected == generation && LoggedIn)
+            {
+                CancellationToken lifetime = binding.Token;
+                renewal = Task.Run(() => Renew(expected, lifetime));
             }
         }
     }

@@ -86,6 +86,7 @@ public sealed class FeatureApiClient : IDisposable
         request.Headers.Add("X-Evp-Signature", DeviceProof.Base64Url(signature));
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.NoContent) return default!;
+        if (!response.IsSuccessStatusCode && response.Content.Headers.ContentType?.MediaType != "application/json") throw new HttpRequestException("Feature request rejected: " + (int)response.StatusCode);
         if (response.Content.Headers.ContentType?.MediaType != "application/json" || response.Content.Headers.ContentLength is > 65536) throw new InvalidDataException("Feature response envelope");
         using var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         using var output = new MemoryStream();
