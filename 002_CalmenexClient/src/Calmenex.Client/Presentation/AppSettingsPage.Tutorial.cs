@@ -180,7 +180,7 @@ internal sealed class TutorialOverlay : BetaPageView
             {
                 bounds = target.TransformToAncestor(host).TransformBounds(new Rect(0, 0, target.RenderSize.Width, target.RenderSize.Height));
                 bounds.Inflate(6, 6);
-                bounds.Intersect(new Rect(0, 74, 1120, 626));
+                bounds.Intersect(new Rect(0, 74, 1120, 700));
             }
             catch (InvalidOperationException)
             {
@@ -197,8 +197,8 @@ internal sealed class TutorialOverlay : BetaPageView
             highlight.Height = bounds.Height;
         }
         shade.Data = bounds.IsEmpty
-            ? new RectangleGeometry(new Rect(0, 74, 1120, 626))
-            : new CombinedGeometry(System.Windows.Media.GeometryCombineMode.Exclude, new RectangleGeometry(new Rect(0, 74, 1120, 626)), new RectangleGeometry(bounds));
+            ? new RectangleGeometry(new Rect(0, 74, 1120, 700))
+            : new CombinedGeometry(System.Windows.Media.GeometryCombineMode.Exclude, new RectangleGeometry(new Rect(0, 74, 1120, 700)), new RectangleGeometry(bounds));
         Canvas.SetLeft(card, !bounds.IsEmpty && bounds.Left > 560 ? 74 : 560);
         Canvas.SetTop(card, Step == 1 ? 168 : 206);
     }
