@@ -49,6 +49,7 @@ public class BetaDebugTests
             var export = JsonNode.Parse(Read("beta-debug-export.json"))!;
             Assert.Equal(1, export["recordingCount"]!.GetValue<int>());
             Assert.Empty(export["incompleteItems"]!.AsArray());
+            Assert.Contains("machine.json", JsonNode.Parse(Read("diagnostic-manifest.json"))!["includedFiles"]!.AsArray().Select(n => n!.GetValue<string>()));
             var clip = Assert.Single(JsonNode.Parse(Read("clip-manifest.json"))!["clips"]!.AsArray())!;
             Assert.Equal(Blocks * Block, clip["frames"]!.GetValue<long>());
             Assert.Equal("1.2.3", JsonNode.Parse(Read("beta-triage.json"))!["clientVersion"]!.GetValue<string>());
