@@ -1,4 +1,6 @@
+using System.Net;
 using System.Security.Cryptography;
+using System.Text;
 using Calmenex.Account;
 using Calmenex.PublicApi;
 using Calmenex.Stubs;
@@ -71,5 +73,54 @@ public sealed class MembershipTests
         api.PublishTutorial("被改过的正文", DeviceProof.Hash("原文"u8.ToArray()));
         await account.LoadTutorialAsync();
         Assert.Equal((AccountSession.BuiltInTutorial, true), (account.TutorialBody, account.TutorialIsFallback));
+    }
+
+    sealed class Replies(Func<HttpRequestMessage, Task<HttpResponseMessage>> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) => answer(request);
+    }
+
+    sealed class Credentials : ICredentialStore
+    {
+        public SavedCredential? Saved;
+        public SavedCredential? Load() => Saved;
+        public void Save(SavedCredential value) => Saved = value;
+        public void Clear() => Saved = null;
+    }
+
+    static HttpResponseMessage Reply(string body, HttpStatusCode status = HttpStatusCode.OK) => new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
+
+    [Fact]
+    public async Task ColdStartKeepsTheSavedLoginUnlessTheServerRevokesIt()
+    {
+        var saved = new SavedCredential("http://localhost:48080/", "13800000000", "refresh-1", "session-1");
+        // A gateway's error page and a JSON server error say nothing of the login: it stays for the next start.
+        foreach (var reply in new[] { Reply("<html>502</html>", HttpStatusCode.BadGateway), Reply("{\"code\":500,\"msg\":\"系统异常\"}") })
+        {
+            var kept = new Credentials { Saved = saved };
+            using var transient = new CommerceClient(new HttpClient(new Replies(_ => Task.FromResult(reply))), storage: kept);
+            Assert.False(await transient.Restore());
+            Assert.Equal(saved, kept.Saved);
+        }
+        var revoked = new Credentials { Saved = saved };
+        using (var refused = new CommerceClient(new HttpClient(new Replies(_ => Task.FromResult(Reply("{\"code\":401,\"msg\":\"账号未登录\"}")))), storage: revoked))
+            Assert.False(await refused.Restore());
+        Assert.Null(revoked.Saved);
+
+        // A login while the restore still waits for its reply keeps the new session.
+        var refresh = new TaskCompletionSource<HttpResponseMessage>();
+        var store = new Credentials { Saved = saved };
+        using var commerce = new CommerceClient(new HttpClient(new Replies(request => request.RequestUri!.AbsolutePath switch
+        {
+            "/app-api/tingsu/auth/refresh" => refresh.Task,
+            "/app-api/tingsu/auth/phone/login" => Task.FromResult(Reply("{\"code\":0,\"data\":{\"identity\":{\"accessToken\":\"a2\",\"refreshToken\":\"r2\"},\"session\":\"s2\"}}")),
+            _ => Task.FromResult(Reply("{\"code\":0,\"data\":{\"expiresAt\":2000,\"leaseUntil\":1300,\"serverTime\":1000,\"action\":\"ENHANCE\"}}"))
+        })), storage: store);
+        var restore = commerce.Restore();
+        await commerce.Login("13900000000", "password");
+        refresh.SetResult(Reply("{\"code\":500,\"msg\":\"系统异常\"}"));
+        Assert.False(await restore);
+        Assert.True(commerce.LoggedIn);
+        Assert.Equal("s2", store.Saved?.Session);
     }
 }

@@ -138,13 +138,19 @@ internal sealed class CommerceClient : IDisposable
         Phone = saved.Phone;
         try
         {
-            var data = await Send(HttpMethod.Post, "auth/refresh", new { refreshToken = refresh }, false);
+            // 携带会话号：服务端明示失效（未登录/已顶替/封禁）时由 Send 清除信物。
+            var data = await Send(HttpMethod.Post, "auth/refresh", new { refreshToken = refresh }, true);
             // 还原期间若已登出，不可复活旧会话。
             if (expected != epoch) return false;
             Identity(data);
             SaveCredentials();
             await Heartbeat(false);
             return LoggedIn;
+        }
+        catch when (expected != epoch)
+        {
+            // 已登出、另起登录或已被 Send 判为失效：不动新会话。
+            return false;
         }
         catch (HttpRequestException)
         {
@@ -162,8 +168,9 @@ internal sealed class CommerceClient : IDisposable
         }
         catch
         {
-            // 服务端明示失效（未登录/已顶替/封禁）：清除信物，下次不再空转。
-            LogoutLocal();
+            // 5xx、非 JSON 应答、心跳失败等未明示失效：与不可达同理，信物保留。
+            access = null;
+            enhancing = false;
             return false;
         }
     }
