@@ -269,7 +269,7 @@ internal sealed class NativeHost : IHostAudio, IDisposable
             state.Adopted.Master, state.Adopted.Wind, state.Adopted.Enhancement, state.Adopted.Loud,
             state.AppliedFrame, state.HasApplied, wind.EventsDropped, nativeTicks);
         bool recognitionRequested = (state.EffectiveFlags & 2U) != 0;
-        if (!recognitionRequested) recognitionStart = 0;
+        if (!recognitionRequested) recognitionStart = firstLock = 0;
         else if (recognitionStart == 0) recognitionStart = began;
         long observed = Stopwatch.GetTimestamp();
         eventCount = eventRead = 0;

@@ -267,7 +267,8 @@ internal sealed class BetaAutomaticDiagnostics : IAsyncDisposable
             {
                 string source = Path.Combine(folder, name);
                 BetaDebugFiles.EnsureNoLinks(source);
-                File.Copy(source, Path.Combine(destination, name));
+                using FileStream input = new(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), output = new(Path.Combine(destination, name), FileMode.CreateNew);
+                input.CopyTo(output);
             }
             return names;
         }

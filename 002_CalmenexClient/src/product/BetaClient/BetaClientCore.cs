@@ -112,7 +112,7 @@ internal sealed class BetaClientCore : IClientPresentationBinding, IAsyncDisposa
 
     private BetaRuntime Runtime(NativeHost native)
     {
-        var runtime = new BetaRuntime(configuration, native, singleInstance: singleInstance, currentVersion: "0.1.9", storageDirectory: storage, sessionDirectory: route.DebugContext.SessionDirectory, cableHelper: helper?.Invoke(), sharedUpdates: updates);
+        var runtime = new BetaRuntime(configuration, native, singleInstance: singleInstance, currentVersion: version, storageDirectory: storage, sessionDirectory: route.DebugContext.SessionDirectory, cableHelper: helper?.Invoke(), sharedUpdates: updates);
         runtime.Flow.PrepareEnvironmentInventory(() => ReadInventory(headphone));
         return runtime;
     }
