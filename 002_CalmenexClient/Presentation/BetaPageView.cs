@@ -16,7 +16,7 @@ internal abstract class BetaPageView : UserControl
     protected BetaPageView(string? backdrop)
     {
         Body.Width = 1120; Body.Height = 700; Body.ClipToBounds = true;
-        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/Calmenex.Client;component/Presentation/UI2/PagesTheme.xaml", UriKind.Relative) });
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/Calmenex.Client;component/Presentation/PagesTheme.xaml", UriKind.Relative) });
         HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
         VerticalContentAlignment = System.Windows.VerticalAlignment.Stretch;
         Content = Root;
