@@ -12,15 +12,15 @@ sealed record LocalHostManifest(string HostPath, string AuthPath, string EngineP
         var r = d.RootElement;
         static string PathValue(JsonElement e, string n) => Path.IsPathFullyQualified(e.GetProperty(n).GetString()!) ? Path.GetFullPath(e.GetProperty(n).GetString()!) : throw new InvalidDataException("Native paths must be absolute.");
         if (r.GetProperty("schema").GetString() != "calmenex.client.local-host.v1" || !r.GetProperty("localTestOnly").GetBoolean())
-            throw new InvalidDataException("C9 requires explicit local test trust; production activation is not configured.");
+            throw new InvalidDataException("Requires explicit local test trust; production activation is not configured.");
         var manifest = new LocalHostManifest(PathValue(r, "hostPath"), PathValue(r, "authPath"), PathValue(r, "enginePath"), r.GetProperty("hostSha256").GetString()!, r.GetProperty("authSha256").GetString()!, r.GetProperty("engineSha256").GetString()!);
         using var build = JsonDocument.Parse(File.ReadAllText(PathValue(r, "a1BuildManifest")));
         var b = build.RootElement;
         var mode = b.GetProperty("mode").GetString();
         if (mode is not ("test" or "audit") || b.GetProperty("status").GetString() is not ("A1_LOCAL_CANDIDATE_NOT_DEPLOYED" or "A1_LOCAL_AUDIT_TEST_TRUST_NOT_RELEASABLE"))
-            throw new InvalidDataException("A1 local test build required.");
+            throw new InvalidDataException("Local test build required.");
         foreach (var (name, expected) in new[] { ("hostSha256", manifest.HostSha256), ("authSha256", manifest.AuthSha256), ("engineSha256", manifest.EngineSha256) })
-            if (!string.Equals(b.GetProperty(name).GetString(), expected, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("A1 synchronized pin mismatch.");
+            if (!string.Equals(b.GetProperty(name).GetString(), expected, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Synchronized pin mismatch.");
         manifest.Verify();
         return manifest;
     }

@@ -107,9 +107,9 @@ internal sealed class NativeHost : IHostAudio, IDisposable
     public NativeHost(LocalHostManifest manifest, HostReference[] references)
     {
         ClientProcessRole.RequireAudioCore();
-        if (!OperatingSystem.IsWindows() || !Environment.Is64BitProcess) throw new PlatformNotSupportedException("C9 host is Windows x64.");
+        if (!OperatingSystem.IsWindows() || !Environment.Is64BitProcess) throw new PlatformNotSupportedException("Host is Windows x64.");
         if (references.Length is < 1 or > 5) throw new ArgumentOutOfRangeException(nameof(references));
-        if (Marshal.SizeOf<Reference>() != 40 || Marshal.SizeOf<Config>() != 40) throw new InvalidDataException("A1 x64 structure layout mismatch.");
+        if (Marshal.SizeOf<Reference>() != 40 || Marshal.SizeOf<Config>() != 40) throw new InvalidDataException("x64 structure layout mismatch.");
         ProductAbi.Verify();
         manifest.Verify();
         library = NativeLibrary.Load(manifest.HostPath);
@@ -146,7 +146,7 @@ internal sealed class NativeHost : IHostAudio, IDisposable
             windState = auu<WindStateCall>("ep_host_get_product_wind_state_v1");
             windEvent = auu<WindEventCall>("ep_host_poll_product_wind_event_v1");
             if (auu<Abi>("ep_host_abi")() != ExpectedAbi || auu<Abi>("ep_host_latency_frames")() != ExpectedLatency)
-                throw new InvalidDataException("A1 host ABI/latency mismatch.");
+                throw new InvalidDataException("Host ABI/latency mismatch.");
             var native = new Reference[references.Length];
             for (int i = 0; i < native.Length; i++)
             {
@@ -172,7 +172,7 @@ internal sealed class NativeHost : IHostAudio, IDisposable
                     instance = auu<Create>("ep_host_create")(ref config);
                 }
             }
-            if (instance == nint.Zero) throw new InvalidOperationException("A1 host creation failed; no legacy engine fallback.");
+            if (instance == nint.Zero) throw new InvalidOperationException("Host creation failed; no legacy engine fallback.");
             var caps = new ProductAbi.Caps { Size = 64, Schema = 1 };
             Check(productCaps(instance, ref caps, 64));
             if (caps.Size != 64 || caps.Schema != 1 || caps.ControlsSize != 32 || caps.StateSize != 96 ||
@@ -184,7 +184,7 @@ internal sealed class NativeHost : IHostAudio, IDisposable
             capabilities = caps;
             controls = new ProductControlPublisher(value => productControls(instance, ref value, 32));
             LatencyFrames = (int)ExpectedLatency;
-            if (!Configure(ProductionControls.Safe).Submitted) throw new InvalidDataException("H2 initial safe transaction rejected.");
+            if (!Configure(ProductionControls.Safe).Submitted) throw new InvalidDataException("Initial safe transaction rejected.");
             flags(instance, 0b1111);
         }
         catch
@@ -239,7 +239,7 @@ internal sealed class NativeHost : IHostAudio, IDisposable
         if (Volatile.Read(in stopped) != 0) throw new InvalidOperationException("Audio already joined.");
         int id = Environment.CurrentManagedThreadId;
         int seen = Interlocked.CompareExchange(ref audioOwner, id, 0);
-        if (seen != 0 && seen != id) throw new InvalidOperationException("A1 requires one fixed audio owner.");
+        if (seen != 0 && seen != id) throw new InvalidOperationException("Requires one fixed audio owner.");
     }
     public unsafe int Process(float[] input, float[] output, int frames)
     {
@@ -419,7 +419,7 @@ internal sealed class NativeHost : IHostAudio, IDisposable
         }
     }
 
-    private static void Check(int rc) { if (rc != 0) throw new InvalidOperationException("A1 control call failed: " + rc); }
+    private static void Check(int rc) { if (rc != 0) throw new InvalidOperationException("Control call failed: " + rc); }
 
     public void AudioStopped()
     {

@@ -47,6 +47,6 @@ internal static class ProductAbi
     {
         if (Marshal.SizeOf<Controls>() != 32 || Marshal.SizeOf<Caps>() != 64 || Marshal.SizeOf<State>() != 96 || Marshal.SizeOf<WindState>() != 96 || Marshal.SizeOf<WindEvent>() != 64 ||
             Marshal.OffsetOf<State>(nameof(State.Adopted)).ToInt32() != 32 || Marshal.OffsetOf<WindState>(nameof(WindState.InputFrames)).ToInt32() != 16)
-            throw new InvalidOperationException("H2 product ABI layout mismatch.");
+            throw new InvalidOperationException("Product ABI layout mismatch.");
     }
 }
