@@ -119,7 +119,7 @@ internal sealed class NativeHost : IHostAudio, IDisposable
             AuthSha256 = manifest.AuthSha256,
             EngineSha256 = manifest.EngineSha256,
             VerificationId = Guid.NewGuid().ToString("N"),
-            expectedLatencyFrames = 432,
+            expectedLatencyFrames = ExpectedLatency,
             references = Array.ConvertAll(references, r => new
             {
                 resourceId = r.ResourceId,
@@ -133,19 +133,19 @@ internal sealed class NativeHost : IHostAudio, IDisposable
         var auth = nint.Zero; var engine = nint.Zero;
         try
         {
-            destroy = auu<Destroy>("ep_host_destroy");
-            process = auu<ProcessCall>("ep_host_process"); state = auu<StateCall>("ep_host_state");
-            partial = auu<StateCall>("ep_host_partial_frames"); gap = auu<GapCall>("ep_host_notify_input_gap");
-            flags = auu<FlagsCall>("ep_host_set_flags"); devicePublic = auu<PublicCall>("ep_host_device_public");
-            deviceId = auu<IdCall>("ep_host_device_id"); sign = auu<SignCall>("ep_host_sign_digest");
-            bind = auu<BindCall>("ep_host_bind"); begin = auu<BeginCall>("ep_host_begin");
-            accept = auu<AcceptCall>("ep_host_accept"); failure = auu<FailureCall>("ep_host_failure");
-            productCaps = auu<CapsCall>("ep_host_get_product_caps_v1");
-            productControls = auu<ControlsCall>("ep_host_set_product_controls_v1");
-            productState = auu<ProductStateCall>("ep_host_get_product_state_v1");
-            windState = auu<WindStateCall>("ep_host_get_product_wind_state_v1");
-            windEvent = auu<WindEventCall>("ep_host_poll_product_wind_event_v1");
-            if (auu<Abi>("ep_host_abi")() != ExpectedAbi || auu<Abi>("ep_host_latency_frames")() != ExpectedLatency)
+            destroy = Export<Destroy>("ep_host_destroy");
+            process = Export<ProcessCall>("ep_host_process"); state = Export<StateCall>("ep_host_state");
+            partial = Export<StateCall>("ep_host_partial_frames"); gap = Export<GapCall>("ep_host_notify_input_gap");
+            flags = Export<FlagsCall>("ep_host_set_flags"); devicePublic = Export<PublicCall>("ep_host_device_public");
+            deviceId = Export<IdCall>("ep_host_device_id"); sign = Export<SignCall>("ep_host_sign_digest");
+            bind = Export<BindCall>("ep_host_bind"); begin = Export<BeginCall>("ep_host_begin");
+            accept = Export<AcceptCall>("ep_host_accept"); failure = Export<FailureCall>("ep_host_failure");
+            productCaps = Export<CapsCall>("ep_host_get_product_caps_v1");
+            productControls = Export<ControlsCall>("ep_host_set_product_controls_v1");
+            productState = Export<ProductStateCall>("ep_host_get_product_state_v1");
+            windState = Export<WindStateCall>("ep_host_get_product_wind_state_v1");
+            windEvent = Export<WindEventCall>("ep_host_poll_product_wind_event_v1");
+            if (Export<Abi>("ep_host_abi")() != ExpectedAbi || Export<Abi>("ep_host_latency_frames")() != ExpectedLatency)
                 throw new InvalidDataException("Host ABI/latency mismatch.");
             var native = new Reference[references.Length];
             for (int i = 0; i < native.Length; i++)
@@ -169,14 +169,14 @@ internal sealed class NativeHost : IHostAudio, IDisposable
                 fixed (Reference* refs = native)
                 {
                     var config = new Config { Bytes = 40, Auth = auth, Engine = engine, References = (nint)refs, Count = (uint)native.Length };
-                    instance = auu<Create>("ep_host_create")(ref config);
+                    instance = Export<Create>("ep_host_create")(ref config);
                 }
             }
             if (instance == nint.Zero) throw new InvalidOperationException("Host creation failed; no legacy engine fallback.");
             var caps = new ProductAbi.Caps { Size = 64, Schema = 1 };
             Check(productCaps(instance, ref caps, 64));
             if (caps.Size != 64 || caps.Schema != 1 || caps.ControlsSize != 32 || caps.StateSize != 96 ||
-                caps.SampleRate != 48000 || caps.Channels != 2 || caps.LatencyFrames != 432 || caps.TransitionFrames != 960 ||
+                caps.SampleRate != 48000 || caps.Channels != 2 || caps.LatencyFrames != ExpectedLatency || caps.TransitionFrames != 960 ||
                 caps.DefaultEnhancement != 2 || caps.DefaultLoud != 2 || caps.DefaultDetector != 0 ||
                 caps.LowcutHz != 60 || caps.EnhancementHz != 120 || caps.EnhancementMask != 31 ||
                 caps.LoudMask is not (15U or 31U) || caps.Reserved != 0)
@@ -441,5 +441,5 @@ internal sealed class NativeHost : IHostAudio, IDisposable
         }
     }
 
-    private T auu<T>(string name) where T : Delegate => Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(library, name));
+    private T Export<T>(string name) where T : Delegate => Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(library, name));
 }
