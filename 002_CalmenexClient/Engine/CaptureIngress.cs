@@ -44,21 +44,21 @@ internal sealed class CaptureIngress:IWaveProvider
             Interlocked.Exchange(ref lastPcmTicks,now);
         }
 
-        long docked=write;
-        int occupied=(int)(docked-Volatile.Read(ref read));
+        long position=write;
+        int occupied=(int)(position-Volatile.Read(ref read));
         int accepted=Math.Min(count,buffer.Length-occupied);
         int lost=count-accepted;
         if(lost>0)
         {
             Interlocked.Add(ref dropped,lost);Volatile.Write(ref broken,1);
-            if(!gaps.Put(new InputGap(docked+accepted,(ulong)(lost/WaveFormat.BlockAlign),false)))Interlocked.CompareExchange(ref unknownAt,docked+accepted,-1);
+            if(!gaps.Put(new InputGap(position+accepted,(ulong)(lost/WaveFormat.BlockAlign),false)))Interlocked.CompareExchange(ref unknownAt,position+accepted,-1);
         }
-        int destination=(int)(docked%buffer.Length),first=Math.Min(accepted,buffer.Length-destination);
+        int destination=(int)(position%buffer.Length),first=Math.Min(accepted,buffer.Length-destination);
         data.AsSpan(offset,first).CopyTo(buffer.AsSpan(destination));
         data.AsSpan(offset+first,accepted-first).CopyTo(buffer.AsSpan());
-        Volatile.Write(ref write,docked+accepted);
+        Volatile.Write(ref write,position+accepted);
         if(occupied+accepted>highWater)Volatile.Write(ref highWater,occupied+accepted);
-        packets.Put(new(packetCount,now,count,lost,occupied+accepted,Volatile.Read(ref read),docked+accepted,interval));
+        packets.Put(new(packetCount,now,count,lost,occupied+accepted,Volatile.Read(ref read),position+accepted,interval));
         return lost;
     }
     public int Read(byte[] data,int offset,int count)
@@ -68,10 +68,10 @@ internal sealed class CaptureIngress:IWaveProvider
         if(gaps.Peek(out InputGap gap))available=(int)Math.Min(available,Math.Max(0,gap.BytePosition-start));
         long unknown=Volatile.Read(ref unknownAt);if(unknown>=0)available=(int)Math.Min(available,Math.Max(0,unknown-start));
         if(!Ready){if(available==0)return 0;Volatile.Write(ref ready,1);}
-        int opening=Math.Min(count,available),source=(int)(start%buffer.Length),first=Math.Min(opening,buffer.Length-source);
+        int copied=Math.Min(count,available),source=(int)(start%buffer.Length),first=Math.Min(copied,buffer.Length-source);
         buffer.AsSpan(source,first).CopyTo(data.AsSpan(offset));
-        buffer.AsSpan(0,opening-first).CopyTo(data.AsSpan(offset+first));
-        Volatile.Write(ref read,start+opening);
-        return opening;
+        buffer.AsSpan(0,copied-first).CopyTo(data.AsSpan(offset+first));
+        Volatile.Write(ref read,start+copied);
+        return copied;
     }
 }

@@ -85,7 +85,7 @@ internal static class EnvironmentCheck
             if (selected is null)
             {
                 EnvironmentReadTrace.Mark("endpoints.enumerate", "render");
-                selectedEndpoint = Discover(Always());
+                selectedEndpoint = Discover(SupportedCables());
             }
 
             EnvironmentReadTrace.Mark(headphoneId is null ? "endpoint.default" : "endpoint.resolve", "headphones", headphoneId);
@@ -104,7 +104,7 @@ internal static class EnvironmentCheck
             return Evaluate(selected is null ? selectedEndpoint : ReadEndpoint(selected, "virtual"),
                 speaker is null ? null : ReadEndpoint(speaker, "headphones"));
 
-            IEnumerable<EndpointEnvironment> Always()
+            IEnumerable<EndpointEnvironment> SupportedCables()
             {
                 foreach (var device in devices.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
                 {

@@ -293,12 +293,12 @@ internal sealed class NativeHost : IHostAudio, IDisposable
         Owner();
         for (int i = 0; i < eventCount; i++)
         {
-            var event_ = events[i];
+            var ev = events[i];
             diagnostics.NativeWindLock(
-                event_.OutputFrame == ulong.MaxValue ? -1 : checked((long)event_.OutputFrame),
-                event_.Locked != 0, event_.Resource, (int)event_.Reason,
-                event_.Family, event_.EventsDropped, event_.OutputFrame != ulong.MaxValue,
-                event_.InputFrame, event_.Sequence, false);
+                ev.OutputFrame == ulong.MaxValue ? -1 : checked((long)ev.OutputFrame),
+                ev.Locked != 0, ev.Resource, (int)ev.Reason,
+                ev.Family, ev.EventsDropped, ev.OutputFrame != ulong.MaxValue,
+                ev.InputFrame, ev.Sequence, false);
         }
         eventCount = 0;
     }

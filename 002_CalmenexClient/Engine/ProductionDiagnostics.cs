@@ -121,9 +121,9 @@ internal sealed class ProductionProcessor : IDisposable
         if (partial >= 384)
         {
             Volatile.Write(ref faulted, 1);
-            GapResult sealed_ = new(missing, -1, 0, missing, false, -1);
-            diagnostics.Gap(sealed_, RenderedFrames);
-            return sealed_;
+            GapResult failed = new(missing, -1, 0, missing, false, -1);
+            diagnostics.Gap(failed, RenderedFrames);
+            return failed;
         }
 
         int padding = (int)(partial == 0 ? 0 : 384 - partial);

@@ -25,19 +25,19 @@ internal sealed class ProductionProvider : IWaveProvider {
         try {
         while (written < count) {
             if (pendingConceal == 0) CaptureGap();
-            int frames = Math.Min(output.Length, (count - written) / 4); int padding = processor.ReadPadding(output, frames);
-            if (padding == 0 && pendingConceal > 0) { padding = Math.Min(frames, pendingConceal); processor.Conceal(output, padding); pendingConceal -= padding; }
-            else if (padding == 0) {
-                padding = source.Read(input, 0, frames);
-                if (padding > 0) processor.Process(input, output, padding, false);
+            int samples = Math.Min(output.Length, (count - written) / 4); int produced = processor.ReadPadding(output, samples);
+            if (produced == 0 && pendingConceal > 0) { produced = Math.Min(samples, pendingConceal); processor.Conceal(output, produced); pendingConceal -= produced; }
+            else if (produced == 0) {
+                produced = source.Read(input, 0, samples);
+                if (produced > 0) processor.Process(input, output, produced, false);
                 else {
                     if (CaptureGap()) continue;
-                    var result = processor.HandleGap((ulong)frames / 2); pendingConceal = frames - result.Padding * 2;
+                    var result = processor.HandleGap((ulong)samples / 2); pendingConceal = samples - result.Padding * 2;
                     if (processor.PendingPaddingSamples > 0 || pendingConceal > 0) continue;
-                    padding = frames; processor.Conceal(output, padding);
+                    produced = samples; processor.Conceal(output, produced);
                 }
             }
-            for (int i = 0; i < padding; i++) BinaryPrimitives.WriteInt32LittleEndian(destination.AsSpan(offset + written + i * 4, 4), BitConverter.SingleToInt32Bits(output[i])); written += padding * 4;
+            for (int i = 0; i < produced; i++) BinaryPrimitives.WriteInt32LittleEndian(destination.AsSpan(offset + written + i * 4, 4), BitConverter.SingleToInt32Bits(output[i])); written += produced * 4;
         }
         return written;
         } finally { pendingReadBegin = begin; pendingReadFrames = count / 8; if (!ExternalReadCompletion) CompleteRead(); }
