@@ -107,8 +107,7 @@ internal sealed class BetaDebugContext : IBetaDebugContext, IAsyncDisposable {
         automatic.Event(in row);
     }
     internal void Observe(in DiagnosticRow row) {
-        var adjusted = row;
-        adjusted = adjusted with { Frame = row.Frame < 0 ? row.Frame : streamOrigin + row.Frame };
+        var adjusted = row with { Frame = row.Frame < 0 ? row.Frame : streamOrigin + row.Frame };
         automatic.Event(in adjusted, in row);
     }
     internal void Requested(ControlReceipt receipt) {

@@ -5,7 +5,7 @@ internal readonly record struct ProductSnapshot(long Timestamp,long RecognitionS
 internal sealed class ProductControlPublisher:IProductionControlEndpoint{
  readonly Func<ProductAbi.Controls,int> publish;uint sequence;
  public ProductControlPublisher(Func<ProductAbi.Controls,int> publish){this.publish=publish;}
- public ControlReceipt Submit(ProductionControls value){value.Validate();if(sequence==uint.MaxValue)throw new InvalidOperationException("Production control sequence exhausted; start a new host.");uint serial=++sequence;int status=publish(ProductAbi.Controls.From(value,serial));return new((long)serial,value,false,status==0?"awaiting_audio_adoption":"production_control_error_"+status,status==0);}
+ public ControlReceipt Submit(ProductionControls value){value.Validate();if(sequence==uint.MaxValue)throw new InvalidOperationException("Production control sequence exhausted; start a new host.");uint serial=++sequence;int status=publish(ProductAbi.Controls.From(value,serial));return new(serial,value,false,status==0?"awaiting_audio_adoption":"production_control_error_"+status,status==0);}
 }
 internal readonly record struct ReadTimingEvent(long Sequence,long BeginQpc,long EndQpc,long DeadlineQpc,long WallTicks,long BudgetTicks,long LateTicks,ReadDeadlineSource DeadlineSource){
 public double WallMs=>AudioClock.Ms(WallTicks);public double OverrunMs=>AudioClock.Ms(Math.Max(0,WallTicks-BudgetTicks));

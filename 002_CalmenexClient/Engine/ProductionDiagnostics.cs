@@ -60,8 +60,7 @@ internal sealed class ProductionProcessor : IDisposable
     {
         HostProjection value = host.Project();
         if (!Faulted) return value;
-        HostProjection result = value with { ControlsApplied = false, Problem = "native_audio_error_or_unconsumed_gap" };
-        return result;
+        return value with { ControlsApplied = false, Problem = "native_audio_error_or_unconsumed_gap" };
     }
 
     bool inputKnown = true;
