@@ -71,7 +71,7 @@ sealed class BetaDebugController:IAsyncDisposable,IBetaDebugActions
             var staging=Path.Combine(context.SessionDirectory,"beta-debug-snapshots",Guid.NewGuid().ToString("N"));
             BetaDebugFiles.EnsureNoLinks(staging);Directory.CreateDirectory(staging);
             var snapshot=await context.FlushAndSnapshotAsync(staging,cancellationToken).ConfigureAwait(false);
-            return await Task.Run(()=>BetaDebugExport.Export(recorder.DirectoryPath,snapshot,staging,destination,version,200000000L,cancellationToken,metadata,recorder.RecordingGroups),cancellationToken).ConfigureAwait(false);
+            return await Task.Run(()=>BetaDebugExport.Export(recorder.DirectoryPath,snapshot,staging,destination,version,BetaDebugExport.MaxBytes,cancellationToken,metadata,recorder.RecordingGroups),cancellationToken).ConfigureAwait(false);
         }finally{actions.Release();}
     }
     public async ValueTask DisposeAsync()

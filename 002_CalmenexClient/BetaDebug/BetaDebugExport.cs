@@ -12,8 +12,8 @@ static class BetaDebugExport
     {
         long[] valid = markers.Where(m => m >= start && m <= end).Distinct().OrderBy(m => m).ToArray();
         BetaClipRange[] ranges = valid.Length == 0
-            ? [new(Math.Max(start, end - 240L * 12000), end)]
-            : valid.Select(m => new BetaClipRange(Math.Max(start, m - 20L * 48000), Math.Min(end, m + 20L * 48000))).ToArray();
+            ? [new(Math.Max(start, end - 60L * BetaRecordingSession.Rate), end)]
+            : valid.Select(m => new BetaClipRange(Math.Max(start, m - 20L * BetaRecordingSession.Rate), Math.Min(end, m + 20L * BetaRecordingSession.Rate))).ToArray();
         var merged = new List<BetaClipRange>();
         foreach (BetaClipRange range in ranges.Where(r => r.End > r.Start))
         {
