@@ -74,9 +74,8 @@ static class BetaDebugExport
                 using (var to = zip.CreateEntry(folder + name, CompressionLevel.NoCompression).Open()) CopyWave(Path.Combine(clip.Source, name), to, clip.Range, cancellationToken);
             }));
         }
-        foreach (var pair in attachments.OrderBy(p => p.Key))
+        foreach (var item in attachments.OrderBy(p => p.Key))
         {
-            var item = pair;
             items.Add(new(item.Key, (item.Value.Bytes?.Length ?? new FileInfo(item.Value.Path!).Length) + 4096, zip =>
             {
                 if (item.Value.Bytes is not null) Add(zip, item.Key, item.Value.Bytes);
@@ -97,7 +96,6 @@ static class BetaDebugExport
             cancellationToken.ThrowIfCancellationRequested();
             string path = Path.Combine(destination, prefix + "-" + (packageIndex + 1).ToString("D2") + "of" + packages.Count.ToString("D2") + ".zip");
             string work = path + ".partial";
-            long bytes;
             using (var file = new FileStream(work, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             using (var zip = new ZipArchive(file, ZipArchiveMode.Create))
             {
@@ -105,7 +103,7 @@ static class BetaDebugExport
                 Add(zip, "part.json", JsonBytes(new { part = packageIndex + 1, total = packages.Count, limitBytes = limit, complete = true, items = packages[packageIndex].Select(n => n.Name) }));
                 foreach (Item item in packages[packageIndex]) { cancellationToken.ThrowIfCancellationRequested(); item.Write(zip); }
             }
-            bytes = new FileInfo(work).Length;
+            long bytes = new FileInfo(work).Length;
             if (bytes > limit) throw new IOException("分包超过上限，导出未完成；原录音及本次临时文件保留，请勿发送不完整分包。");
             File.Move(work, path); paths.Add(path); actualBytes.Add(bytes);
         }
