@@ -121,10 +121,10 @@ internal sealed class BetaClientCore : IClientPresentationBinding, IAsyncDisposa
     {
         EnvironmentReadTrace.Mark("physical_inventory", "render", null);
         var physical = outputs().Where(x => x.PhysicalVerified).ToArray();
-        var environmentToken = physical.FirstOrDefault(x => x.Id == selected)?.Id ?? physical.FirstOrDefault(x => x.WindowsDefault)?.Id ?? physical.FirstOrDefault()?.Id;
-        EnvironmentReadTrace.Mark("environment_report", "headphones", environmentToken);
-        var report = environment(environmentToken);
-        if (environmentToken is null && report.ReadOnly)
+        var headphoneId = physical.FirstOrDefault(x => x.Id == selected)?.Id ?? physical.FirstOrDefault(x => x.WindowsDefault)?.Id ?? physical.FirstOrDefault()?.Id;
+        EnvironmentReadTrace.Mark("environment_report", "headphones", headphoneId);
+        var report = environment(headphoneId);
+        if (headphoneId is null && report.ReadOnly)
             report = EnvironmentCheck.Evaluate(report.Virtual, null);
         return new(report, physical);
     }
