@@ -15,7 +15,7 @@ public sealed class AccountSession : IDisposable
     public bool InvitationOnly { get; init; }
 
     private string? token;
-    private long sessionExpires;     // X7：SessionResultDto.SessionExpiresAt（Unix 秒）。
+    private long sessionExpires;     // SessionResultDto.SessionExpiresAt（Unix 秒）。
     private long generation;
 
     public UserDto? User { get; private set; }
@@ -43,7 +43,7 @@ public sealed class AccountSession : IDisposable
         entitlement = value; observedAt = System.Diagnostics.Stopwatch.GetTimestamp();
     }
 
-    /// <summary>剩余秒数：服务器快照减耗于本进程单调钟；封禁时剩余时间冻结而非删除（X12）。</summary>
+    /// <summary>剩余秒数：服务器快照减耗于本进程单调钟；封禁时剩余时间冻结而非删除。</summary>
     public long RemainingSeconds => entitlement?.Status == "BANNED"
         ? (entitlement.FrozenSeconds ?? 0)
         : Math.Max(0, (entitlement?.ExpiresAt ?? 0) - (entitlement?.ServerTime ?? 0)
@@ -51,7 +51,7 @@ public sealed class AccountSession : IDisposable
 
     public long RemainingDays => (long)Math.Ceiling(RemainingSeconds / 86400.0);
 
-    /// <summary>X13：剩余 ≤ 3 天（且不超过提醒提前量）时提醒；到期等同没有 Entitlement。</summary>
+    /// <summary>剩余 ≤ 3 天（且不超过提醒提前量）时提醒；到期等同没有 Entitlement。</summary>
     public bool ExpiryReminder => LoggedIn && entitlement?.Status == "ACTIVE" && RemainingSeconds > 0
         && RemainingSeconds <= Math.Min(3 * 86400, entitlement.ExpiryReminderLeadSeconds);
 
@@ -67,12 +67,12 @@ public sealed class AccountSession : IDisposable
         if (login is null) throw new InvalidOperationException("登录接口尚未开放");
         var mine = ++generation; AudioAuthority?.ClearSession();
         var session = await login(code, ct);
-        if (mine != generation) return;  // R11：登录者已退出/过期。
+        if (mine != generation) return;  // 登录者已退出/过期。
         token = session.SessionToken; sessionExpires = session.SessionExpiresAt; User = session.User; Trial = session.Trial; SetEntitlement(session.Entitlement);
         AudioAuthority?.BindSession(checked((ulong)session.User.Id), session.SessionToken);
     }
 
-    /// <summary>4.2：需认证操作取的是 SessionToken。</summary>
+    /// <summary>需认证操作取的是 SessionToken。</summary>
     private RequestCredentials Credentials() => LoggedIn ? new(token!, null) : throw new InvalidOperationException("请先登录");
 
     private async Task<TResponse> Call<TRequest, TResponse>(Operation<TRequest, TResponse> op, TRequest body, bool auth = false,
@@ -85,7 +85,7 @@ public sealed class AccountSession : IDisposable
             return await api.SendAsync(request, ct).ConfigureAwait(false);
         }
         catch (PublicApiException ex) when (ex.Status == System.Net.HttpStatusCode.Unauthorized)
-        { Forget(); throw; }   // 4.6：会话失效清登录态。
+        { Forget(); throw; }   // 会话失效清登录态。
     }
 
     public async Task RefreshAsync(CancellationToken ct = default)
@@ -121,7 +121,7 @@ public sealed class AccountSession : IDisposable
         => Call(Operations.PublicApigetV1Orders, null, auth: true, query: cursor is null ? null : new Dictionary<string, string>
         { ["cursor"] = cursor }, ct: ct);
 
-    /// <summary>X15：订单用套餐 Id 与 Revision 一起提交，两者都来自服务器 Plan。</summary>
+    /// <summary>订单用套餐 Id 与 Revision 一起提交，两者都来自服务器 Plan。</summary>
     public Task<OrderDto> CreateOrderAsync(PlanDto plan, string channel, string idempotencyKey, CancellationToken ct = default)
         => Call(Operations.PublicApipostV1Orders, new PublicApipostV1OrdersRequestDto { PlanId = plan.Id, Revision = plan.Revision, Channel = channel,
             IdempotencyKey = idempotencyKey }, auth: true, ct: ct);
@@ -154,7 +154,7 @@ public sealed class AccountSession : IDisposable
 
     private void Forget() { generation++; AudioAuthority?.ClearSession(); token = null; User = null; Trial = null; entitlement = null; }
 
-    /// <summary>4.5 失败文案表：按 ErrorCode 给用户中文原因，绝不伪装可用。</summary>
+    /// <summary>失败文案表：按 ErrorCode 给用户中文原因，绝不伪装可用。</summary>
     public static string Failure(Exception e) => e switch
     {
         PublicApiException { Error.Code: "PAYMENT_CHANNEL_UNAVAILABLE" } => "支付宝沙箱尚未配置，请联系测试负责人",
