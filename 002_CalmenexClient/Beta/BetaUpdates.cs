@@ -134,12 +134,12 @@ sealed class NativeHostIdentity:IBetaNativeAuthority,IDeviceRequestSigner
     public NativeHostIdentity(Calmenex.Engine.NativeHost host,ApiConfiguration config)
     {
         this.host=host;this.config=config;var pub=host.DevicePublic();var id=host.DeviceId();
-        if(DeviceProof.Hash(pub)!=id)throw new InvalidDataException("A1 device public identity mismatch");
+        if(DeviceProof.Hash(pub)!=id)throw new InvalidDataException("Device public identity mismatch");
         Device=new FeatureDevice(id,Convert.ToBase64String(pub),id);
     }
     public ValueTask<byte[]> SignSha256Async(ApiConfiguration deployment,ReadOnlyMemory<byte> digest,CancellationToken ct)
     {
-        if(deployment!=config||digest.Length!=32)throw new ArgumentException("A1 device proof deployment/digest mismatch");
+        if(deployment!=config||digest.Length!=32)throw new ArgumentException("Device proof deployment/digest mismatch");
         var frozen=digest.ToArray();
         return new(Task.Run(()=>{ct.ThrowIfCancellationRequested();return host.SignDigest(frozen);},ct));
     }
