@@ -23,7 +23,7 @@ internal abstract class BetaPageView : UserControl
         Root.Children.Add(Body);
         if (backdrop is not null)
         {
-            var ghost = Text(backdrop, "UI2.Backdrop");
+            var ghost = Text(backdrop, "Text.Backdrop");
             At(ghost, backdrop == "SETTINGS" ? 392 : 570, 345);
         }
     }
@@ -48,7 +48,7 @@ internal abstract class BetaPageView : UserControl
         return At(drawing, left, top);
     }
 
-    protected Button Button(string caption, string name, string style = "UI2.TextButton", double width = 0)
+    protected Button Button(string caption, string name, string style = "Button.Text", double width = 0)
     {
         var button = new Button { Content = caption, Name = name, Style = (Style)FindResource(style) };
         AutomationProperties.SetName(button, caption);

@@ -91,7 +91,7 @@ internal sealed class BetaStatusPage : BetaPageView
             actions.Children.Clear();
             foreach (var (caption, action) in next)
             {
-                var button = Button(caption, action?.ToString() ?? "ContactSupport", actions.Children.Count == 0 ? "Button.Primary" : "UI2.TextButton");
+                var button = Button(caption, action?.ToString() ?? "ContactSupport", actions.Children.Count == 0 ? "Button.Primary" : "Button.Text");
                 button.Margin = new Thickness(0, 0, 24, 0);
                 button.Click += (_, _) => { if (action is { } value) ActionRequested?.Invoke(value); else CopyRequested?.Invoke(); };
                 actions.Children.Add(button);

@@ -16,7 +16,7 @@ internal sealed class ClientRecoveryPage : BetaPageView
         At(Text(initializationFailure ? "音频引擎未能初始化。请重试；若仍有问题，请联系 QQ 群 100200300。"
             : "请重新打开客户端。若仍有问题，请联系 QQ 群 100200300。", "Text.Description", 16), 76, 314);
         Reopen = At(Button(initializationFailure ? "重试" : "重新打开客户端", "ReopenClient", "Button.Primary", 210), 76, 561);
-        Exit = At(Button("退出", "ExitClient", "UI2.TextButton", 0), 318, 570);
+        Exit = At(Button("退出", "ExitClient", "Button.Text", 0), 318, 570);
         Reopen.Click += (_, _) => close(true); Exit.Click += (_, _) => close(false);
     }
     internal static void Close(bool restart)

@@ -62,18 +62,18 @@ internal sealed class MyAccountPage : BetaPageView
         name.MaxWidth = 340;
         cutoff = At(Text("内测账号 · 截止日待定", "Text.Body", 24), 76, 388);
         cutoff.MaxWidth = 340;
-        ChangePassword = At(Button("修改密码", "OpenPasswordChange", "UI2.TextButton"), 474, 329);
+        ChangePassword = At(Button("修改密码", "OpenPasswordChange", "Button.Text"), 474, 329);
         ChangePassword.Click += delegate { PasswordRequested?.Invoke(); };
         status = At(Text(string.Empty, "Text.Description"), 474, 374);
         status.MaxWidth = 565;
         Line(414, 474, 570);
         At(Text("联系客服", "Text.Body", 21), 474, 448);
         At(Text("QQ 群 " + SupportContact.Number, "Text.Description", 16), 680, 451);
-        CopySupport = At(Button("复制", "CopySupportGroup", "UI2.TextButton"), 1009, 447);
+        CopySupport = At(Button("复制", "CopySupportGroup", "Button.Text"), 1009, 447);
         CopySupport.Click += delegate { CopyRequested?.Invoke(); };
         Description("注销账号也请联系客服。", 474, 489, 560);
         Line(537, 474, 570);
-        Logout = At(Button("退出登录", "LogoutAccount", "UI2.TextButton"), 474, 574);
+        Logout = At(Button("退出登录", "LogoutAccount", "Button.Text"), 474, 574);
         Logout.Click += delegate { LogoutRequested?.Invoke(); };
         LogoutModal = Modal("LogoutConfirmation");
         StackPanel logoutPanel = Panel(LogoutModal, 590);
@@ -86,7 +86,7 @@ internal sealed class MyAccountPage : BetaPageView
         CancelLogout.Margin = new Thickness(0, 0, 14, 0);
         CancelLogout.IsDefault = true;
         CancelLogout.IsCancel = true;
-        ConfirmLogout = Button("退出登录", "ConfirmLogout", "UI2.TextButton", 140);
+        ConfirmLogout = Button("退出登录", "ConfirmLogout", "Button.Text", 140);
         actions.Children.Add(CancelLogout);
         actions.Children.Add(ConfirmLogout);
         logoutPanel.Children.Add(actions);
@@ -105,7 +105,7 @@ internal sealed class MyAccountPage : BetaPageView
         passwordStatus.Margin = new Thickness(0, 4, 0, 12);
         passwordPanel.Children.Add(passwordStatus);
         StackPanel passwordActions = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        CancelPassword = Button("取消", "CancelPasswordChange", "UI2.TextButton");
+        CancelPassword = Button("取消", "CancelPasswordChange", "Button.Text");
         CancelPassword.Margin = new Thickness(0, 0, 24, 0);
         CancelPassword.IsCancel = true;
         SubmitPassword = Button("修改密码", "SubmitPasswordChange", "Button.Primary", 160);
@@ -174,7 +174,7 @@ internal sealed class MyAccountPage : BetaPageView
         PasswordBox field = new()
         {
             Name = name,
-            Style = (Style)FindResource("UI2.Password"),
+            Style = (Style)FindResource("Input.Password"),
             Height = 42,
             FontSize = 22,
             Padding = new Thickness(0, 3, 0, 4),

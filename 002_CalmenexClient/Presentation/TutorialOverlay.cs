@@ -124,7 +124,7 @@ internal sealed class TutorialOverlay : BetaPageView
         message = Text(string.Empty, "Text.Description", 14);
         message.Margin = new Thickness(0, 0, 0, 16);
         contents.Children.Add(message);
-        RepairNames = Button("修复设备名称", "GuideRepairCableNames", "UI2.TextButton");
+        RepairNames = Button("修复设备名称", "GuideRepairCableNames", "Button.Text");
         RepairNames.HorizontalAlignment = HorizontalAlignment.Left;
         RepairNames.Margin = new Thickness(0, 0, 0, 12);
         RepairNames.Click += (_, _) => RepairNamesRequested?.Invoke();
