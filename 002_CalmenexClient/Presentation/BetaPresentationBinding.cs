@@ -47,7 +47,7 @@ internal sealed class BetaPresentationBinding : IClientPresentationBinding, IAsy
         StateReadDiagnostics? diagnostics = null)
     {
         if (pauseAudio is not null && currentRuntime is null)
-            throw new ArgumentException("Recovery requires a current verified runtime provider; stopped H2 hosts cannot be reused", nameof(currentRuntime));
+            throw new ArgumentException("Recovery requires a current verified runtime provider; stopped hosts cannot be reused", nameof(currentRuntime));
         initialRuntime = runtime;
         this.currentRuntime = currentRuntime;
         this.configure = configure;

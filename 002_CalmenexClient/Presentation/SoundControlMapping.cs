@@ -10,7 +10,7 @@ internal sealed class SoundControlMapping
     private readonly BoostStep[] boost;
     private readonly ProtectionStep?[] protection;
 
-    internal static SoundControlMapping H2 { get; } = new(
+    internal static SoundControlMapping Basic { get; } = new(
         [BoostStep.Off, BoostStep.Plus3, BoostStep.Plus6,
          BoostStep.Plus9, BoostStep.Plus12],
         [ProtectionStep.Off, ProtectionStep.Light, ProtectionStep.Medium,
