@@ -44,14 +44,13 @@ internal sealed class BetaClientPagesComposition : IAsyncDisposable
                 return value;
             }
 
-            value = value with
+            return value with
             {
                 KeepMainOnRevocation = false,
                 Banner = AccountBannerKind.None,
                 BannerText = null,
                 TrialEndsAt = null,
             };
-            return value;
         });
         disconnected = () => shell.Dispatcher.BeginInvoke(() => pages.Refresh());
         rpc.Disconnected += disconnected;

@@ -32,11 +32,11 @@ internal static class SupportContact
     {
         try { copy(Number); return true; }
         catch (Exception exception) { StateReadDiagnostics.Record(nameof(SupportContact) + "." + nameof(Copy), exception); }
-        StackPanel panel = new StackPanel { Margin = new Thickness(24) }; ((StackPanel)panel).Children.Add(new TextBlock
+        StackPanel panel = new StackPanel { Margin = new Thickness(24) }; panel.Children.Add(new TextBlock
         {
             Text = "无法复制，请手动复制 QQ 群号：", Margin = new Thickness(0, 0, 0, 12)
         });
-        ((StackPanel)panel).Children.Add(new TextBox { Text = Number, IsReadOnly = true, FontSize = 22 });
+        panel.Children.Add(new TextBox { Text = Number, IsReadOnly = true, FontSize = 22 });
         Window dialog = new Window { Owner = owner, Title = "联系客服", Content = panel, Width = 380, Height = 160, WindowStartupLocation = WindowStartupLocation.CenterOwner }; dialog.Show();
         return false;
     }
