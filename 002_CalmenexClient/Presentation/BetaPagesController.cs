@@ -83,9 +83,9 @@ internal sealed class BetaPagesController : IDisposable
         Account.PasswordRequested += () => { Account.ShowPassword(true); ClearNotice(); };
         Account.CancelPasswordRequested += () => { Account.ShowPassword(false); Refresh(); };
         Account.PasswordChangeRequested += request => Begin(() => ChangePassword(request));
-        Account.LogoutRequested += () => { Account.Confirm(true); Refresh(); };
-        Account.CancelLogoutRequested += () => { Account.Confirm(false); Refresh(); };
-        Account.ConfirmLogoutRequested += () => { Account.Confirm(false); Begin(() => Action(BetaPageAction.Logout)); };
+        Account.LogoutRequested += () => { Account.ShowLogoutConfirmation(true); Refresh(); };
+        Account.CancelLogoutRequested += () => { Account.ShowLogoutConfirmation(false); Refresh(); };
+        Account.ConfirmLogoutRequested += () => { Account.ShowLogoutConfirmation(false); Begin(() => Action(BetaPageAction.Logout)); };
         Settings.AutoStartRequested += enabled => { binding.SetAutoStart(enabled); Refresh(); };
         Settings.ActionRequested += action => Begin(() => Action(action));
         Settings.FeedbackRequested += binding.OpenFeedback;

@@ -49,9 +49,9 @@ internal sealed class MyAccountPage : BetaPageView
 
     internal bool PasswordVisible => PasswordModal.Visibility == Visibility.Visible;
 
-    internal bool ConfirmationVisible => LogoutModal.Visibility == Visibility.Visible;
+    internal bool LogoutConfirmationVisible => LogoutModal.Visibility == Visibility.Visible;
 
-    internal bool ModalVisible => PasswordVisible || ConfirmationVisible;
+    internal bool ModalVisible => PasswordVisible || LogoutConfirmationVisible;
 
     internal MyAccountPage() : base("ACCOUNT")
     {
@@ -255,7 +255,7 @@ internal sealed class MyAccountPage : BetaPageView
         }
     }
 
-    internal void Confirm(bool visible)
+    internal void ShowLogoutConfirmation(bool visible)
     {
         if (visible)
         {
@@ -273,7 +273,7 @@ internal sealed class MyAccountPage : BetaPageView
     {
         if (visible)
         {
-            Confirm(false);
+            ShowLogoutConfirmation(false);
         }
         ClearSecrets();
         PasswordModal.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
@@ -324,7 +324,7 @@ internal sealed class MyAccountPage : BetaPageView
         }
         if (!account.LoggedIn && ModalVisible)
         {
-            Confirm(false);
+            ShowLogoutConfirmation(false);
             ShowPassword(false);
         }
     }

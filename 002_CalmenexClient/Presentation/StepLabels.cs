@@ -20,7 +20,7 @@ public sealed class StepLabels : FrameworkElement
     private static readonly string[] labels = ["关", "轻", "标准", "较强", "强"];
     private readonly System.Collections.Generic.Dictionary<(int Step, bool Selected, bool Unavailable, double Dpi), FormattedText>
         textCache = [];
-    private readonly System.Collections.Generic.Dictionary<double, FormattedText> pendingCache = [];
+    private readonly System.Collections.Generic.Dictionary<double, FormattedText> unavailableCache = [];
 
     public static readonly DependencyProperty ValueProperty =
         DependencyProperty.Register(
@@ -76,9 +76,9 @@ public sealed class StepLabels : FrameworkElement
             dc.DrawText(text, new System.Windows.Point(x - text.Width / 2, 10));
             if (i == UnavailableStep)
             {
-                if (!pendingCache.TryGetValue(pixelsPerDip, out var pendingText))
+                if (!unavailableCache.TryGetValue(pixelsPerDip, out var unavailableText))
                 {
-                    pendingText = new FormattedText(
+                    unavailableText = new FormattedText(
                         "不可用",
                         System.Globalization.CultureInfo.GetCultureInfo("zh-CN"),
                         FlowDirection.LeftToRight,
@@ -87,9 +87,9 @@ public sealed class StepLabels : FrameworkElement
                         9,
                         brush,
                         pixelsPerDip);
-                    pendingCache.Add(pixelsPerDip, pendingText);
+                    unavailableCache.Add(pixelsPerDip, unavailableText);
                 }
-                dc.DrawText(pendingText, new System.Windows.Point(x - pendingText.Width / 2, 24));
+                dc.DrawText(unavailableText, new System.Windows.Point(x - unavailableText.Width / 2, 24));
             }
         }
     }
