@@ -63,7 +63,7 @@ public sealed class FeatureApiClient : IDisposable
     {
         DeviceProof.Nonce(code);
         if (device.DeviceId != signer.DeviceId || DeviceProof.Hash(Convert.FromBase64String(device.PublicKeySpki)) != device.DeviceId)
-            throw new InvalidDataException("A1 device identity mismatch");
+            throw new InvalidDataException("Device identity mismatch");
         return Send<SessionResultDto>("POST", "/beta/v1/auth/redeem", new { device = new { device.DeviceId, device.PublicKeySpki, device.DeviceFingerprint }, code }, null, ct);
     }
 
