@@ -95,7 +95,7 @@ internal sealed class AudioRoute : IDisposable {
         outputStarter=new(Start){IsBackground=true,Name="client-output-start"};outputStarter.Start();}
 
     void StartProduction(){var format=capture!.WaveFormat;
-        if(format.SampleRate!=48000||format.Channels!=2)throw new InvalidOperationException("C9 虚拟通道必须为 48kHz 双声道；不会改系统设置。");
+        if(format.SampleRate!=48000||format.Channels!=2)throw new InvalidOperationException("虚拟通道必须为 48kHz 双声道；不会改系统设置。");
         ingress=new(format);diagnostics=new(Calmenex.Engine.ClientSession.Current.NewAudioSession());routeSignal=new(format);
         var localHost=LocalHostFactory!();
         try{production=new(localHost,diagnostics,DebugContext,EnvironmentStatus);}catch{localHost.Dispose();throw;}
@@ -110,7 +110,7 @@ internal sealed class AudioRoute : IDisposable {
         BeginOutputAfterPcm(gate);capture.StartRecording();}
 
     internal ControlReceipt? SetProductionControls(ProductionControls value){lock(control)return production?.Configure(value.Validate());}
-    /// <summary>Returns Running only as producer liveness; UI code must append D4 consumer evidence separately.</summary>
+    /// <summary>Returns Running only as producer liveness; UI code must append consumer evidence separately.</summary>
     internal GameConnectionEvidence ReadGameConnectionEvidence(GameIdentityCache identities,string selectedHeadphoneId)
     {
         MMDevice? input, output; RouteSignal? signal; ProductionProcessor? runtime;

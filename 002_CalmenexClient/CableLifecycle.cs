@@ -17,7 +17,7 @@ internal static class CableLifecycle
             var task = Task.Run(() => DefaultUninstallAsync(new CableHelper()));
             if (!task.Wait(TimeSpan.FromSeconds(20)))
             {
-                log.Event("driver_retain_pending", "C15 helper still running; result unconfirmed, recovery helper retained");
+                log.Event("driver_retain_pending", "helper still running; result unconfirmed, recovery helper retained");
                 return;
             }
             var result = task.GetAwaiter().GetResult();

@@ -27,12 +27,12 @@ internal sealed class CableHelper : ICableHelper
         for(string? cursor=path;cursor is not null;cursor=Path.GetDirectoryName(cursor))
             if((File.Exists(cursor)||Directory.Exists(cursor))&&(File.GetAttributes(cursor)&FileAttributes.ReparsePoint)!=0)throw new InvalidDataException("Helper path is redirected");
         using var s=File.OpenRead(path);
-        if(!Convert.ToHexString(SHA256.HashData(s)).Equals(sha,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("C15 helper hash mismatch");
+        if(!Convert.ToHexString(SHA256.HashData(s)).Equals(sha,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Helper hash mismatch");
     }
     private static string? Stamp(string path)
     {
         if(!File.Exists(path))return null;
-        if(new FileInfo(path).Length>16*1024)throw new InvalidDataException("C15 result length");
+        if(new FileInfo(path).Length>16*1024)throw new InvalidDataException("Helper result length");
         return File.GetLastWriteTimeUtc(path).Ticks+":"+Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
     }
     internal static CableResult ReadResult(int exit,string path,string? before,bool trustedExit=false)
@@ -58,7 +58,7 @@ internal sealed class CableHelper : ICableHelper
         var repair=Path.Combine(dir,"repairs","v021b10","Calmenex.C15.Driver.exe");var driver=File.Exists(repair)?repair:BundledDriver;
         Verify(driver,DriverSha);var result=Path.Combine(dir,"driver-result.json");string? before=null;try{before=Stamp(result);}catch(Exception ex){Engine.StateReadDiagnostics.Record("CableHelper.result.before",ex);}
         var state=Path.Combine(dir,"driver-state.json");var historyBefore=HistoryCount(state);
-        try{using var process=Process.Start(DriverStart(driver,op,alongside))??throw new IOException("C15 helper did not start");
+        try{using var process=Process.Start(DriverStart(driver,op,alongside))??throw new IOException("Helper did not start");
             await process.WaitForExitAsync().ConfigureAwait(false);
             return ReadResult(process.ExitCode,result,before,true) with {HelperExitCode=process.ExitCode,InstallerExitCode=InstallerExit(state,historyBefore)};
         }catch(Win32Exception ex)when(ex.NativeErrorCode==1223){return new(11,"C15_UAC_CANCELLED",null,null,false);}

@@ -143,7 +143,7 @@ internal sealed class CableSetup {
         if (pending?.Stage != CableStage.RebootRequired) return;
         if (!await gate.WaitAsync(0, ct).ConfigureAwait(false)) return;
         try { var boot = await BootAsync(ct).ConfigureAwait(false);
-            // CC30: same OR restarted boot. Read failure (boot==null) NEVER counts as "still the same boot".
+            // Same OR restarted boot. Read failure (boot==null) NEVER counts as "still the same boot".
             if (SameBoot(pending.Boot, boot)) { Log("resume.same-boot", boot, null, null, "restart-still-required"); return; }
             Log("resume.begin", boot, null, null, boot is null || pending.Boot is null ? "boot-unknown-treated-as-restarted" : "boot-changed");
             await ExecuteAsync(pending.Operation, recheck, pending.AllowAlongsideHifi, ct).ConfigureAwait(false);

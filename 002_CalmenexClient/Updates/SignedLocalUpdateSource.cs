@@ -127,13 +127,13 @@ sealed class SignedUpdateManager : UpdateManager
                             if (asset.PackageId != AppId) throw new InvalidDataException("WRONG_UPDATE_IDENTITY");
                             using var ignored = OpenRead(PackagePath(asset));
                             signed.VerifyBeforeApply(PackagePath(asset));
-                            Log.Info($"UP2 restored pending reverified: {asset.Version}");
+                            Log.Info($"restored pending reverified: {asset.Version}");
                             return new UpdateInfo(asset, false, null, null);
                         }
                     }
                     catch (Exception e)
                     {
-                        Log.Warn("UP2 pending rejected; refreshing signed full: " + e.Message);
+                        Log.Warn("pending rejected; refreshing signed full: " + e.Message);
                         File.Delete(PendingPath);
                         forceFull = true;
                     }
@@ -175,10 +175,10 @@ sealed class SignedUpdateManager : UpdateManager
                 }
                 if (hops.Count is < 1 or > 4 || checked(5L * bytes > 4L * latestRemoteFull.Size))
                     throw new InvalidDataException("DELTA_CHAIN_EXCEEDS_POLICY");
-                Log.Info($"UP2 delta plan: {baselineRelease.Version} -> {catalog.TargetVersion}, {hops.Count} hops, {bytes} bytes");
+                Log.Info($"delta plan: {baselineRelease.Version} -> {catalog.TargetVersion}, {hops.Count} hops, {bytes} bytes");
                 return new UpdateInfo(latestRemoteFull, false, baseline, hops.ToArray());
             }
-            catch (Exception e) { Log.Warn("UP2 using signed full: " + e.Message); }
+            catch (Exception e) { Log.Warn("using signed full: " + e.Message); }
         }
         return new UpdateInfo(latestRemoteFull, false, null, null);
     }
@@ -220,10 +220,10 @@ sealed class SignedUpdateManager : UpdateManager
         {
             if (completeExists)
             {
-                try { using var ignored = OpenRead(complete); signed.VerifyBeforeApply(complete); Log.Info("UP2 complete cache reverified"); }
+                try { using var ignored = OpenRead(complete); signed.VerifyBeforeApply(complete); Log.Info("complete cache reverified"); }
                 catch (Exception e)
                 {
-                    Log.Warn("UP2 complete cache rejected; downloading signed full: " + e.Message);
+                    Log.Warn("complete cache rejected; downloading signed full: " + e.Message);
                     File.Delete(complete);
                     signed.DisableDeltas();
                     updates = new UpdateInfo(signed.Target, false, null, null);
@@ -233,7 +233,7 @@ sealed class SignedUpdateManager : UpdateManager
             try { signed.VerifyBeforeApply(complete); }
             catch (Exception e) when (!signed.FullAttempted && !cancelToken.IsCancellationRequested)
             {
-                Log.Warn("UP2 final cache verification failed; one full fallback: " + e.Message);
+                Log.Warn("final cache verification failed; one full fallback: " + e.Message);
                 File.Delete(complete);
                 signed.DisableDeltas();
                 await base.DownloadUpdatesAsync(new UpdateInfo(signed.Target, false, null, null), progress, cancelToken).ConfigureAwait(false);
@@ -244,7 +244,7 @@ sealed class SignedUpdateManager : UpdateManager
             signed.VerifyBeforeApply(complete);
             EnsureUpdater(complete);
             SavePending();
-            Log.Info($"UP2 pending authenticated: {updates.TargetFullRelease.Version}");
+            Log.Info($"pending authenticated: {updates.TargetFullRelease.Version}");
         }
         catch { File.Delete(PendingPath); File.Delete(complete); throw; }
         finally { CleanPackagesExcept(complete); }
@@ -269,7 +269,7 @@ sealed class SignedUpdateManager : UpdateManager
             await base.DownloadAndApplyDeltaUpdates(updates, targetFile, progress, cancelToken).ConfigureAwait(false);
             signed.VerifyRestoredPackage(targetFile);
             var releases = catalog.Releases;
-            Log.Info($"UP2 restored Files verified: {releases[^1].FileCount}/{releases[^1].FileCount}; before promotion/Update.exe extraction");
+            Log.Info($"restored Files verified: {releases[^1].FileCount}/{releases[^1].FileCount}; before promotion/Update.exe extraction");
         }
         finally { foreach (var reader in deltaReads) reader.Dispose(); deltaReads.Clear(); }
     }
@@ -296,8 +296,8 @@ sealed class SignedUpdateManager : UpdateManager
         foreach (var file in temporary.ToArray())
         {
             try { File.Delete(file); temporary.Remove(file); }
-            catch (IOException e) { Log.Warn("UP2 temporary cleanup: " + e.Message); }
-            catch (UnauthorizedAccessException e) { Log.Warn("UP2 temporary cleanup: " + e.Message); }
+            catch (IOException e) { Log.Warn("temporary cleanup: " + e.Message); }
+            catch (UnauthorizedAccessException e) { Log.Warn("temporary cleanup: " + e.Message); }
         }
     }
 
@@ -324,7 +324,7 @@ sealed class SignedUpdateManager : UpdateManager
             {
                 package?.Dispose(); package = null; updater?.Dispose(); updater = null;
                 File.Delete(PendingPath);
-                Log.Warn("UP2 exit verification rejected; refreshing signed full: " + e.Message);
+                Log.Warn("exit verification rejected; refreshing signed full: " + e.Message);
                 var feed = signed.GetReleaseFeed(Log, AppId, Channel).GetAwaiter().GetResult();
                 if (feed.Assets.Length == 0 || signed.Target.Version != pending.TargetFullRelease.Version) throw new InvalidDataException("PENDING_FULL_TARGET_CHANGED");
                 signed.DisableDeltas();
@@ -333,7 +333,7 @@ sealed class SignedUpdateManager : UpdateManager
                 DownloadCore(new UpdateInfo(signed.Target, false, null, null), null, cts.Token).GetAwaiter().GetResult();
                 return false;
             }
-            Log.Info("UP2 exit package and Update.exe reverified; scheduling after process exit");
+            Log.Info("exit package and Update.exe reverified; scheduling after process exit");
             WaitExitThenApplyUpdates(pending.TargetFullRelease, silent: true, restart: false);
             lock (exitLeases) { exitLeases.Add(package!); exitLeases.Add(updater!); exitLeases.Add(updateLock!); }
             package = updater = null; updateLock = null;

@@ -46,11 +46,11 @@ internal sealed class SignedUpdateSource : IUpdateSource, IDisposable
  try{
  catalogPayload=await ReadBounded(new(origin,"delta-catalog.v1.json"),4*1024*1024).ConfigureAwait(false);
  catalogSignature=await ReadBounded(new(origin,"delta-catalog.v1.sig"),384).ConfigureAwait(false);
- var catalog=VerifyCurrentCatalog();logger?.Info($"UP2 catalog verified: {catalog.Releases.Length} releases, {catalog.Deltas.Length} edges");
+ var catalog=VerifyCurrentCatalog();logger?.Info($"catalog verified: {catalog.Releases.Length} releases, {catalog.Deltas.Length} edges");
  return new(){Assets=[Asset(plan),..catalog.Deltas.Select(Asset)]};
  }catch(Exception ex){
  DisableDeltas();
- logger?.Warn("UP2 catalog unavailable; using signed full: "+ex.Message);
+ logger?.Warn("catalog unavailable; using signed full: "+ex.Message);
  return new(){Assets=[Asset(plan)]};
  }
  }
@@ -77,7 +77,7 @@ internal sealed class SignedUpdateSource : IUpdateSource, IDisposable
  }
  long size=catalogDelta?.Length??target.Size;
  string file=catalogDelta?.FileName??target.FileName;
- logger?.Info($"UP2 download {(catalogDelta is null?"full":"delta")}: {file} ({size} bytes)");
+ logger?.Info($"download {(catalogDelta is null?"full":"delta")}: {file} ({size} bytes)");
  using var response=await http.GetAsync(new Uri(origin,file),HttpCompletionOption.ResponseHeadersRead,cancelToken);
  response.EnsureSuccessStatusCode();
  if(response.Content.Headers.ContentLength is {} header&&header!=size)throw new InvalidDataException("UPDATE_PACKAGE_TAMPERED");
