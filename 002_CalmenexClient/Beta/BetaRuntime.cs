@@ -28,8 +28,8 @@ internal sealed class BetaNativePackage
             new JsonSerializerOptions { UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow })
             ?? throw new InvalidDataException("Beta package missing");
         if (Manifest.Schema != "calmenex.client.beta-package.v2" || Manifest.AppId != "Calmenex.Client"
-            || Manifest.Channel != "beta" || Manifest.LocalTestOnly || Manifest.A1Mode != "beta"
-            || Manifest.H1Shape != "hardened-minimal-15-exports" || Manifest.Native.Length != 3
+            || Manifest.Channel != "beta" || Manifest.LocalTestOnly || Manifest.BuildMode != "beta"
+            || Manifest.ExportShape != "hardened-minimal-15-exports" || Manifest.Native.Length != 3
             || Manifest.References.Length is < 1 or > 5)
             throw new InvalidDataException("Reviewed unbound production beta package required");
         ReleaseVersion.Parse(Manifest.Version);

@@ -6,7 +6,7 @@ using NAudio.Wave;
 namespace Calmenex.Installation;
 
 internal sealed record ReferenceAsset(ulong Resource,ulong Family,uint Source,string FileName,string Sha256,int Rate,int Channels,long Frames,string Encoding="wav",string? DecodedSha256=null,long DecodedBytes=0);
-internal sealed record PackageManifest(string Schema,string AppId,string Channel,string Version,bool LocalTestOnly,string A1Mode,string H1Shape,NativeAsset[] Native,ReferenceAsset[] References);
+internal sealed record PackageManifest(string Schema,string AppId,string Channel,string Version,bool LocalTestOnly,[property:System.Text.Json.Serialization.JsonPropertyName("A1Mode")]string BuildMode,[property:System.Text.Json.Serialization.JsonPropertyName("H1Shape")]string ExportShape,NativeAsset[] Native,ReferenceAsset[] References);
 
 internal static class PackageFiles
 {
@@ -40,7 +40,7 @@ internal sealed class ClientPackage
     {
         this.root=Path.GetFullPath(root);
         Manifest=JsonSerializer.Deserialize<PackageManifest>(compiledManifest,new JsonSerializerOptions{UnmappedMemberHandling=System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow})??throw new InvalidDataException("MISSING_PACKAGE_MANIFEST");
-        if(Manifest.Schema!="calmenex.client.c10-package.v1"||Manifest.AppId!=AppId||Manifest.Channel!=Channel||!Manifest.LocalTestOnly||Manifest.A1Mode!="test"||Manifest.H1Shape!="hardened-minimal-15-exports"||Manifest.Native.Length!=3||Manifest.References.Length<1||Manifest.References.Length>5)throw new InvalidDataException("C10_LOCAL_TEST_IDENTITY_REQUIRED");
+        if(Manifest.Schema!="calmenex.client.c10-package.v1"||Manifest.AppId!=AppId||Manifest.Channel!=Channel||!Manifest.LocalTestOnly||Manifest.BuildMode!="test"||Manifest.ExportShape!="hardened-minimal-15-exports"||Manifest.Native.Length!=3||Manifest.References.Length<1||Manifest.References.Length>5)throw new InvalidDataException("C10_LOCAL_TEST_IDENTITY_REQUIRED");
         Calmenex.Updates.ReleaseVersion.Parse(Manifest.Version);
         byte[] manifest=PackageFiles.ReadBounded(PackageFiles.FileInRoot(this.root,"c10-package.json"),16384);
         if(!manifest.AsSpan().SequenceEqual(compiledManifest))throw new InvalidDataException("PACKAGE_MANIFEST_CHANGED");
