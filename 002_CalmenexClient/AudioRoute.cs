@@ -128,8 +128,7 @@ internal sealed class AudioRoute : IDisposable {
                 var inputActive = input.State == DeviceState.Active;
                 step = "AudioRoute.ReadGameConnectionEvidence.input_identity";
                 var inputId = input.ID;
-                var classify = CableIdentity.Identify;
-                if (!inputActive || string.IsNullOrEmpty(inputId) || !CableIdentity.Supported(classify(inputId)))
+                if (!inputActive || string.IsNullOrEmpty(inputId) || !CableIdentity.Supported(CableIdentity.Identify(inputId)))
                     return default;
                 var inputVirtual = true;
                 step = "AudioRoute.ReadGameConnectionEvidence.output";
@@ -140,8 +139,7 @@ internal sealed class AudioRoute : IDisposable {
                 bool any = false, certified = false;
                 bool resolutionFailed = false;
                 step = "AudioRoute.ReadGameConnectionEvidence.sessions";
-                var readSessions = new Func<string, GameAudioSession[]>(id => WindowsGameAudioSessions.Read(id, false));
-                foreach (var session in readSessions(inputId!))
+                foreach (var session in WindowsGameAudioSessions.Read(inputId, false))
                 {
                     if (session.State != GameAudioSessionState.Active || session.SystemSounds) continue;
                     var diagnostic = GameSessionObserver.Observe(session.Pid, session.ProcessHResult, identities, null);
@@ -211,7 +209,7 @@ internal sealed class AudioRoute : IDisposable {
         readonly float[] input=new float[768], result=new float[768];int lastPriority=int.MinValue;
         public int Read(float[] destination,int offset,int count){var start=Stopwatch.GetTimestamp();try{
                 var priority=AudioThreadRegistration.Current?.Error??0;if(lastPriority!=priority){lastPriority=priority;events.Put(new("mmcss_pro_audio",Processor.Frame,start,priority,0));}
-                int done=0;while(done<count){var frames=Math.Min(384,(count-done)/2);if(frames<=0)break;int count2=frames*2,read=source.Read(input,0,count2);if(read<=0)break;
+                int done=0;while(done<count){var frames=Math.Min(384,(count-done)/2);if(frames<=0)break;int read=source.Read(input,0,frames*2);if(read<=0)break;
                     Processor.Process(input,result,read,false);for(int i=0;i<read;i++)destination[offset+done+i]=result[i];done+=read;}
                 return done;}finally{Processor.CallbackCompleted(Stopwatch.GetTimestamp()-start);}}
     }

@@ -44,7 +44,7 @@ internal sealed class SignedUpdateSource : IUpdateSource, IDisposable
  if(ReleaseVersion.Parse(plan.Version).CompareTo(ReleaseVersion.Parse(current))<=0)return new() { Assets=[] };
  verified=plan;
  try{
- catalogPayload=await ReadBounded(new(origin,"delta-catalog.v1.json"),4*1024*1024).ConfigureAwait(false);
+ catalogPayload=await ReadBounded(new(origin,"delta-catalog.v1.json"),UpdateTrust.CatalogByteLimit).ConfigureAwait(false);
  catalogSignature=await ReadBounded(new(origin,"delta-catalog.v1.sig"),384).ConfigureAwait(false);
  var catalog=VerifyCurrentCatalog();logger?.Info($"catalog verified: {catalog.Releases.Length} releases, {catalog.Deltas.Length} edges");
  return new(){Assets=[Asset(plan),..catalog.Deltas.Select(Asset)]};
