@@ -115,12 +115,12 @@ internal sealed class UpdateTrust
         }
         CatalogRelease target = catalog.Releases[^1];
         if (target.Version != catalog.TargetVersion || target.ClientBuild != catalog.TargetBuild || target.Full.FileName != manifest.FileName || target.Full.Length != manifest.Size || !string.Equals(target.Full.Sha256, manifest.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("CATALOG_TARGET_MISMATCH");
-        var by_base = new Dictionary<string, CatalogDelta>(StringComparer.Ordinal);
-        int previous_position = -1;
+        var byBase = new Dictionary<string, CatalogDelta>(StringComparer.Ordinal);
+        int previousPosition = -1;
         foreach (CatalogDelta delta in catalog.Deltas)
         {
-            if (!positions.TryGetValue(delta.BaseVersion, out int base_position) || !positions.TryGetValue(delta.TargetVersion, out int target_position) || target_position != base_position + 1 || target_position <= previous_position || !by_base.TryAdd(delta.BaseVersion, delta) || delta.FileName != $"{appId}-{delta.TargetVersion}-{channel}-delta.nupkg") throw new InvalidDataException("INVALID_CATALOG_CHAIN");
-            previous_position = target_position;
+            if (!positions.TryGetValue(delta.BaseVersion, out int basePosition) || !positions.TryGetValue(delta.TargetVersion, out int targetPosition) || targetPosition != basePosition + 1 || targetPosition <= previousPosition || !byBase.TryAdd(delta.BaseVersion, delta) || delta.FileName != $"{appId}-{delta.TargetVersion}-{channel}-delta.nupkg") throw new InvalidDataException("INVALID_CATALOG_CHAIN");
+            previousPosition = targetPosition;
             VerifyCatalogDigest(delta.Length, delta.Sha256);
         }
         var bases = new HashSet<string>(StringComparer.Ordinal);
@@ -128,7 +128,7 @@ internal sealed class UpdateTrust
         {
             if (baseVersion == null || baseVersion == target.Version || !positions.ContainsKey(baseVersion) || !bases.Add(baseVersion)) throw new InvalidDataException("INVALID_CATALOG_BASE");
             string cursor = baseVersion;
-            while (cursor != target.Version) { if (!by_base.TryGetValue(cursor, out CatalogDelta? step)) throw new InvalidDataException("BROKEN_CATALOG_CHAIN"); cursor = step.TargetVersion; }
+            while (cursor != target.Version) { if (!byBase.TryGetValue(cursor, out CatalogDelta? step)) throw new InvalidDataException("BROKEN_CATALOG_CHAIN"); cursor = step.TargetVersion; }
         }
         return catalog;
     }
