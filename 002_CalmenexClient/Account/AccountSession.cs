@@ -15,7 +15,7 @@ public sealed class AccountSession : IDisposable
     public bool InvitationOnly { get; init; }
 
     private string? token;
-    private long sessionExpires;     // SessionResultDto.SessionExpiresAt（Unix 秒）。
+    private long sessionExpires;     // X7：SessionResultDto.SessionExpiresAt（Unix 秒）。
     private long generation;
 
     public UserDto? User { get; private set; }
@@ -43,7 +43,7 @@ public sealed class AccountSession : IDisposable
         entitlement = value; observedAt = System.Diagnostics.Stopwatch.GetTimestamp();
     }
 
-    /// <summary>剩余秒数：服务器快照减耗于本进程单调钟；封禁时剩余时间冻结而非删除。</summary>
+    /// <summary>剩余秒数：服务器快照减耗于本进程单调钟；封禁时剩余时间冻结而非删除（X12）。</summary>
     public long RemainingSeconds => entitlement?.Status == "BANNED"
         ? (entitlement.FrozenSeconds ?? 0)
         : Math.Max(0, (entitlement?.ExpiresAt ?? 0) - (entitlement?.ServerTime ?? 0)
@@ -51,7 +51,7 @@ public sealed class AccountSession : IDisposable
 
     public long RemainingDays => (long)Math.Ceiling(RemainingSeconds / 86400.0);
 
-    /// <summary>剩余 ≤ 3 天（且不超过提醒提前量）时提醒；到期等同没有 Entitlement。</summary>
+    /// <summary>X13：剩余 ≤ 3 天（且不超过提醒提前量）时提醒；到期等同没有 Entitlement。</summary>
     public bool ExpiryReminder => LoggedIn && entitlement?.Status == "ACTIVE" && RemainingSeconds > 0
         && RemainingSeconds <= Math.Min(3 * 86400, entitlement.ExpiryReminderLeadSeconds);
 
@@ -121,7 +121,7 @@ public sealed class AccountSession : IDisposable
         => Call(Operations.PublicApigetV1Orders, null, auth: true, query: cursor is null ? null : new Dictionary<string, string>
         { ["cursor"] = cursor }, ct: ct);
 
-    /// <summary>订单用套餐 Id 与 Revision 一起提交，两者都来自服务器 Plan。</summary>
+    /// <summary>X15：订单用套餐 Id 与 Revision 一起提交，两者都来自服务器 Plan。</summary>
     public Task<OrderDto> CreateOrderAsync(PlanDto plan, string channel, string idempotencyKey, CancellationToken ct = default)
         => Call(Operations.PublicApipostV1Orders, new PublicApipostV1OrdersRequestDto { PlanId = plan.Id, Revision = plan.Revision, Channel = channel,
             IdempotencyKey = idempotencyKey }, auth: true, ct: ct);
