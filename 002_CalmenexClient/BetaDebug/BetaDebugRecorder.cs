@@ -101,7 +101,7 @@ internal sealed class BetaDebugRecorder:IBetaDebugAudioSink,IAsyncDisposable
         try
         {
             if(Interlocked.Exchange(ref disposed,1)!=0)return;
-            await QuiesceAsync().ConfigureAwait(false); await Send(CommandKind.Exit).ConfigureAwait(false); worker.Join(); wake.Dispose();
+            await QuiesceAsync().ConfigureAwait(false); try{await Send(CommandKind.Exit).ConfigureAwait(false);}finally{worker.Join(); wake.Dispose();}
         }finally{controls.Release();}
     }
     private BetaRecordingSession? session; private BetaRecordingSession? completedSession;

@@ -249,6 +249,7 @@ internal sealed class BetaDebugContext : IBetaDebugContext, IAsyncDisposable {
         if (Interlocked.Exchange(ref disposed, 1) != 0) {
             return;
         }
+        await snapshots.WaitAsync().ConfigureAwait(false);
         faults.Dispose();
         automatic.SetPageFaults(faults.Summary());
         await automatic.DisposeAsync().ConfigureAwait(false);

@@ -103,6 +103,26 @@ public class BetaDebugTests
     }
 
     [Fact]
+    public async Task DisposeWaitsForTheRunningSnapshot()
+    {
+        string root = Temp();
+        try
+        {
+            var context = new BetaDebugContext(Path.Combine(root, "session"));
+            var entered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            var logs = new TaskCompletionSource<string[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+            context.SnapshotLogs = _ => { entered.SetResult(); return logs.Task; };
+            var snapshot = context.FlushAndSnapshotAsync("one");
+            await entered.Task;
+            var disposal = context.DisposeAsync().AsTask();
+            logs.SetResult([]);
+            Assert.Contains("diagnostic-manifest.json", (await snapshot).Files);
+            await disposal;
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
     public void FilesRefusesPathsOutsideTheRootAndLinks()
     {
         string root = Temp(), outside = Temp();
