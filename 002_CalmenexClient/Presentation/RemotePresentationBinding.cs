@@ -40,7 +40,7 @@ internal sealed class RemotePresentationBinding : IClientPresentationBinding, IH
     {
         if (Closed) return;
         await calls.WaitAsync().ConfigureAwait(false);
-        try { if (!Closed) last = await Call(new(Interlocked.Increment(ref sequence), command, selection, headphone, banner, inventory)).ConfigureAwait(false); }
+        try { if (!Closed && (last = await Call(new(Interlocked.Increment(ref sequence), command, selection, headphone, banner, inventory)).ConfigureAwait(false)).Error is { } error) throw new InvalidOperationException(error); }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or OperationCanceledException or System.Text.Json.JsonException) { Closed = true; }
         finally { calls.Release(); }
     }

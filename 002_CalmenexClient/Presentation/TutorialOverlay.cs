@@ -251,7 +251,7 @@ internal sealed class BetaPageChrome : IDisposable
 
     private void GuardKey(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        if (locked && e.Key == System.Windows.Input.Key.F4 && (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Alt) != 0)
+        if (locked && (e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key) == System.Windows.Input.Key.F4 && (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Alt) != 0)
         {
             e.Handled = true;
             shell.Hide();

@@ -14,7 +14,7 @@ public class PresentationChannelTests
         public PresentationSnapshot Read() => inner.Read() with { LoggedIn = Calls.Count > 0 };
         public bool GameAudioIsFlowing => Calls.Count > 1;
         public Task SelectAsync(SoundSelection selection) { Calls.Add("select:" + selection.FootstepLevel); return Task.CompletedTask; }
-        public Task SelectHeadphoneAsync(string id) { Calls.Add("headphone:" + id); return Task.CompletedTask; }
+        public Task SelectHeadphoneAsync(string id) { if (id == "") throw new InvalidOperationException(); Calls.Add("headphone:" + id); return Task.CompletedTask; }
         public Task BannerActionAsync(AccountBannerKind kind) { Calls.Add("banner:" + kind); return Task.CompletedTask; }
         public Task ObserveHeadphonesAsync(HeadphoneChoice[] devices) { Calls.Add("inventory:" + devices.Length); return Task.CompletedTask; }
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
@@ -42,6 +42,8 @@ public class PresentationChannelTests
         await remote.BannerActionAsync(AccountBannerKind.Expired);
         await remote.ObserveHeadphonesAsync([new HeadphoneChoice("a", "A", true)]);
         Assert.Equal(["select:4", "headphone:{0.0.0.00000000}.{headphones}", "banner:Expired", "inventory:1"], core.Calls);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => remote.SelectHeadphoneAsync(""));
+        Assert.False(remote.Closed);
         Assert.True(remote.Read().LoggedIn);
         Assert.True(remote.GameAudioIsFlowing);
         await remote.DisposeAsync();
