@@ -27,6 +27,7 @@ public partial class MainWindow : Window
     int heartbeatTicks;
     readonly System.Windows.Forms.NotifyIcon tray;
     bool exiting, ready, master;
+    string? restoreFailure;
     int pageVersion;
     Preferences preferences = new();
     readonly string settingsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "calmenex", "settings.json");
@@ -85,7 +86,7 @@ public partial class MainWindow : Window
                 if (!string.IsNullOrEmpty(preferences.Input) && !string.IsNullOrEmpty(preferences.Output))
                 {
                     try { StartSelectedRoute(); }
-                    catch (Exception error) { ModeDetail.Text = "设备恢复失败：" + error.Message; }
+                    catch (Exception error) { ModeDetail.Text = restoreFailure = "设备恢复失败：" + error.Message; }
                 }
                 master = preferences.Master && account.AudioAuthority?.HasVerifiedLease == true && route.DspAvailable;
                 ApplyFlags();
@@ -130,6 +131,7 @@ public partial class MainWindow : Window
     void StartSelectedRoute()
     {
         master = false;
+        restoreFailure = null;
         route.Start(preferences.Input, preferences.Output);
         ApplyFlags();
         using var enumerator = new MMDeviceEnumerator();
@@ -335,7 +337,7 @@ public partial class MainWindow : Window
         route.SetFlags(flags);
         ModeLabel.Text = master ? "ENHANCED" : "ORIGINAL";
         Master.Content = preferences.Master ? "关闭音效" : "开启音效";
-        ModeDetail.Text = route.Failure ?? (master ? "音效已开启" : route.Running ? preferences.Master && route.DspAvailable ? "原声 · 权益恢复后自动启用" : "原声（固定延迟）" : "尚未接入");
+        ModeDetail.Text = route.Failure ?? restoreFailure ?? (master ? "音效已开启" : route.Running ? preferences.Master && route.DspAvailable ? "原声 · 权益恢复后自动启用" : "原声（固定延迟）" : "尚未接入");
         ModeDetail.ToolTip = route.Failure ?? "无有效原生许可时保持固定延迟原声";
         tray.Text = master ? "calmenex · 音效已开启" : "calmenex · 原声";
     }
@@ -359,7 +361,7 @@ public partial class MainWindow : Window
         {
             AddParagraph("登录后查看会员与兑换码");
             PageBody.Children.Add(ActionButton(account.InvitationOnly ? "内测邀请码登录" : "微信登录", () => { Login(this, new()); return Task.CompletedTask; }));
-            AddParagraph("联系客服注销 · QQ 群 800000001");
+            AddParagraph("联系客服注销 · QQ 群 " + preferences.SupportGroup);
             return;
         }
         AddParagraph((account.User?.WechatMasked ?? "测试身份") + " · " + account.MembershipText);
@@ -381,7 +383,7 @@ public partial class MainWindow : Window
         support.Children.Add(ActionButton("使用教程", ShowTutorial));
         support.Children.Add(ActionButton("退出登录", async () => { await account.LogoutAsync(accountPage.Token); ShowMine(); }));
         PageBody.Children.Add(support);
-        AddParagraph("联系客服注销 · QQ 群 800000001");
+        AddParagraph("联系客服注销 · QQ 群 " + preferences.SupportGroup);
     }
 
     void Login(object sender, RoutedEventArgs e) => ShowLogin();
@@ -407,7 +409,7 @@ public partial class MainWindow : Window
             invitation.PasswordChanged += (_, _) => UpdateSubmit();
             UpdateSubmit();
             PageBody.Children.Add(submit);
-            AddParagraph("邀请码不会写入日志。需要帮助或注销账号，请联系客服 QQ 群 800000001。");
+            AddParagraph("邀请码不会写入日志。需要帮助或注销账号，请联系客服 QQ 群 " + preferences.SupportGroup + "。");
             return;
         }
         Page("微信扫码登录");
@@ -421,7 +423,7 @@ public partial class MainWindow : Window
             PageBody.Children.Add(code);
             PageBody.Children.Add(ActionButton("测试身份登录", async () => { string value = code.Password; code.Clear(); await account.LoginAsync(value.Trim(), accountPage.Token); ShowMine(); }));
         }
-        AddParagraph("需要帮助或注销账号，请联系客服 QQ 群 800000001。");
+        AddParagraph("需要帮助或注销账号，请联系客服 QQ 群 " + preferences.SupportGroup + "。");
     }
 
     public async Task ShowPlans()
