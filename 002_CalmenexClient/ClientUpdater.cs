@@ -18,7 +18,7 @@ internal sealed class ClientUpdater : IDisposable
             var configuration = string.IsNullOrWhiteSpace(server) ? inputs.Configuration : inputs.Configuration with { UpdateSourceAddress = server.Trim() };
             if (source != configuration.UpdateSourceAddress)
             {
-                if (updates is not null) await updates.DisposeAsync();
+                if (updates is not null) { await updates.DisposeAsync(); updates = null; source = null; }
                 updates = new BetaUpdates(configuration, inputs.UpdatePublicKey, typeof(ClientUpdater).Assembly.GetName().Version!.ToString(3));
                 source = configuration.UpdateSourceAddress;
             }
